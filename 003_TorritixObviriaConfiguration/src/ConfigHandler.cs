@@ -199,6 +199,7 @@ namespace Torritix.Obviria.Configuration
                 version = scopeItem.Version;
 
                 var results = new Dictionary<String, ImportResult>();
+                results["scope:" + scopeItem.Name] = ImportResult.ValidScope;
                 ImportTree(configImporter.Read(), configImporter, ref results);
 
                 RecordMissingScopeItems(_ContainerType.Name, results);
