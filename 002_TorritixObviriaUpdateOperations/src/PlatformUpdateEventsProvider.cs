@@ -6,7 +6,6 @@ namespace Torritix.Obviria.Update.Operations
     using System.Runtime.InteropServices;
 
     using Torritix.Obviria.Logger;
-    using Torritix.Obviria.Scheduler;
     using Torritix.Obviria.ServiceShell.Core;
     using Torritix.Obviria.WindowsManagement;
 

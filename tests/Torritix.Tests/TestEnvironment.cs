@@ -1,23 +1,60 @@
 using System;
 using System.IO;
+using Newtonsoft.Json.Linq;
+using Torritix.Obviria.Logger;
+using Xunit;
+
+// The tests share static settings, the registry folder and the stand-in machine: one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace Torritix.Tests
 {
     /// <summary>
-    /// Points the Mono registry at a folder of the test run, so that no test touches the machine's own store.
+    /// Points the Mono registry, the WMI stand-in's repository and the service log at folders of the test run,
+    /// so that no test touches the machine's own store.
     /// </summary>
     internal static class TestEnvironment
     {
         public static readonly String Root = Path.Combine(Path.GetTempPath(), "torritix-tests-" + Guid.NewGuid().ToString("N"));
 
+        public static readonly String WmiRepository = Path.Combine(Root, "wmi.json");
+
         static TestEnvironment()
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
+            Environment.SetEnvironmentVariable("TORRITIX_WMI_REPOSITORY", WmiRepository);
+            LogManager.LogDirectory = Path.Combine(Root, "log");
         }
 
         public static void Use()
         {
+        }
+
+        /// <summary>
+        /// Puts the stand-in machine back to machine.json.
+        /// </summary>
+        public static void ResetMachine()
+        {
+            File.Delete(WmiRepository);
+        }
+
+        /// <summary>
+        /// Changes the stand-in machine: <paramref name="edit"/> gets the namespace object of <paramref name="nameSpace"/>.
+        /// </summary>
+        public static void EditMachine(String nameSpace, Action<JObject> edit)
+        {
+            if (!File.Exists(WmiRepository))
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "machine.json"), WmiRepository);
+
+            var root = JObject.Parse(File.ReadAllText(WmiRepository));
+            edit((JObject)root[nameSpace]);
+            File.WriteAllText(WmiRepository, root.ToString());
+        }
+
+        public static JObject Instance(this JObject nameSpace, String className, int index = 0)
+        {
+            return (JObject)nameSpace[className]["Instances"][index];
         }
     }
 }

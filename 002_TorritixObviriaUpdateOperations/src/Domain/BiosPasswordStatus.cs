@@ -1,0 +1,9 @@
+namespace Torritix.Obviria.Update.Operations.Domain
+{
+    public enum BiosPasswordStatus
+    {
+        None,
+        Set,
+        Unset,
+    }
+}
