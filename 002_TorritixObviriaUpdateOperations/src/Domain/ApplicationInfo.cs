@@ -1,0 +1,21 @@
+using System;
+
+namespace Torritix.Obviria.Update.Operations.Domain
+{
+    /// <summary>
+    /// The client application that asks for an operation.
+    /// </summary>
+    public class ApplicationInfo
+    {
+        public String Name { get; set; }
+
+        public String Identifier { get; set; }
+
+        public String Version { get; set; }
+
+        /// <summary>
+        /// The client's telemetry consent; null leaves the decision to the service setting.
+        /// </summary>
+        public bool? TelemetryConsent { get; set; }
+    }
+}

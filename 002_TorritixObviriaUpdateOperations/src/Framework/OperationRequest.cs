@@ -1,0 +1,43 @@
+using System;
+using System.Collections.Generic;
+
+using Torritix.Obviria.Update.Operations.Domain;
+
+namespace Torritix.Obviria.Update.Operations
+{
+    /// <summary>
+    /// Who asks for an operation, and through which entry point.
+    /// </summary>
+    public class OperationRequest
+    {
+        public ApplicationInfo ApplicationInfo { get; }
+
+        public String InvocationName { get; }
+
+        public OperationRequest(ApplicationInfo applicationInfo, String invocationName)
+        {
+            ApplicationInfo = applicationInfo;
+            InvocationName = invocationName;
+        }
+    }
+
+    /// <summary>
+    /// A request to install packages.
+    /// </summary>
+    public class UpdatesApplyRequest : OperationRequest
+    {
+        public List<TorritixUpdatePackageInfo> UpdateComponents { get; }
+
+        public bool RebootConsent { get; }
+
+        public Dictionary<String, object> ExtendedParameters { get; }
+
+        public UpdatesApplyRequest(ApplicationInfo applicationInfo, String invocationName, List<TorritixUpdatePackageInfo> updateComponents,
+            bool rebootConsent, Dictionary<String, object> extendedParameters) : base(applicationInfo, invocationName)
+        {
+            UpdateComponents = updateComponents;
+            RebootConsent = rebootConsent;
+            ExtendedParameters = extendedParameters;
+        }
+    }
+}
