@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using Newtonsoft.Json.Linq;
 using Torritix.Obviria.Logger;
+using Torritix.Obviria.ServiceShell.Configuration;
 using Xunit;
 
 // The tests share static settings, the registry folder and the stand-in machine: one at a time.
@@ -11,7 +12,7 @@ namespace Torritix.Tests
 {
     /// <summary>
     /// Points the Mono registry, the WMI stand-in's repository and the service log at folders of the test run,
-    /// so that no test touches the machine's own store.
+    /// so that no test touches the machine's own store, and configures the service's settings containers.
     /// </summary>
     internal static class TestEnvironment
     {
@@ -25,6 +26,7 @@ namespace Torritix.Tests
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("TORRITIX_WMI_REPOSITORY", WmiRepository);
             LogManager.LogDirectory = Path.Combine(Root, "log");
+            ServiceConfiguration.Configure();
         }
 
         public static void Use()

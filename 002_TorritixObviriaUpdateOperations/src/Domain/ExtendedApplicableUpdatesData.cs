@@ -59,6 +59,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         private readonly List<String> _UpToDateUpdates = new List<String>();
         private readonly List<String> _FailedUpdates = new List<String>();
         private readonly List<String> _DiagnosticMessages = new List<String>();
+        private readonly List<SupportedCatalogInformation> _FailedCatalogs = new List<SupportedCatalogInformation>();
         private ScanReturnCodes _ReturnCode = ScanReturnCodes.ScanFailed;
         private AuxiliaryScanCodes _AuxiliaryFlags;
         private bool _IsCustomCatalogUsed;
@@ -117,5 +118,12 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public List<String> GetFailedTorritixUpdatePackageInfoList() => _FailedUpdates;
 
         public void AddDiagnosticMessage(String message) => _DiagnosticMessages.Add(message);
+
+        public void AddFailedCatalog(SupportedCatalogInformation catalog) => _FailedCatalogs.Add(catalog);
+
+        /// <summary>
+        /// The catalogs that could not be used for this system.
+        /// </summary>
+        public List<SupportedCatalogInformation> GetFailedCatalogList() => _FailedCatalogs;
     }
 }

@@ -1,0 +1,113 @@
+using System;
+
+using Torritix.Obviria.Configuration;
+
+namespace Torritix.Obviria.ServiceShell.Configuration
+{
+    /// <summary>
+    /// The update service's own state, kept under <see cref="REGISTRY_PATH"/>.
+    /// </summary>
+    public static class ServiceCfg
+    {
+        public const String REGISTRY_PATH = @"HKLM\SOFTWARE\Torritix\UpdateService";
+
+        private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(ServiceCfg));
+
+        public static ConfigValue<DateTime> LastCheckTimestamp { get => _Handler.Get(DateTime.MinValue); set => _Handler.Set(value); }
+
+        public static ConfigValue<DateTime> LastUpdateTimestamp { get => _Handler.Get(DateTime.MinValue); set => _Handler.Set(value); }
+
+        public static ConfigValue<String> LastICVersion { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+        /// <summary>
+        /// The inventory collector's folder, relative to the service's temporary folder.
+        /// </summary>
+        public static ConfigValue<String> ICRootDir { get => _Handler.Get("InventoryCollector"); set => _Handler.Set(value); }
+
+        public static ConfigValue<bool> IsXMLEnabled { get => _Handler.Get(true); set => _Handler.Set(value); }
+
+        /// <summary>
+        /// The boot time at which a reboot became required.
+        /// </summary>
+        public static ConfigValue<DateTime> RequiredRebootPending { get => _Handler.Get(DateTime.MinValue); set => _Handler.Set(value); }
+
+        public static ConfigValue<DateTime> PrescribedUpdateRebootPending { get => _Handler.Get(DateTime.MinValue); set => _Handler.Set(value); }
+
+        public static class BestKnownCfg
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(BestKnownCfg));
+
+            public static ConfigValue<bool> BkcCompliant { get => _Handler.Get(false); set => _Handler.Set(value); }
+
+            public static ConfigValue<String> PenetrationRate { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+        }
+
+        public static class DemoMode
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(DemoMode));
+
+            public static ConfigValue<bool> IsEnabled { get => _Handler.Get(false); set => _Handler.Set(value); }
+        }
+
+        public static class Eventing
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(Eventing));
+
+            /// <summary>
+            /// The last BIOS update, as JSON, for the event sent after the reboot.
+            /// </summary>
+            public static ConfigValue<String> BiosUpdatedInfo { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+        }
+
+        public static class UpdateScheduler
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(UpdateScheduler));
+
+            public static ConfigValue<bool> IsMandatoryUpdatesRebootPending { get => _Handler.Get(false); set => _Handler.Set(value); }
+
+            public static ConfigValue<String> MaximumDeferralRestartTime { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+            /// <summary>
+            /// The deferral times of a scheduled restart, as JSON.
+            /// </summary>
+            public static ConfigValue<String> RestartDeferralTimestamps { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+            public static ConfigValue<String[]> SelfUpdateInstalledReleaseIdArray { get => _Handler.Get(default(String[])); set => _Handler.Set(value); }
+
+            public static ConfigValue<int> SelfUpdatePID { get => _Handler.Get(0); set => _Handler.Set(value); }
+
+            public static ConfigValue<String> ServiceSchedulerStorageFullPath
+            {
+                get => _Handler.Get(() => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "UpdateService", "Scheduler.json"));
+                set => _Handler.Set(value);
+            }
+        }
+
+        /// <summary>
+        /// The applications registered for self-update notifications, one key each.
+        /// </summary>
+        public static class UpdateRegistry
+        {
+            public const String COMPONENT_ID = "ComponentID";
+            public const String UPDATE_ACTION = "UpdateAction";
+            public const String UPDATE_CALLBACK = "UpdateCallback";
+
+            public static String GetRegistryFullPath() => REGISTRY_PATH + @"\" + nameof(UpdateRegistry);
+        }
+    }
+
+    public static class MiscSettings
+    {
+        private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(MiscSettings));
+
+        public static class Test
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(Test));
+
+            /// <summary>
+            /// Packages are installed as demo packages, as in demo mode.
+            /// </summary>
+            public static ConfigValue<bool> TestMode { get => _Handler.Get(false); set => _Handler.Set(value); }
+        }
+    }
+}

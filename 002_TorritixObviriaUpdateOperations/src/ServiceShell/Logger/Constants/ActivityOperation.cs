@@ -1,0 +1,12 @@
+using System;
+
+namespace Torritix.Obviria.ServiceShell.Logger.Constants
+{
+    /// <summary>
+    /// Operation names that activity entries carry.
+    /// </summary>
+    public static class ActivityOperation
+    {
+        public const String Download = "Download";
+    }
+}

@@ -1,0 +1,71 @@
+using System;
+
+using Torritix.Obviria.Configuration;
+
+namespace Torritix.Obviria.UserSettings.Configuration
+{
+    /// <summary>
+    /// The settings the user or administrator chooses; exported and imported as the service's settings file.
+    /// </summary>
+    public static class Settings
+    {
+        private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(Settings));
+
+        public static class General
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(General));
+
+            [Exportable, Importable]
+            public static ConfigValue<bool> UserConsent { get => _Handler.Get(false); set => _Handler.Set(value); }
+
+            /// <summary>
+            /// Where telemetry events wait for the uploader.
+            /// </summary>
+            [Exportable, Importable(Optional = true)]
+            public static ConfigValue<String> TelemetryHoldingDirectory
+            {
+                get => _Handler.Get(() => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "UpdateService", "Telemetry"));
+                set => _Handler.Set(value);
+            }
+
+            /// <summary>
+            /// The BIOS password, protected with DPAPI.
+            /// </summary>
+            public static ConfigValue<String> BIOSCredential { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+            /// <summary>
+            /// Updates released within this many days are not offered.
+            /// </summary>
+            [Exportable, Importable]
+            public static ConfigValue<String> ExcludeUpdatesFromLastNDays { get => _Handler.Get("0"); set => _Handler.Set(value); }
+
+            [Exportable, Importable]
+            public static ConfigValue<bool> SuspendBitLocker { get => _Handler.Get(false); set => _Handler.Set(value); }
+
+            public static class CustomProxySettings
+            {
+                private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(CustomProxySettings));
+
+                [Exportable, Importable]
+                public static ConfigValue<bool> EnableProxyFallbackToDirectConnection { get => _Handler.Get(false); set => _Handler.Set(value); }
+            }
+        }
+
+        public static class Schedule
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(Schedule));
+
+            [Exportable, Importable]
+            public static ConfigValue<bool> SystemRestartDeferral { get => _Handler.Get(false); set => _Handler.Set(value); }
+
+            /// <summary>
+            /// Hours between deferrals of a restart.
+            /// </summary>
+            [Exportable, Importable]
+            public static ConfigValue<String> DeferRestartInterval { get => _Handler.Get("1"); set => _Handler.Set(value); }
+
+            [Exportable, Importable]
+            public static ConfigValue<String> DeferRestartCount { get => _Handler.Get("3"); set => _Handler.Set(value); }
+        }
+    }
+}
