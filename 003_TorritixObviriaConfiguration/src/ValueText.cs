@@ -1,11 +1,13 @@
 using System;
 using System.ComponentModel;
 using System.Globalization;
+using System.IO;
+using System.Xml.Serialization;
 
 namespace Torritix.Obviria.Configuration
 {
     /// <summary>
-    /// Turns setting values into invariant text and back.
+    /// Turns setting values into invariant text and back; a type that its converter cannot parse from text goes as XML.
     /// </summary>
     internal static class ValueText
     {
@@ -22,7 +24,13 @@ namespace Torritix.Obviria.Configuration
                 case DateTime time:
                     return time.ToString("o", CultureInfo.InvariantCulture);
                 default:
-                    return TypeDescriptor.GetConverter(value.GetType()).ConvertToInvariantString(value);
+                    var converter = TypeDescriptor.GetConverter(value.GetType());
+                    if (converter.CanConvertFrom(typeof(String)))
+                        return converter.ConvertToInvariantString(value);
+
+                    var writer = new StringWriter(CultureInfo.InvariantCulture);
+                    new XmlSerializer(value.GetType()).Serialize(writer, value);
+                    return writer.ToString();
             }
         }
 
@@ -34,7 +42,10 @@ namespace Torritix.Obviria.Configuration
             if (type == typeof(DateTime))
                 return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
 
-            return TypeDescriptor.GetConverter(type).ConvertFromInvariantString(text);
+            var converter = TypeDescriptor.GetConverter(type);
+            return converter.CanConvertFrom(typeof(String)) ?
+                converter.ConvertFromInvariantString(text) :
+                new XmlSerializer(type).Deserialize(new StringReader(text));
         }
     }
 }

@@ -3,7 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Torritix.Obviria.Configuration.Provider;
 using Torritix.Obviria.FrameworkCore.Storage;
+using Torritix.Obviria.FrameworkCore;
 using Torritix.Obviria.ServiceShell.Configuration;
+using Torritix.Obviria.ServiceShell.Notifications;
 using Torritix.Obviria.Update.Operations;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.UserSettings.Configuration;
@@ -67,8 +69,12 @@ namespace Torritix.Tests.Operations
             ServiceCfg.UpdateScheduler.SelfUpdateInstalledReleaseIdArray = new[] { "AAA01" };
             Settings.General.ExcludeUpdatesFromLastNDays = "7";
             MiscSettings.Test.TestMode = true;
+            ServiceCfg.UpdateScheduler.PendingNotification = new PendingNotification(new ApplicationInfo { Name = "Client" }, NotificationType.SystemRestart);
             try
             {
+                var pending = (PendingNotification)new RegistryConfigProvider(ServiceCfg.REGISTRY_PATH).Get(@"\UpdateScheduler\PendingNotification", () => default(PendingNotification));
+                Assert.Equal(NotificationType.SystemRestart, pending.NotificationType);
+                Assert.Equal("Client", pending.ApplicationInfo.Name);
                 Assert.Equal(new[] { "AAA01" }, Registry.GetValue(ServiceCfg.REGISTRY_PATH + @"\UpdateScheduler\SelfUpdateInstalledReleaseIdArray", null));
 
                 var settingsSeenAfresh = new RegistryConfigProvider(ServiceConfiguration.SettingsRegistryPath);
@@ -80,6 +86,7 @@ namespace Torritix.Tests.Operations
                 ServiceCfg.UpdateScheduler.SelfUpdateInstalledReleaseIdArray = null;
                 Settings.General.ExcludeUpdatesFromLastNDays = new Torritix.Obviria.Configuration.ConfigValue<string>(null, true);
                 MiscSettings.Test.TestMode = false;
+                ServiceCfg.UpdateScheduler.PendingNotification = null;
             }
         }
     }

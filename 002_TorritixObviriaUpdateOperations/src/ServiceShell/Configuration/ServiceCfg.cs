@@ -1,6 +1,7 @@
 using System;
 
 using Torritix.Obviria.Configuration;
+using Torritix.Obviria.ServiceShell.Notifications;
 
 namespace Torritix.Obviria.ServiceShell.Configuration
 {
@@ -62,6 +63,19 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         public static class UpdateScheduler
         {
             private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(UpdateScheduler));
+
+            public static ConfigValue<AutoUpdateState> CurrentUpdateState { get => _Handler.Get(AutoUpdateState.Default); set => _Handler.Set(value); }
+
+            /// <summary>
+            /// The last notification sent to a client, until the client has shown it.
+            /// </summary>
+            public static ConfigValue<PendingNotification> PendingNotification { get => _Handler.Get(default(PendingNotification)); set => _Handler.Set(value); }
+
+            public static ConfigValue<PrescribedRemindMeLaterInterval> PrescribedRemindMeLaterIntervalMinutes
+            {
+                get => _Handler.Get(PrescribedRemindMeLaterInterval.FiveMinutes);
+                set => _Handler.Set(value);
+            }
 
             public static ConfigValue<bool> IsMandatoryUpdatesRebootPending { get => _Handler.Get(false); set => _Handler.Set(value); }
 
