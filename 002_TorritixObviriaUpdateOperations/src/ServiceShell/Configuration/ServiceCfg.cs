@@ -41,6 +41,11 @@ namespace Torritix.Obviria.ServiceShell.Configuration
             public static ConfigValue<bool> BkcCompliant { get => _Handler.Get(false); set => _Handler.Set(value); }
 
             public static ConfigValue<String> PenetrationRate { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+            /// <summary>
+            /// The release ids of the best known configuration's updates that are not installed.
+            /// </summary>
+            public static ConfigValue<String[]> NotInstalledUpdates { get => _Handler.Get(default(String[])); set => _Handler.Set(value); }
         }
 
         public static class DemoMode
@@ -95,6 +100,32 @@ namespace Torritix.Obviria.ServiceShell.Configuration
                 get => _Handler.Get(() => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "UpdateService", "Scheduler.json"));
                 set => _Handler.Set(value);
             }
+        }
+
+        /// <summary>
+        /// What the service remembers across restarts, each as JSON.
+        /// </summary>
+        public static class Records
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(Records));
+
+            public static ConfigValue<String> PendingInstallUpdates { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+            public static ConfigValue<String> InstalledUpdates { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+            public static ConfigValue<String> SelfUpdateData { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+            public static ConfigValue<String> InterruptedOperations { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+        }
+
+        /// <summary>
+        /// What the interactive user's session records about the user for the service.
+        /// </summary>
+        public static class UserActivity
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(UserActivity));
+
+            public static ConfigValue<bool> IsUserBusy { get => _Handler.Get(false); set => _Handler.Set(value); }
         }
 
         /// <summary>
