@@ -1,6 +1,7 @@
 using System;
 
 using Torritix.Obviria.Configuration;
+using Torritix.Obviria.FrameworkCore.Utility;
 
 namespace Torritix.Obviria.UserSettings.Configuration
 {
@@ -39,12 +40,35 @@ namespace Torritix.Obviria.UserSettings.Configuration
             [Exportable, Importable]
             public static ConfigValue<String> ExcludeUpdatesFromLastNDays { get => _Handler.Get("0"); set => _Handler.Set(value); }
 
+            /// <summary>
+            /// Where packages are downloaded to; empty for the service's own folder, which the service secures.
+            /// </summary>
+            [Exportable, Importable]
+            public static ConfigValue<String> DownloadPath { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+
+            public static String ServiceUniqueDownloadPath(out bool isSecure) => UniquePath(FilePathUtility.DOWNLOADS_DIRECTORY, out isSecure);
+
+            public static String ServiceUniquePluginDownloadPath(out bool isSecure) => UniquePath(FilePathUtility.PLUGIN_DOWNLOADS_DIRECTORY, out isSecure);
+
+            private static String UniquePath(String directory, out bool isSecure)
+            {
+                String downloadPath = DownloadPath;
+                isSecure = String.IsNullOrEmpty(downloadPath);
+                return System.IO.Path.Combine(isSecure ? FilePathUtility.UpdateServiceFullPath : downloadPath, directory);
+            }
+
             [Exportable, Importable]
             public static ConfigValue<bool> SuspendBitLocker { get => _Handler.Get(false); set => _Handler.Set(value); }
 
             public static class CustomProxySettings
             {
                 private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(CustomProxySettings));
+
+                /// <summary>
+                /// The proxy's URI; empty for a direct connection.
+                /// </summary>
+                [Exportable, Importable]
+                public static ConfigValue<String> ProxyAddress { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
 
                 [Exportable, Importable]
                 public static ConfigValue<bool> EnableProxyFallbackToDirectConnection { get => _Handler.Get(false); set => _Handler.Set(value); }
