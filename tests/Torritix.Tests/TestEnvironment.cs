@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using Newtonsoft.Json.Linq;
+using Torritix.Obviria.FrameworkCore.Utility;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Xunit;
@@ -11,7 +12,7 @@ using Xunit;
 namespace Torritix.Tests
 {
     /// <summary>
-    /// Points the Mono registry, the WMI stand-in's repository and the service log at folders of the test run,
+    /// Points the Mono registry, the WMI stand-in's repository, the service's folders and log at folders of the test run,
     /// so that no test touches the machine's own store, and configures the service's settings containers.
     /// </summary>
     internal static class TestEnvironment
@@ -20,12 +21,20 @@ namespace Torritix.Tests
 
         public static readonly String WmiRepository = Path.Combine(Root, "wmi.json");
 
+        /// <summary>
+        /// What stubs/catalog/build.py built beside the tests.
+        /// </summary>
+        public static readonly String Catalog = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "catalog");
+
         static TestEnvironment()
         {
             Directory.CreateDirectory(Root);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("TORRITIX_WMI_REPOSITORY", WmiRepository);
+            // Package stand-ins run as their own processes and find the WMI stand-in beside the tests.
+            Environment.SetEnvironmentVariable("MONO_PATH", AppDomain.CurrentDomain.BaseDirectory);
             LogManager.LogDirectory = Path.Combine(Root, "log");
+            FilePathUtility.UpdateServiceFullPath = Path.Combine(Root, "service");
             ServiceConfiguration.Configure();
         }
 

@@ -1,0 +1,125 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Management;
+using System.Net;
+using System.Threading;
+using System.Threading.Tasks;
+using Torritix.Obviria.Execution;
+using Torritix.Obviria.Transfer;
+using Torritix.Obviria.Update.Operations.Domain;
+using Torritix.Obviria.Update.Verification;
+using Torritix.Obviria.Verification;
+using Xunit;
+
+namespace Torritix.Tests.Operations
+{
+    public class TransferTests
+    {
+        private static readonly string Package = Path.Combine(TestEnvironment.Catalog, "packages", "Wireless_Driver_WLAN1.exe");
+
+        public TransferTests()
+        {
+            TestEnvironment.Use();
+            TestEnvironment.ResetMachine();
+        }
+
+        [Fact]
+        public void DownloadsOverLoopbackHttpAndFromFileUris()
+        {
+            var folder = Path.Combine(TestEnvironment.Root, "download-" + Guid.NewGuid().ToString("N"));
+            using (var server = new LoopbackServer(File.ReadAllBytes(Package)))
+            {
+                IFileTransferOperation transfer = null;
+                Assert.True(RemoteFile.Download("test", new Uri(server.Prefix + "pkg.exe"), Path.Combine(folder, "http.exe"), null, CancellationToken.None, done => transfer = done));
+                Assert.Equal(new FileInfo(Package).Length, transfer.BytesTransferred);
+
+                Assert.False(RemoteFile.Download("test", new Uri(server.Prefix + "missing.exe"), Path.Combine(folder, "missing.exe"), null, CancellationToken.None));
+                Assert.False(RemoteFile.Download("test", new Uri(server.Prefix + "pkg.exe"), Path.Combine(folder, "canceled.exe"), null, new CancellationToken(true)));
+            }
+            Assert.True(RemoteFile.Download("test", new Uri(Package), Path.Combine(folder, "file.exe"), null, CancellationToken.None));
+
+            Assert.Equal(File.ReadAllBytes(Package), File.ReadAllBytes(Path.Combine(folder, "http.exe")));
+            Assert.Equal(File.ReadAllBytes(Package), File.ReadAllBytes(Path.Combine(folder, "file.exe")));
+            Assert.Equal(new[] { "file.exe", "http.exe" }, Directory.GetFiles(folder).Select(Path.GetFileName).OrderBy(name => name));
+        }
+
+        [Fact]
+        public void HashesMatchInAnyCaseAndOnlyTheRightContent()
+        {
+            var file = Path.Combine(TestEnvironment.Root, "hash.txt");
+            File.WriteAllText(file, "abc");
+            const string sha256 = "BA7816BF8F01CFEA414140DE5DAE2223B00361A396177A9CB410FF61F20015AD";
+
+            Assert.True(VerificationProvider.VerifyHash(file, sha256, "sha256"));
+            Assert.True(VerificationProvider.VerifyHash(file, sha256.ToLowerInvariant(), null));
+            Assert.True(VerificationProvider.VerifyHash(file, "a9993e364706816aba3e25717850c26c9cd0d89d", "SHA1"));
+            Assert.False(VerificationProvider.VerifyHash(file, sha256.Replace('B', 'C'), "SHA256"));
+        }
+
+        [Fact]
+        public void OnlyPackagesSignedByTorritixAreAccepted()
+        {
+            Assert.True(VerificationProvider.IsTorritixSigned(Package));
+            Assert.False(VerificationWrapper.SafeIsTorritixSigned(Path.Combine(TestEnvironment.Catalog, "samples", "unsigned.exe")));
+            Assert.False(VerificationWrapper.SafeIsTorritixSigned(Path.Combine(TestEnvironment.Catalog, "samples", "other-publisher.exe")));
+        }
+
+        [Fact]
+        public void PackageRunsReturnTheirExitCodeWriteTheirLogAndChangeTheMachine()
+        {
+            var log = Path.Combine(TestEnvironment.Root, "dup-" + Guid.NewGuid().ToString("N") + ".log");
+            var audio = ExecutionFactory.CreateExecution(Path.Combine(TestEnvironment.Catalog, "packages", "Audio_Driver_AUD02.exe"), "/s /l=\"" + log + "\"", true, true);
+            System.Diagnostics.Process started = null;
+            audio.ExecutionStarted += (sender, e) => started = e.ExecutionProcess;
+
+            audio.Start();
+
+            Assert.NotNull(started);
+            Assert.Equal(2, audio.ExitCode);
+            Assert.Contains("Exit code = 2", File.ReadAllText(log));
+            var driver = new ManagementClass(@"root\cimv2:Win32_PnPSignedDriver").GetInstances().Single(item => ((string)item["DeviceID"]).StartsWith("HDAUDIO"));
+            Assert.Equal("6.0.9300.1", driver["DriverVersion"]);
+        }
+
+        [Fact]
+        public void PathsMustStayInsideTheirRoot()
+        {
+            var root = Path.Combine(TestEnvironment.Root, "plugins");
+            Assert.True(Updates.CheckPathIsCanonicalized(root, Path.Combine("plugin", "file.bin")));
+            Assert.False(Updates.CheckPathIsCanonicalized(root, Path.Combine("..", "escaped.bin")));
+            Assert.False(Updates.CheckPathIsCanonicalized(root, Path.Combine("..", "plugins-other", "file.bin")));
+        }
+
+        private sealed class LoopbackServer : IDisposable
+        {
+            private readonly HttpListener _Listener = new HttpListener();
+
+            public string Prefix { get; }
+
+            public LoopbackServer(byte[] content)
+            {
+                var port = new Random().Next(20000, 40000);
+                Prefix = "http://127.0.0.1:" + port + "/";
+                _Listener.Prefixes.Add(Prefix);
+                _Listener.Start();
+                Task.Run(() =>
+                {
+                    while (_Listener.IsListening)
+                    {
+                        var context = _Listener.GetContext();
+                        context.Response.StatusCode = context.Request.Url.AbsolutePath == "/pkg.exe" ? 200 : 404;
+                        if (context.Response.StatusCode == 200)
+                            context.Response.OutputStream.Write(content, 0, content.Length);
+                        context.Response.Close();
+                    }
+                });
+            }
+
+            public void Dispose()
+            {
+                _Listener.Stop();
+            }
+        }
+    }
+}
