@@ -68,6 +68,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
             }
         }
 
+        /// <summary>
+        /// The name <c>VerificationProvider.VerifyHash</c> knows a plugin file's hash algorithm by.
+        /// </summary>
+        public static String MapHash(System.Security.Cryptography.HashAlgorithmName algorithmName)
+        {
+            return String.IsNullOrEmpty(algorithmName.Name) ? "SHA256" : algorithmName.Name.ToUpperInvariant();
+        }
+
         public static bool TryDeleteFile(String file)
         {
             try
