@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using Newtonsoft.Json;
 
 namespace Torritix.Obviria.Update.Operations.Domain
@@ -16,6 +17,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public static readonly ComponentType Utility = new ComponentType("Utility");
 
         public String Name { get; }
+
+        /// <summary>
+        /// The component type of a catalog's name for it.
+        /// </summary>
+        public static ComponentType FromName(String name)
+        {
+            return new[] { Driver, Bios, Firmware, Application, Utility }.FirstOrDefault(type => type == new ComponentType(name)) ?? new ComponentType(name);
+        }
 
         [JsonConstructor]
         private ComponentType(String name)

@@ -57,6 +57,18 @@ namespace Torritix.Obviria.UserSettings.Configuration
                 return System.IO.Path.Combine(isSecure ? FilePathUtility.UpdateServiceFullPath : downloadPath, directory);
             }
 
+            /// <summary>
+            /// Catalogs (paths or URLs) the scan looks in before the vendor's.
+            /// </summary>
+            [Exportable, Importable(Optional = true)]
+            public static ConfigValue<String[]> CustomCatalogPaths { get => _Handler.Get(default(String[])); set => _Handler.Set(value); }
+
+            /// <summary>
+            /// Whether the vendor's catalog is used when no custom catalog fits.
+            /// </summary>
+            [Exportable, Importable]
+            public static ConfigValue<bool> DefaultSourceLocation { get => _Handler.Get(true); set => _Handler.Set(value); }
+
             [Exportable, Importable]
             public static ConfigValue<bool> SuspendBitLocker { get => _Handler.Get(false); set => _Handler.Set(value); }
 

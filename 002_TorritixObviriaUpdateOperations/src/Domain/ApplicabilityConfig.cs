@@ -1,0 +1,60 @@
+using System;
+
+using Torritix.Obviria.Update.Operations.Domain.Models;
+
+namespace Torritix.Obviria.Update.Operations.Domain
+{
+    /// <summary>
+    /// Builds the applicability checks the scan runs.
+    /// </summary>
+    public static class ApplicabilityConfig
+    {
+        public static LegacyDcuConfig GetPdkUpdateConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        {
+            return Create(ClientCatalogType.Pdk, applicationId, parameters, parameters.BaseLocationUri);
+        }
+
+        /// <summary>
+        /// The prescribed updates of the PDK catalog.
+        /// </summary>
+        public static LegacyDcuConfig GetMandatoryUpdatesConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        {
+            var config = Create(ClientCatalogType.Pdk, applicationId, parameters, parameters.BaseLocationUri);
+            config.PrescribedOnly = true;
+            return config;
+        }
+
+        public static LegacyDcuConfig GetIsvUpdateConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        {
+            return Create(ClientCatalogType.Isv, applicationId, parameters, parameters.IsvBaseLocationUri ?? parameters.BaseLocationUri);
+        }
+
+        /// <summary>
+        /// What a cached PDK outcome depends on.
+        /// </summary>
+        public static LegacyDcuConfig GetCachingRelatedPdkUpdateConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        {
+            return Create(ClientCatalogType.Pdk, applicationId, parameters, null);
+        }
+
+        public static LegacyDcuConfig GetCachingRelatedIsvUpdateConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        {
+            return Create(ClientCatalogType.Isv, applicationId, parameters, null);
+        }
+
+        private static LegacyDcuConfig Create(ClientCatalogType catalogType, String applicationId, LegacyDcuConfigParameters parameters, Uri baseLocationUri)
+        {
+            return new LegacyDcuConfig
+            {
+                CatalogType = catalogType,
+                ApplicationId = applicationId,
+                Results = parameters.Results,
+                InventoryFile = parameters.InventoryFile,
+                BaseLocationUri = baseLocationUri,
+                Catalog = parameters.Catalog,
+                ReleaseId = parameters.ReleaseId,
+                IgnoreCustomLists = parameters.IgnoreCustomLists,
+            };
+        }
+    }
+}

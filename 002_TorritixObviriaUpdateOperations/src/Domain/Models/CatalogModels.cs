@@ -1,0 +1,90 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Security.Cryptography;
+
+using Torritix.Obviria.Update.Operations.Domain.DUP;
+
+namespace Torritix.Obviria.Update.Operations.Domain.Models
+{
+    public enum ClientCatalogType
+    {
+        Pdk,
+        Isv,
+    }
+
+    public enum UpdateOperationType
+    {
+        GetPdkUpdates,
+        GetPdkUpdatesIgnoreCustomLists,
+    }
+
+    /// <summary>
+    /// A system catalog as the index catalog describes it: where it is, where its packages are, and the inventory collector for it.
+    /// </summary>
+    public class PdkCatalog
+    {
+        /// <summary>
+        /// The catalog's path, relative to the base location, or its full location.
+        /// </summary>
+        public String Path { get; set; }
+
+        public String BaseLocation { get; set; }
+
+        /// <summary>
+        /// The protocols the base location is reached by, e.g. <c>HTTPS,HTTP</c>.
+        /// </summary>
+        public String BaseLocationProtocols { get; set; }
+
+        public Uri BaseLocationUri => CatalogDomain.MakeBaseLocationUri(BaseLocation, BaseLocationProtocols);
+
+        public Version Version { get; set; } = new Version(0, 0);
+
+        /// <summary>
+        /// The inventory collector's file manifest, relative to the base location.
+        /// </summary>
+        public String ICManifestSourceURL { get; set; }
+
+        /// <summary>
+        /// The inventory collector's cabinet, relative to the base location.
+        /// </summary>
+        public String ICCabSourceURL { get; set; }
+
+        public bool IsBkcCompliant { get; set; }
+    }
+
+    /// <summary>
+    /// A catalog the scan uses: where it came from, the local copy, its hash (which the cache compares) and its content.
+    /// </summary>
+    public class CatalogInfo
+    {
+        public String SourceCatalogPath { get; }
+
+        public String LocalCatalogPath { get; }
+
+        public String CatalogFileHash { get; }
+
+        public DupCatalogManifest Manifest { get; }
+
+        public CatalogInfo(String sourceCatalogPath, String localCatalogPath, DupCatalogManifest manifest)
+        {
+            SourceCatalogPath = sourceCatalogPath;
+            LocalCatalogPath = localCatalogPath;
+            Manifest = manifest;
+            using (var sha = SHA256.Create())
+            using (var stream = File.OpenRead(localCatalogPath))
+            {
+                CatalogFileHash = String.Concat(sha.ComputeHash(stream).Select(value => value.ToString("x2")));
+            }
+        }
+
+        /// <summary>
+        /// Reads a catalog file; null when it is not a catalog.
+        /// </summary>
+        public static DupCatalogManifest LoadCatalogFile(String BaseLocation, String path, ClientCatalogType type)
+        {
+            return DupCatalogManifest.Load(path, BaseLocation, type);
+        }
+    }
+}
