@@ -1,12 +1,19 @@
 #!/usr/bin/env python3
-"""Stand-in for the vendor's download server: builds, from source.json, the signed update packages (the DUP
-stand-in of stubs/Dup compiled with each package's description) into OUT/packages, with the signing CA and the
-"Torritix" code-signing certificate it makes with openssl, and makes Mono trust the CA. It also leaves two
-samples that must be refused: OUT/samples/unsigned.exe and OUT/samples/other-publisher.exe.
+"""Stand-in for the vendor's download server: builds, from source.json, into OUT
+  catalog/CatalogIndexPC.xml   the index catalog (system id -> system catalog, base location, inventory collector)
+  catalog/<system>.xml         a system catalog per system, catalog/CatalogISV.xml the ISV catalog
+  packages/*.exe               the update packages: the DUP stand-in of stubs/Dup compiled with each package's
+                               description, signed by the "Torritix" code-signing certificate
+  ic/InventoryCollector.cab    the inventory collector stand-in of stubs/InventoryCollector with the WMI stand-in
+  plugin/                      the stand-in plugin's component and its StandInPlugin.json
+with real sizes and SHA-256 hashes. The CA and the certificates are made with openssl (OUT/keys) and Mono is made
+to trust the CA. It also leaves two packages that must be refused: samples/unsigned.exe, samples/other-publisher.exe.
 
-usage: build.py OUT REFS   (REFS: the folder holding Torritix.Stubs.System.Management.dll and Newtonsoft.Json.dll)
+usage: build.py OUT REFS [BASE]   REFS: the folder holding Torritix.Stubs.System.Management.dll, Newtonsoft.Json.dll
+                                  and machine.json; BASE: the URL the server is reached by (default: OUT as a file: URI)
 """
-import json, os, subprocess, sys
+import datetime, hashlib, json, os, subprocess, sys
+from xml.sax.saxutils import quoteattr
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DUP_SOURCE = os.path.join(HERE, "..", "Dup", "Dup.cs")
@@ -55,16 +62,44 @@ def sign(unsigned, signed, keys, publisher="torritix"):
         "-in", unsigned, "-out", signed)
 
 
-def main(out, refs):
+def sha256(path):
+    with open(path, "rb") as f:
+        return hashlib.sha256(f.read()).hexdigest()
+
+
+def component_xml(package, out):
+    """A catalog's SoftwareComponent for a built package."""
+    path = os.path.join(out, "packages", package["file"])
+    attributes = {
+        "releaseID": package["releaseId"], "identifier": package.get("identifier", package["releaseId"]), "name": package["name"],
+        "vendorVersion": package["vendorVersion"], "torritixVersion": package.get("torritixVersion", "A00"),
+        "releaseDate": package.get("releaseDate", "2026-11-01"), "criticality": package["criticality"],
+        "componentType": package["componentType"], "category": package["category"], "path": "packages/" + package["file"],
+        "size": str(os.path.getsize(path)), "hash": sha256(path), "hashAlgorithm": "SHA256", "target": package["target"],
+        "prescribed": str(package.get("prescribed", False)).lower(), "powerAdapterRequired": str(package.get("powerAdapterRequired", False)).lower(),
+        "sharedModules": package.get("sharedModules", ""),
+    }
+    children = "".join("<SystemId>%s</SystemId>" % system for system in package.get("systemIds", []))
+    children += "".join("<Requires identifier=%s/>" % quoteattr(required) for required in package.get("requires", []))
+    return "  <SoftwareComponent %s>%s</SoftwareComponent>\n" % (" ".join("%s=%s" % (k, quoteattr(v)) for k, v in attributes.items()), children)
+
+
+def write(path, text):
+    os.makedirs(os.path.dirname(path), exist_ok=True)
+    with open(path, "w") as f:
+        f.write(text)
+
+
+def main(out, refs, base):
     keys, work = os.path.join(out, "keys"), os.path.join(out, "work")
     packages, samples = os.path.join(out, "packages"), os.path.join(out, "samples")
-    for folder in (work, packages, samples):
+    for folder in (work, packages, samples, os.path.join(out, "ic")):
         os.makedirs(folder, exist_ok=True)
     make_certificates(keys)
 
     with open(os.path.join(HERE, "source.json")) as f:
         source = json.load(f)
-    for package in source["packages"]:
+    for package in source["packages"] + source["isv"]:
         unsigned = os.path.join(work, package["file"])
         compile_dup(package, unsigned, refs, work)
         sign(unsigned, os.path.join(packages, package["file"]), keys)
@@ -73,6 +108,35 @@ def main(out, refs):
     subprocess.run(["cp", first, os.path.join(samples, "unsigned.exe")], check=True)
     sign(first, os.path.join(samples, "other-publisher.exe"), keys, "other")
 
+    version = datetime.date.today().strftime("%Y.%m.%d")
+    groups = "".join('  <GroupManifest path=%s bkc="%s" icCab="ic/InventoryCollector.cab"><SystemId>%s</SystemId></GroupManifest>\n'
+                     % (quoteattr(system["catalog"]), str(system["bkc"]).lower(), system["systemId"]) for system in source["systems"])
+    write(os.path.join(out, "catalog", "CatalogIndexPC.xml"),
+          '<ManifestIndex version="%s" baseLocation=%s>\n%s</ManifestIndex>\n' % (version, quoteattr(base), groups))
+    for system in source["systems"]:
+        components = "".join(component_xml(package, out) for package in source["packages"] if system["systemId"] in package.get("systemIds", []))
+        write(os.path.join(out, system["catalog"]), '<Manifest version="%s">\n%s</Manifest>\n' % (version, components))
+    write(os.path.join(out, "catalog", "CatalogISV.xml"), '<Manifest version="%s" baseLocation=%s>\n%s</Manifest>\n'
+          % (version, quoteattr(base), "".join(component_xml(package, out) for package in source["isv"])))
+
+    collector = os.path.join(work, "InvColPC.exe")
+    run("mcs", "-nologo", "-out:" + collector, "-r:System.Xml.Linq", "-r:" + os.path.join(refs, "Torritix.Stubs.System.Management.dll"),
+        os.path.join(HERE, "..", "InventoryCollector", "InventoryCollector.cs"))
+    cab = os.path.join(out, "ic", "InventoryCollector.cab")
+    if os.path.exists(cab):
+        os.remove(cab)
+    run("gcab", "-c", "-n", cab, collector, *(os.path.join(refs, name) for name in ("Torritix.Stubs.System.Management.dll", "Newtonsoft.Json.dll", "machine.json")))
+
+    plugin = source["plugin"]
+    payload = os.path.join(out, "plugin", plugin["file"])
+    write(payload, plugin["content"])
+    write(os.path.join(out, "plugin", "StandInPlugin.json"), json.dumps({
+        "releaseId": plugin["releaseId"], "name": plugin["name"], "version": plugin["version"], "rebootRequired": plugin["rebootRequired"],
+        "installTo": os.path.join(out, "machine", plugin["file"]),
+        "file": {"name": plugin["file"], "uri": base.rstrip("/") + "/plugin/" + plugin["file"], "sha256": sha256(payload), "size": os.path.getsize(payload)},
+    }, indent=2))
+
 
 if __name__ == "__main__":
-    main(os.path.abspath(sys.argv[1]), os.path.abspath(sys.argv[2]))
+    output = os.path.abspath(sys.argv[1])
+    main(output, os.path.abspath(sys.argv[2]), sys.argv[3] if len(sys.argv) > 3 else "file://" + output + "/")

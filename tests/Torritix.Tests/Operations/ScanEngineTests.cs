@@ -122,5 +122,23 @@ namespace Torritix.Tests.Operations
             Assert.Equal("Missing System Node", Assert.Throws<ApplicationException>(() => Torritix.Obviria.Update.Operations.Domain.Models.Inventory.Load(Inventory("<SVMInventory><OperatingSystem osArch='x64'/></SVMInventory>"))).Message);
             Assert.Equal("Missing Device nodes", Assert.Throws<ApplicationException>(() => Torritix.Obviria.Update.Operations.Domain.Models.Inventory.Load(Inventory("<SVMInventory><System systemID='0A1B'/><OperatingSystem osArch='x64'/></SVMInventory>"))).Message);
         }
+
+        [Fact]
+        public void StandInCatalogAndCollectorFindTheUpdatesTheMachineNeeds()
+        {
+            TestEnvironment.ResetMachine();
+            RemoteFile.baseDownloadLocation = new Uri(TestEnvironment.Catalog + "/").AbsoluteUri;
+            var results = ExtendedApplicableUpdatesData.CreateEmptyExtendedApplicableUpdatesData();
+            var catalog = CatalogDomain.GetSystemCatalogInfo(results, "test", null, CancellationToken.None, "", true, InventoryDomain.GetSystemId(), out var indexEntry);
+            if (Directory.Exists(InventoryCollector.Directory))
+                Directory.Delete(InventoryCollector.Directory, true);
+
+            var inventory = InventoryDomain.GetLatestInventoryXmlFile("test", CancellationToken.None, null, null, indexEntry);
+
+            Assert.NotNull(inventory);
+            var config = ApplicabilityConfig.GetPdkUpdateConfig("test", null, new LegacyDcuConfigParameters(results, inventory, CatalogDomain.ComputeBaseLocationURI(catalog), catalog: catalog));
+            Assert.Equal(new[] { "AUD02", "BIOS1", "CHP01", "DOCK1", "FW001", "RDR03", "TCU07", "WLAN1" },
+                Applicability.GetPdkUpdates(config, "test").Select(component => component.ReleaseId).OrderBy(id => id));
+        }
     }
 }
