@@ -10,19 +10,16 @@ namespace Torritix.Obviria.Update.Operations
     using Configuration;
 
     using Torritix.Obviria.FrameworkCore;
-    using Torritix.Obviria.FrameworkCore.FileSystem;
-    using Torritix.Obviria.FrameworkCore.ObjectExtension;
     using Torritix.Obviria.InterruptOperations;
     using Torritix.Obviria.Logger;
-    using Torritix.Obviria.PendingOperationLogger;
     using Torritix.Obviria.ServiceShell.Configuration;
     using Torritix.Obviria.ServiceShell.Logger;
     using Torritix.Obviria.Update.Operations.Domain;
     using Torritix.Obviria.Update.Plugin;
-    using Torritix.Obviria.Update.Plugin.Verification;
-    using Torritix.Obviria.Update.Utilities;
     using Torritix.Obviria.UserSettings.Configuration;
     using Torritix.Obviria.Verification;
+    using Torritix.Obviria.Transfer;
+    using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 
     /// <summary>
     /// This is the top level update operation invoked via the client (UI/CLI/API). This class

@@ -2,32 +2,14 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Torritix.Obviria.Configuration;
-using Torritix.Obviria.Configuration.Cloning;
-using Torritix.Obviria.Core;
-using Torritix.Obviria.DataServer;
-using Torritix.Obviria.Extension;
 using Torritix.Obviria.FrameworkCore;
-using Torritix.Obviria.FrameworkCore.EventHandling;
-using Torritix.Obviria.FrameworkCore.ObjectExtension;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.Protection;
-using Torritix.Obviria.Security;
 using Torritix.Obviria.ServiceShell.Configuration;
-using Torritix.Obviria.ServiceShell.Job;
 using Torritix.Obviria.ServiceShell.Logger;
-using Torritix.Obviria.ServiceShell.UserSettings.Configuration;
-using Torritix.Obviria.ServiceShell.UserSettings.Domain;
-using Torritix.Obviria.Update.ClassicImpl.Update;
-using Torritix.Obviria.Update.Common;
-using Torritix.Obviria.Update.CustomImpl.Comparison;
-using Torritix.Obviria.Update.CustomImpl.Domain;
-using Torritix.Obviria.Update.CustomImpl.Domain.Metadata;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Plugin;
-using Torritix.Obviria.Update.UpdateTelemetry;
 using Torritix.Obviria.WindowsManagement;
-using Torritix.Obviria.WindowsManagement.Domain.Bios;
-using Torritix.Obviria.WindowsManagement.Services;
 using System;
 using System.Collections.Concurrent;
 using System.Management;
@@ -39,7 +21,6 @@ namespace Torritix.Obviria.Update.Operations {
     internal abstract partial class UpdateOperation : Operation {
         private const string TORRITIX_CORE_MODULE_ID = "107714";
         private int _TotalPackage;
-        private static readonly ILog _Logger;
 
         //Install updates
         protected ExtendedUpdatesApplyResult Apply(List<UpdateComponentDownloadResult> downloadResult, CancellationToken cancellationToken, ExtendedApplicableUpdatesData validationScanResults = null, PluginManager globalPluginManager = null, bool isBitLockerSuspensionRequested = false, Uri catalogUri = null, bool isCustomCatalogUsed = false, bool isNMinusOneIndexCatalogUsed = false) {

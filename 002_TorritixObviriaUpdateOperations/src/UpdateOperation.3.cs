@@ -14,6 +14,7 @@ using Torritix.Obviria.UpdateTelemetry.Platinum;
 using Torritix.Obviria.UserActivityMonitor;
 using Torritix.Obviria.UserSettings.Configuration;
 using Torritix.Obviria.Verification;
+using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
@@ -307,6 +308,7 @@ namespace Torritix.Obviria.Update.Operations
                             {
                                 // Run in silent mode
                                 result = ExecuteLegacyDup(package, out exitcode, 2, out arguments);
+                                applyResult = new ApplyResultCodeUnit(result.Code);
                             }
                         }
 

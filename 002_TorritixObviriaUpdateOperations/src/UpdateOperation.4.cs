@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.Configuration;
-using Torritix.Obviria.FrameworkCore.ApplicationModel;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.UpdateTelemetry.Platinum;
@@ -15,16 +14,13 @@ using System.Text;
 using System.IO;
 using System.Threading.Tasks;
 using Torritix.Obviria.Update.Custom;
-using Torritix.Obviria.Update.Operations.Evaluate;
 using Torritix.Obviria.Update.Plugin;
-using Torritix.Obviria.Update.Remediation;
 using ResponseItemInfo = Torritix.Obviria.Update.Custom.ResponseItemInfo;
 using ResponseState = Torritix.Obviria.Update.Custom.ResponseState;
-using TestResultInfo = Torritix.Obviria.Update.Custom.TestResultInfo;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Proxy;
-using Torritix.Obviria.UpdateTelemetry.Principal;
 using Newtonsoft.Json;
+using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 
 namespace Torritix.Obviria.Update.Operations
 {

@@ -1,49 +1,32 @@
-using Torritix.Obviria.ClientImpersonationManager;
 using Torritix.Obviria.Configuration;
-using Torritix.Obviria.DataUsageManager;
 using Torritix.Obviria.FrameworkCore.Utility;
-using Torritix.Obviria.IndividualUpdate.ObviriaConstants.Enums;
 using Torritix.Obviria.Logger;
-using Torritix.Obviria.Protection.BitLocker;
-using Torritix.Obviria.RebootInfo;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.ServiceShell.Logger.Constants;
 using Torritix.Obviria.ServiceShell.Proxy;
-using Torritix.Obviria.SharedConfiguration;
-using Torritix.Obviria.Storage.Principal;
 using Torritix.Obviria.Transfer;
 using Torritix.Obviria.Update.Operations.Domain;
-using Torritix.Obviria.Update.Operations.Domain.Enums;
 using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using service = Torritix.Obviria.Update.Operations.Domain;
 namespace Torritix.Obviria.Update.Operations
 {
-    using Torritix.Obviria.ComponentRegistryInterface;
-    using Torritix.Obviria.Configuration.ServiceConfiguration;
     using Torritix.Obviria.Execution;
-    using Torritix.Obviria.OsServiceCall.Impersonation;
-    using Torritix.Obviria.ServiceShell.Utility;
-    using Torritix.Obviria.SharedConfiguration.ServiceConfiguration.Policy;
     using Torritix.Obviria.UpdateTelemetry;
     using Torritix.Obviria.UpdateTelemetry.Platinum;
     using Torritix.Obviria.Verification;
     using Torritix.Obviria.WindowsManagement;
     using Domain;
     using System.Net;
-    using Torritix.Obviria.Update.Custom.CustomData;
-    using Torritix.Obviria.Update.Custom.CustomDataBuilder;
     using Torritix.Obviria.Update.Plugin;
     using Torritix.Obviria.UserActivityMonitor;
-    using Torritix.Obviria.UserSettings.Common;
     using Torritix.Obviria.Update.Custom;
-    using Torritix.Obviria.Update.Custom.BiosRollbackDataBuilder;
-    using Torritix.Obviria.Utility;
+    using Torritix.Obviria.UserSettings.Configuration;
+    using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 
     internal abstract partial class UpdateOperation : Operation
     {
@@ -210,7 +193,7 @@ namespace Torritix.Obviria.Update.Operations
 
                             //number 2 in OWASP cheat sheet - https://www.owasp.org/index.php/Path_Traversal.
                             //NOTE: we cannot use SecureFileUtility.VerifyRootedPath here because we don't want to modify duplicate component files with the incomplete ism job treatment.
-                            string rootPath = downloadPath.EndsWith(@"\") ? downloadPath : downloadPath + @"\";
+                            string rootPath = downloadPath.EndsWith(Path.DirectorySeparatorChar.ToString()) ? downloadPath : downloadPath + Path.DirectorySeparatorChar;
                             if (!resultFilePath.StartsWith(rootPath))
                             {
                                 _Logger.Error("The download destination path is not properly rooted by the secured download path " + rootPath + ".");
@@ -480,7 +463,7 @@ namespace Torritix.Obviria.Update.Operations
 
                         ComponentRequestInfo componentRequestInfo;
 
-                        if (pluginApplicabilityDataCache.ComponentRequestInfoDictionary.TryGetValue((Int32)package.PluginId, out componentRequestInfo))
+                        if (pluginApplicabilityDataCache.ComponentRequestInfoDictionary.TryGetValue(package.PluginId.Value, out componentRequestInfo))
                         {
                             bool result = false;
 

@@ -9,7 +9,6 @@ namespace Torritix.Obviria.Update.Operations
     using FrameworkCore.Utility;
     // ServiceShell.Logger
     using Logger;
-    using Logger.Extension;
 
     // PDK
     using Plugin;
@@ -18,17 +17,12 @@ namespace Torritix.Obviria.Update.Operations
     using System.Collections.Generic;
     using System.IO;
     using System.Net.NetworkInformation;
-    using System.ServiceModel;
-    using Appraiser.Plugin;
     using Domain;
     using Domain.LegacyDCU;
     using Domain.LegacyDCU.UpdatesAnalyzer;
     using Domain.Models;
-    using Domain.ODCU.UpdatesAnalyzer;
-    using Domain.RSATelemetry;
-    using Telemetry.Extension.Logger;
-    using Telemetry.Helpers;
     using Configuration;
+    using Torritix.Obviria.Transfer;
     using Settings = UserSettings.Configuration.Settings;
     using Constants = UserSettings.Configuration.Constants;
 
@@ -475,10 +469,10 @@ namespace Torritix.Obviria.Update.Operations
             bool IsScheduledAction = false;
             try
             {
-                var forceRefresh = ExtendedParameters.GetValidExtendedParameter("FORCE", extendedParameters) == true;
-                var retryFailed = ExtendedParameters.GetValidExtendedParameter("RETRYFAILED", extendedParameters) == true;
-                IsScheduledAction = ExtendedParameters.GetValidExtendedParameter("IS_SCHEDULED_ACTION", extendedParameters) == true;
-                var ringIsEnabled = ExtendedParameters.GetValidExtendedParameter("RING_ENABLED", extendedParameters) == true;
+                var forceRefresh = (bool?)ExtendedParameters.GetValidExtendedParameter("FORCE", extendedParameters) == true;
+                var retryFailed = (bool?)ExtendedParameters.GetValidExtendedParameter("RETRYFAILED", extendedParameters) == true;
+                IsScheduledAction = (bool?)ExtendedParameters.GetValidExtendedParameter("IS_SCHEDULED_ACTION", extendedParameters) == true;
+                var ringIsEnabled = (bool?)ExtendedParameters.GetValidExtendedParameter("RING_ENABLED", extendedParameters) == true;
 
                 ServiceShell.Logger.LogExtension.ActivityNormal(_Logger, applicationName, "Checking for updates", methodName: nameof(GetPdkUpdatesWithCaching));
                 _Logger.Debug("Checking for updates from " + applicationName);

@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Torritix.Obviria.LogonUser;
-using Torritix.Obviria.Update.Configuration.ServiceContract;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Operations.Domain.DUP;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common;
@@ -12,7 +10,6 @@ using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer.UpdateObjects;
 using Torritix.Obviria.Update.Operations.Domain.Models;
 using Torritix.Obviria.Update.Plugin;
-using Torritix.Obviria.Update.XmlModels;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.UserSettings.Configuration;
@@ -686,7 +683,7 @@ namespace Torritix.Obviria.Update.Operations
         /// <param name="proxy">The proxy to use</param>
         /// <param name="inventoryFile">The inventory file</param>
         /// <returns></returns>
-        protected ApplicabilityCacheConfig GetPdkApplicabilityCacheConfig(ProxyInfo proxy, string inventoryFile)
+        protected ApplicabilityCacheConfig GetPdkApplicabilityCacheConfig(ProxyInfo proxy, string inventoryFile = null)
         {
             // Only the inventory file is needed for the caching config. The scan result and base
             // location are passed as null.

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Torritix.Obviria.Codeflow.LogManager;
 using Torritix.Obviria.FrameworkCore.Serialization;
 using Torritix.Obviria.FrameworkCore.Storage;
 using Torritix.Obviria.FrameworkCore.Utility;
@@ -13,41 +12,24 @@ using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.ServiceShell.Notifications;
 using Torritix.Obviria.UserSettings.Configuration;
 using Torritix.Obviria.Configuration;
-using Torritix.Obviria.Diagnostics.Monitor;
 using Torritix.Obviria.Transfer;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common;
 using Torritix.Obviria.Update.Operations.Domain.Models;
-using Torritix.Obviria.Logger.Message.Utility;
-using Torritix.Obviria.ServiceShell.Notifications.AppNotifications;
-using ProxyCfg = Torritix.Obviria.ServiceShell.Configuration.ServiceCfg.Proxy;
 using UpdateRegistryCfg = Torritix.Obviria.ServiceShell.Configuration.ServiceCfg.UpdateRegistry;
-using Torritix.Obviria.Transfer.Options;
 using Torritix.Obviria.User;
 using System.Globalization;
-using Torritix.Obviria.Update.Localization;
-using Torritix.Obviria.Verification.InteropServices;
-using Torritix.Obviria.FrameworkCore.Utility.PreconditionValidation;
 using Torritix.Obviria.Update.Verification;
-using Torritix.Obviria.Logger.PlatformLogger.Common;
 using System.Security.Cryptography.X509Certificates;
-using Torritix.Obviria.Update.Operations.Loader.Verification;
 using Torritix.Obviria.ServiceShell.Configuration;
+using Torritix.Obviria.FrameworkCore;
+using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 namespace Torritix.Obviria.Update.Operations
 {
     using Torritix.Obviria.Execution;
     using Torritix.Obviria.InstantRestore;
-    using Torritix.Obviria.Notifications;
-    using Torritix.Obviria.Utility.PreconditionValidation;
-    using Torritix.Remoteupdate.Version;
-    using System.ServiceModel.Channels;
-    using Update.Operations.Domain.Diagnostics.ServiceState;
-    using Update.Operations.Domain.DownloadResolutionPolicy;
-    using Update.Operations.Domain.JsonPackage;
-    using Common = Codeflow.LogManager.Common;
     using Task = System.Threading.Tasks.Task;
     using Torritix.Obviria.FrameworkCore.Utility;
-    using Update.Operations.Domain.DriverPack;
 
     internal abstract partial class UpdateOperation : Operation
     {
@@ -78,7 +60,7 @@ namespace Torritix.Obviria.Update.Operations
         #region Fields
         private static readonly string DefaultDownloadPath = Path.Combine(FilePathUtility.UpdateServiceFullPath, FilePathUtility.DOWNLOADS_DIRECTORY);
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(UpdateOperation));
-        private static readonly ServiceStateMonitor _monitor = StateMonitorFactory.GetInstance();
+        protected static readonly ServiceStateMonitor _Monitor = StateMonitorFactory.GetInstance();
         private int _CurrentPackage = 1; // Track which update package we are performing operations on (e.g. for notifications to client)
         private List<int> BIOSReturnCodeIgnoreList = new List<int> { 1, 4, 5 };
         private List<String> ALLOWED_DOMAINS = new List<String> { "downloads.vendor.example", "dl.vendor.example", "updater.vendor.example" };
@@ -110,7 +92,7 @@ namespace Torritix.Obviria.Update.Operations
         #endregion
 
         #region Protected Methods
-        protected ApplicabilityCacheConfig GetIsvApplicabilityCacheConfig(ProxyInfo proxy, string inventoryFile)
+        protected ApplicabilityCacheConfig GetIsvApplicabilityCacheConfig(ProxyInfo proxy, string inventoryFile = null)
         {
             // Only the inventory file is supplied, and the other configuration inputs are left
             // null or empty.
@@ -600,7 +582,7 @@ namespace Torritix.Obviria.Update.Operations
                                 {
                                     var type = ServiceStateMonitor.SSMNotificationTypes.SendSelfUpdateAvailablNotification.ToString();
                                     var content = $"{type};{Json.SerializeJSON<SelfUpdateNotificationInfo>(selfUpdateNotification)}";
-                                    _monitor.SendNotification(content);
+                                    _Monitor.SendNotification(content);
                                     // The delay follows each broadcast and blocks the calling
                                     // thread once per matched application.
                                     Thread.Sleep(SELF_UPDATE_NOTIFICATION_DELAY);

@@ -1,11 +1,9 @@
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.Scheduler;
-using Torritix.Obviria.Serialize;
 using Torritix.Obviria.ServiceShell.Core;
 using Torritix.Obviria.Transfer;
 using Torritix.Obviria.UserSettings;
-using Torritix.Obviria.Update.Data;
 using Torritix.Obviria.Update.Plugin;
 using Torritix.Obviria.Verification;
 using Torritix.Obviria.WindowsManagement;

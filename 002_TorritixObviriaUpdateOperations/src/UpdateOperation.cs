@@ -7,27 +7,15 @@ using System.Threading;
 using System.Xml.Linq;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.ServiceShell.Configuration;
-using Torritix.Obviria.Update.Operations.ApplyResponse;
 using Torritix.Obviria.Update.Operations.Domain;
-using Torritix.Obviria.Update.Operations.Extensibility;
-using Torritix.Obviria.Verification.Signature;
 using Torritix.Obviria.ServiceShell.Logger;
-using Torritix.Obviria.Core.WorkItem;
-using System.ServiceModel;
-using System.ServiceModel.Description;
-using Torritix.Obviria.NotificationService.Contracts;
-using Torritix.Obviria.Storage.Core;
-using Torritix.Obviria.Storage.Core.Contracts;
-using Torritix.Obviria.Update.Operations.Properties;
 
 namespace Torritix.Obviria.Update.Operations
 {
     internal abstract partial class UpdateOperation : Operation
     {
-        private const string TORRITIX_CORE_MODULE_ID = "107714";
         private const string TELEMETRY_INFORMATION_UNAVAILABLE = "N/A";
         private const string TELEMETRY_EVENT_INSTALLSUCCESSCODE = "0";
-        private int _TotalPackage;
         private const string THUNDERBOLT_COMPONENT_ID = "103992";
         private const string THUNDERBOLT_NAME = "Thunderbolt";
         private const string THUNDERBOLT_DRIVER = "Driver";
@@ -54,7 +42,6 @@ namespace Torritix.Obviria.Update.Operations
         private const string DL_DOWNLOAD_URL = "dl.vendor.example";
         private const string TORRITIX_UPDATER_DOWNLOAD_URL = "updater.vendor.example";
 
-        private static readonly ILog _Logger = new LoggingProxy(MethodInfo.GetCurrentMethod().DeclaringType).Log;
         internal static string SecureFilePath { get; set; }
         /// <summary>
         /// Returns true when a failed install looks like a rejected command line rather than a real

@@ -1,0 +1,19 @@
+using System;
+
+namespace Torritix.Obviria.InstantRestore
+{
+    /// <summary>
+    /// Makes an instant restore point through the callback it is given (e.g. <c>LocalSystem.CreateSystemRestore</c>).
+    /// </summary>
+    public class InstantRestoreInterface
+    {
+        private readonly Func<String, bool> _CreateRestorePoint;
+
+        public InstantRestoreInterface(Func<String, bool> createRestorePoint)
+        {
+            _CreateRestorePoint = createRestorePoint;
+        }
+
+        public bool CreateInstantRestorePoint(String name) => _CreateRestorePoint(name);
+    }
+}
