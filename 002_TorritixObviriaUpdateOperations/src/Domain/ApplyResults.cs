@@ -151,4 +151,17 @@ namespace Torritix.Obviria.Update.Operations.Domain
             IsRebootRequired = isRebootRequired;
         }
     }
+
+    /// <summary>
+    /// The result of a download operation.
+    /// </summary>
+    public class UpdatesDownloadResult : OperationResult
+    {
+        public List<UpdateComponentDownloadResult> UpdateComponentDownloadResultList { get; }
+
+        public UpdatesDownloadResult(List<UpdateComponentDownloadResult> updateComponentDownloadResultList)
+        {
+            UpdateComponentDownloadResultList = updateComponentDownloadResultList;
+        }
+    }
 }
