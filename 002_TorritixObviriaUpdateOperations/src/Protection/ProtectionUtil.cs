@@ -13,11 +13,12 @@ namespace Torritix.Obviria.Protection
     public static class ProtectionUtil
     {
         /// <summary>
-        /// Unprotects a base64 DPAPI blob of UTF-8 text.
+        /// Unprotects a base64 DPAPI blob of UTF-8 text; nothing stored gives an empty secret.
         /// </summary>
         public static SecureString Unprotect(String protectedText)
         {
-            var bytes = ProtectedData.Unprotect(Convert.FromBase64String(protectedText), null, DataProtectionScope.LocalMachine);
+            var bytes = String.IsNullOrEmpty(protectedText) ? new byte[0] :
+                ProtectedData.Unprotect(Convert.FromBase64String(protectedText), null, DataProtectionScope.LocalMachine);
             var secure = new SecureString();
             foreach (var character in Encoding.UTF8.GetString(bytes))
             {

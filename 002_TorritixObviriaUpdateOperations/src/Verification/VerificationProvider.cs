@@ -32,11 +32,24 @@ namespace Torritix.Obviria.Verification
         }
 
         /// <summary>
-        /// True when the file carries an Authenticode signature whose signer is Torritix and whose chain the machine trusts.
+        /// True when the file carries an Authenticode signature whose signer is Torritix and whose chain the machine trusts;
+        /// false for a file without a signature. A file that cannot be read throws.
         /// </summary>
         public static bool IsTorritixSigned(String file)
         {
-            var signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
+            X509Certificate2 signer;
+            using (File.OpenRead(file))
+            {
+            }
+            try
+            {
+                signer = new X509Certificate2(X509Certificate.CreateFromSignedFile(file));
+            }
+            catch (CryptographicException ex)
+            {
+                _Logger.Warn(String.Format("'{0}' carries no signature: {1}", file, ex.Message));
+                return false;
+            }
             if (!String.Equals(signer.GetNameInfo(X509NameType.SimpleName, false), PUBLISHER, StringComparison.OrdinalIgnoreCase)
                 && !String.Equals(signer.GetNameInfo(X509NameType.DnsName, false), PUBLISHER, StringComparison.OrdinalIgnoreCase)
                 && !signer.Subject.Contains("O=" + PUBLISHER))

@@ -24,12 +24,15 @@ namespace Torritix.Tests.Operations
         {
             TestEnvironment.Use();
             TestEnvironment.ResetMachine();
+            Torritix.Obviria.Configuration.ConfigManager.ResetAll(typeof(Torritix.Obviria.ServiceShell.Configuration.ServiceCfg));
             Torritix.Obviria.Transfer.RemoteFile.baseDownloadLocation = (string)_Parameters["BASE_DOWNLOAD_LOCATION"];
             ApplicabilityCachesManager.GetCacheInstance(CacheCatalogType.Pdk).ClearCache();
         }
 
         private ExtendedApplicableUpdatesData Scan()
         {
+            // An apply puts the download server back to the vendor's; the service's owner points it at the stand-in.
+            Torritix.Obviria.Transfer.RemoteFile.baseDownloadLocation = (string)_Parameters["BASE_DOWNLOAD_LOCATION"];
             return (ExtendedApplicableUpdatesData)new ScanOperation(Client, new PluginManager(PluginGroup.Global), extendedParameters: _Parameters).Run(CancellationToken.None);
         }
 
@@ -65,6 +68,102 @@ namespace Torritix.Tests.Operations
             Assert.True(IgnoreList.CheckIfUpdatePreviouslySucceeded("WLAN1"));
             Assert.Equal(2, new ManagementClass(@"root\Torritix\PlatformUpdateEvents:UpdateEvents").GetInstances().Count(e => new[] { "WLAN1", "AUD02" }.Contains((string)e["SWBReleaseID"])));
             Assert.DoesNotContain(Scan().PdkUpdates, package => package.ReleaseId == "WLAN1" || package.ReleaseId == "AUD02");
+        }
+
+        private Dictionary<string, ExtensibleApplyResultCode> Apply(IEnumerable<TorritixUpdatePackageInfo> packages, CancellationToken token = default,
+            Dictionary<string, object> extra = null, PluginManager plugins = null)
+        {
+            var parameters = new Dictionary<string, object>(_Parameters);
+            foreach (var item in extra ?? new Dictionary<string, object>())
+                parameters[item.Key] = item.Value;
+            var result = (ExtendedUpdatesApplyResult)new ApplyUpdateOperation(Client, packages.ToList(), plugins ?? new PluginManager(PluginGroup.Global),
+                extendedParameters: parameters, extendedResults: true).Run(token);
+            return result.UpdateComponentApplyResultList.ToDictionary(item => item.UpdateComponent.ReleaseId, item => item.Code);
+        }
+
+        private List<TorritixUpdatePackageInfo> Scanned(params string[] releaseIds) => Scan().PdkUpdates.Where(package => releaseIds.Contains(package.ReleaseId)).ToList();
+
+        [Fact]
+        public void RejectedSwitchesAreRetriedAndDependenciesDecideWhatInstalls()
+        {
+            var missingDependency = Apply(Scanned("DOCK1"));
+            Assert.Equal(ExtensibleApplyResultCode.MissingDependency, missingDependency["DOCK1"]);
+
+            var notListed = Newtonsoft.Json.JsonConvert.DeserializeObject<TorritixUpdatePackageInfo>(Newtonsoft.Json.JsonConvert.SerializeObject(Scanned("WLAN1").Single()));
+            notListed.ReleaseId = "NOPE1";
+            Assert.Equal(ExtensibleApplyResultCode.NotNeeded, Apply(new[] { notListed })["NOPE1"]);
+
+            var codes = Apply(Scanned("RDR03", "CHP01", "DOCK1"));
+            Assert.Equal(ExtensibleApplyResultCode.Success, codes["RDR03"]);
+            Assert.Equal(ExtensibleApplyResultCode.Success, codes["CHP01"]);
+            Assert.Equal(ExtensibleApplyResultCode.Success, codes["DOCK1"]);
+            Assert.Equal("10.0.2.1", DriverVersion(@"PCI\VEN_10EC&DEV_525A"));
+            var log = File.ReadAllText(Updates.DefaultLogPath(new TorritixUpdatePackageInfo { ReleaseId = "RDR03" }));
+            Assert.Contains("Error converting following parameter: /f", log);
+            Assert.Equal(2, log.Split('\n').Count(line => line.StartsWith("Exit code")));
+        }
+
+        [Fact]
+        public void BiosUpdatesRespectBitLockerPasswordsAndPower()
+        {
+            var bios = Scanned("BIOS1");
+            Assert.Equal(ExtensibleApplyResultCode.BitLockerRestriction, Apply(bios)["BIOS1"]);
+
+            TestEnvironment.EditMachine(@"root\cimv2", space => space.Instance("Win32_Battery")["BatteryStatus"] = 1);
+            Assert.Equal(ExtensibleApplyResultCode.PackageHasRestrictions, Apply(bios, extra: new Dictionary<string, object> { { "SUSPEND_BITLOCKER", true } })["BIOS1"]);
+            TestEnvironment.EditMachine(@"root\cimv2", space => space.Instance("Win32_Battery")["BatteryStatus"] = 2);
+
+            TestEnvironment.EditMachine(@"root\dcim\sysman\wmisecurity", space => space.Instance("PasswordObject")["IsPasswordSet"] = 1);
+            Assert.NotEqual(ExtensibleApplyResultCode.SuccessWithRebootNeeded, Apply(bios, extra: new Dictionary<string, object> { { "SUSPEND_BITLOCKER", true } })["BIOS1"]);
+            TestEnvironment.EditMachine(@"root\dcim\sysman\wmisecurity", space => space.Instance("PasswordObject")["IsPasswordSet"] = 0);
+
+            Assert.Equal(ExtensibleApplyResultCode.SuccessWithRebootNeeded, Apply(bios, extra: new Dictionary<string, object> { { "SUSPEND_BITLOCKER", true } })["BIOS1"]);
+            Assert.Equal("1.12.0", new ManagementClass(@"root\cimv2:Win32_BIOS").GetInstances().Single()["SMBIOSBIOSVersion"]);
+            Assert.Equal(0L, Convert.ToInt64(new ManagementClass(@"root\cimv2\security\microsoftvolumeencryption:Win32_EncryptableVolume").GetInstances().First()["ProtectionStatus"]));
+        }
+
+        [Fact]
+        public void BadFilesSelfUpdatesAndCancellationAreReported()
+        {
+            var wlan = Scanned("WLAN1");
+            var downloads = Torritix.Obviria.UserSettings.Configuration.Settings.General.ServiceUniqueDownloadPath(out _);
+            Directory.CreateDirectory(downloads);
+            var file = Path.Combine(downloads, wlan.Single().File);
+            File.WriteAllText(file, "not the package");
+            Assert.Equal(ExtensibleApplyResultCode.Failed, Apply(wlan)["WLAN1"]);
+            Assert.False(File.Exists(file));
+
+            Assert.Equal(ExtensibleApplyResultCode.SelfUpdatePending, Apply(Scanned("TCU07"))["TCU07"]);
+            Assert.Contains(PersistentPendingInstallUpdate.Get().PendingInstallUpdates, package => package.ReleaseId == "TCU07");
+
+            var source = new CancellationTokenSource();
+            var operation = new ApplyUpdateOperation(Client, Scanned("CHP01", "AUD02"), new PluginManager(PluginGroup.Global), extendedParameters: _Parameters, extendedResults: true);
+            operation.ProgressChanged += (sender, progress) => { if (progress.Stage == ProgressStage.Apply) source.Cancel(); };
+            var result = operation.Run(source.Token);
+            Assert.True(result is CanceledOperationResult
+                || ((ExtendedUpdatesApplyResult)result).UpdateComponentApplyResultList.All(item => item.Code == ExtensibleApplyResultCode.Canceled));
+            Assert.Equal("10.1.2.3", DriverVersion(@"PCI\VEN_8086&DEV_9A14"));
+        }
+
+        [Fact]
+        public void PluginPackagesInstallThroughTheStandInPlugin()
+        {
+            var folder = PluginManager.GetPluginDirectory(PluginGroup.Global);
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin", "Torritix.Stubs.StandInPlugin.dll"), Path.Combine(folder, "Torritix.Stubs.StandInPlugin.dll"), true);
+            File.Copy(Path.Combine(TestEnvironment.Catalog, "plugin", "StandInPlugin.json"), Path.Combine(folder, "StandInPlugin.json"), true);
+            var installed = Path.Combine(TestEnvironment.Catalog, "machine", "component.bin");
+            if (File.Exists(installed))
+                File.Delete(installed);
+            var plugins = new PluginManager(PluginGroup.Global);
+            plugins.LoadAsync(CancellationToken.None).Wait();
+
+            var scan = (ExtendedApplicableUpdatesData)new ScanOperation(Client, plugins, extendedParameters: _Parameters).Run(CancellationToken.None);
+            var plugin = scan.PdkUpdates.Where(package => package.PluginId.HasValue).ToList();
+
+            Assert.Equal(new[] { "PLG01" }, plugin.Select(package => package.ReleaseId));
+            Assert.Equal(ExtensibleApplyResultCode.Success, Apply(plugin, plugins: plugins)["PLG01"]);
+            Assert.Equal(File.ReadAllText(Path.Combine(TestEnvironment.Catalog, "plugin", "component.bin")), File.ReadAllText(installed));
         }
     }
 }
