@@ -4,6 +4,7 @@ using Torritix.Client.Framework.Interfaces;
 using Torritix.DCF.UA.Bradbury.API.Interfaces;
 using Torritix.DCF.UA.Bradbury.API.Models;
 using Torritix.DCF.UA.Bradbury.API.Plugin.Proxy;
+using Torritix.Obviria.Update.Operations.Domain;
 using System;
 using System.Collections.Generic;
 using System.Threading.Tasks;

@@ -115,7 +115,7 @@ def main(out, refs, base):
           '<ManifestIndex version="%s" baseLocation=%s>\n%s</ManifestIndex>\n' % (version, quoteattr(base), groups))
     for system in source["systems"]:
         components = "".join(component_xml(package, out) for package in source["packages"] if system["systemId"] in package.get("systemIds", []))
-        write(os.path.join(out, system["catalog"]), '<Manifest version="%s" baseLocation=%s>\n%s</Manifest>\n' % (version, quoteattr(base), components))
+        write(os.path.join(out, system["catalog"]), '<Manifest version="%s" baseLocation=%s icCab="ic/InventoryCollector.cab">\n%s</Manifest>\n' % (version, quoteattr(base), components))
     write(os.path.join(out, "catalog", "CatalogISV.xml"), '<Manifest version="%s" baseLocation=%s>\n%s</Manifest>\n'
           % (version, quoteattr(base), "".join(component_xml(package, out) for package in source["isv"])))
 

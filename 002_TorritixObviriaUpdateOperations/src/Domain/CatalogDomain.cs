@@ -158,7 +158,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         }
 
         /// <summary>
-        /// The catalog entry of a loaded catalog, with the inventory collector of <paramref name="indexEntry"/> when there is one.
+        /// The catalog entry of a loaded catalog, with the inventory collector of <paramref name="indexEntry"/> when there is one, else its own.
         /// </summary>
         public static PdkCatalog ManifestToPdkCatalog(PdkCatalog indexEntry, DupCatalogManifest manifest, String path)
         {
@@ -169,7 +169,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 BaseLocationProtocols = manifest.BaseLocationAccessProtocols,
                 Version = Version.TryParse(manifest.Version, out var version) ? version : new Version(0, 0),
                 ICManifestSourceURL = indexEntry?.ICManifestSourceURL,
-                ICCabSourceURL = indexEntry?.ICCabSourceURL,
+                ICCabSourceURL = indexEntry?.ICCabSourceURL ?? manifest.ICCabSourceURL,
                 IsBkcCompliant = indexEntry?.IsBkcCompliant ?? false,
             };
         }

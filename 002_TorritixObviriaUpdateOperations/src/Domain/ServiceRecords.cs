@@ -114,6 +114,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 !record.Success : includeNeverAttempted).ToList();
         }
 
+        /// <summary>
+        /// The release ids whose last install succeeded.
+        /// </summary>
+        public static List<String> GetInstalledReleaseIds()
+        {
+            return Load().Where(record => record.Value.Success).Select(record => record.Key).ToList();
+        }
+
         private static Dictionary<String, InstallRecord> Load()
         {
             var json = (String)ServiceCfg.Records.InstalledUpdates;

@@ -80,7 +80,7 @@ namespace Torritix.Tests.Operations
                 var config = ApplicabilityConfig.GetPdkUpdateConfig("test", null, new LegacyDcuConfigParameters(results, ValidInventory(), CatalogDomain.ComputeBaseLocationURI(catalog), catalog: catalog));
 
                 Assert.Equal(new[] { "OLD01", "NEW01" }, Applicability.GetPdkUpdates(config, "Other client").Select(component => component.ReleaseId));
-                var packages = Applicability.MapToTorritixUpdateComponentInfos(Applicability.GetPdkUpdates(config, Client.COMMAND_UPDATE), config.BaseLocationUri, config);
+                var packages = Applicability.MapToTorritixUpdateComponentInfos(Applicability.GetPdkUpdates(config, Torritix.Obviria.UserSettings.Configuration.Constants.Client.COMMAND_UPDATE), config.BaseLocationUri, config);
 
                 var package = Assert.Single(packages);
                 Assert.Equal("OLD01", package.ReleaseId);

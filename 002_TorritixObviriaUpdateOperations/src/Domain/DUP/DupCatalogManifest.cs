@@ -23,6 +23,11 @@ namespace Torritix.Obviria.Update.Operations.Domain.DUP
 
         public String Version { get; set; }
 
+        /// <summary>
+        /// The inventory collector's cabinet, relative to the base location, for catalogs used without the index.
+        /// </summary>
+        public String ICCabSourceURL { get; set; }
+
         public List<ComponentInfo> Components { get; set; } = new List<ComponentInfo>();
 
         /// <summary>
@@ -45,6 +50,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.DUP
                 BaseLocation = String.IsNullOrEmpty(baseLocation) ? (String)root.Attribute("baseLocation") : baseLocation,
                 BaseLocationAccessProtocols = (String)root.Attribute("baseLocationAccessProtocols"),
                 Version = (String)root.Attribute("version"),
+                ICCabSourceURL = (String)root.Attribute("icCab"),
                 Components = root.Elements("SoftwareComponent").Select(ReadComponent).ToList(),
             };
         }
