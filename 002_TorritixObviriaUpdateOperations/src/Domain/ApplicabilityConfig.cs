@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 
 using Torritix.Obviria.Update.Operations.Domain.Models;
 
@@ -15,12 +16,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
         }
 
         /// <summary>
-        /// The prescribed updates of the PDK catalog.
+        /// The prescribed updates of the PDK catalog; without a catalog given, that of this system from the index.
         /// </summary>
         public static LegacyDcuConfig GetMandatoryUpdatesConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
         {
             var config = Create(ClientCatalogType.Pdk, applicationId, parameters, parameters.BaseLocationUri);
             config.PrescribedOnly = true;
+            config.Catalog = config.Catalog ?? CatalogDomain.GetSystemCatalogInfo(parameters.Results ?? ExtendedApplicableUpdatesData.CreateEmptyExtendedApplicableUpdatesData(),
+                applicationId, proxy, CancellationToken.None, String.Empty, InventoryDomain.IsDefaultSourceLocation, InventoryDomain.GetSystemId(), out _);
             return config;
         }
 

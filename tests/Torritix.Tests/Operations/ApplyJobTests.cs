@@ -165,5 +165,32 @@ namespace Torritix.Tests.Operations
             Assert.Equal(ExtensibleApplyResultCode.Success, Apply(plugin, plugins: plugins)["PLG01"]);
             Assert.Equal(File.ReadAllText(Path.Combine(TestEnvironment.Catalog, "plugin", "component.bin")), File.ReadAllText(installed));
         }
+
+        [Fact]
+        public void ConsumersGetPrescribedUpdatesAndRegisteredApplicationsAreUpdatedSilently()
+        {
+            var prescribed = Newtonsoft.Json.JsonConvert.DeserializeObject<TorritixUpdatePackageInfo>(Newtonsoft.Json.JsonConvert.SerializeObject(Scanned("FW001").Single()));
+            prescribed.VendorVersion = "1.2.9";
+            var consumer = new ApplicationInfo { Name = Torritix.Obviria.UserSettings.Configuration.Constants.Client.CONSUMER_UPDATE, Identifier = "consumer" };
+            var result = (ExtendedUpdatesApplyResult)new ApplyUpdateOperation(consumer, new List<TorritixUpdatePackageInfo> { prescribed }, new PluginManager(PluginGroup.Global),
+                extendedParameters: _Parameters, extendedResults: true).Run(CancellationToken.None);
+            Assert.Equal(ExtensibleApplyResultCode.Success, result.UpdateComponentApplyResultList.Single().Code);
+            Assert.Equal(ExtensibleApplyResultCode.NotNeeded, Apply(new[] { prescribed })["FW001"]);
+
+            var key = Torritix.Obviria.ServiceShell.Configuration.ServiceCfg.UpdateRegistry.GetRegistryFullPath() + @"\silent-client";
+            Torritix.Obviria.FrameworkCore.Storage.Registry.SetValue(key + @"\ComponentID", "APP-TCU", Microsoft.Win32.RegistryValueKind.String);
+            Torritix.Obviria.FrameworkCore.Storage.Registry.SetValue(key + @"\UpdateAction", (int)UpdateAction.SilentInstall, Microsoft.Win32.RegistryValueKind.DWord);
+            Torritix.Obviria.FrameworkCore.Storage.Registry.SetValue(key + @"\UpdateCallback", Path.Combine(TestEnvironment.Catalog, "packages", "Command_Update_TCU07.exe"), Microsoft.Win32.RegistryValueKind.String);
+            try
+            {
+                Scan();
+                new ScanOperation(Client, new PluginManager(PluginGroup.Global), extendedParameters: new Dictionary<string, object> { { "IS_SCHEDULED_ACTION", true } }).Run(CancellationToken.None);
+                Assert.Equal("5.1.0", new ManagementClass(@"root\cimv2:Win32_Product").GetInstances().Single()["Version"]);
+            }
+            finally
+            {
+                Torritix.Obviria.FrameworkCore.Storage.Registry.DeleteValue(key + @"\ComponentID");
+            }
+        }
     }
 }
