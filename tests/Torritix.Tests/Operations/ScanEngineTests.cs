@@ -21,6 +21,7 @@ namespace Torritix.Tests.Operations
         public ScanEngineTests()
         {
             TestEnvironment.Use();
+            Torritix.Obviria.Configuration.ConfigManager.ResetAll(typeof(Torritix.Obviria.ServiceShell.Configuration.ServiceCfg));
             Directory.CreateDirectory(Path.Combine(_Server, "catalog"));
             RemoteFile.baseDownloadLocation = new Uri(_Server).AbsoluteUri;
             File.WriteAllText(Path.Combine(_Server, "catalog", "CatalogIndexPC.xml"),
