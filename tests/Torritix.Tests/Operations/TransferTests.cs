@@ -63,6 +63,13 @@ namespace Torritix.Tests.Operations
             Assert.True(VerificationProvider.IsTorritixSigned(Package));
             Assert.False(VerificationWrapper.SafeIsTorritixSigned(Path.Combine(TestEnvironment.Catalog, "samples", "unsigned.exe")));
             Assert.False(VerificationWrapper.SafeIsTorritixSigned(Path.Combine(TestEnvironment.Catalog, "samples", "other-publisher.exe")));
+
+            var tampered = Path.Combine(TestEnvironment.Root, "tampered.exe");
+            var image = File.ReadAllBytes(Package);
+            image[600] ^= 0xFF;
+            File.WriteAllBytes(tampered, image);
+            Assert.False(VerificationProvider.IsTorritixSigned(tampered));
+            Assert.Throws<FileNotFoundException>(() => VerificationProvider.IsTorritixSigned(Path.Combine(TestEnvironment.Root, "missing.exe")));
         }
 
         [Fact]
