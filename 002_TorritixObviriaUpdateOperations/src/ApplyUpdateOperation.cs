@@ -17,7 +17,6 @@ namespace Torritix.Obviria.Update.Operations
     using Torritix.Obviria.Update.Operations.Domain;
     using Torritix.Obviria.Update.Plugin;
     using Torritix.Obviria.UserSettings.Configuration;
-    using Torritix.Obviria.Verification;
     using Torritix.Obviria.Transfer;
     using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 

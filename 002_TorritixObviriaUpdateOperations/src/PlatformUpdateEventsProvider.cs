@@ -1,7 +1,6 @@
 namespace Torritix.Obviria.Update.Operations
 {
     using System;
-    using System.Collections.Generic;
     using System.Management;
     using System.Runtime.InteropServices;
 
@@ -9,7 +8,6 @@ namespace Torritix.Obviria.Update.Operations
     using Torritix.Obviria.ServiceShell.Core;
     using Torritix.Obviria.WindowsManagement;
 
-    using Microsoft.Win32;
 
     /// <summary>
     /// This class provides APIs to integrate with PlatformUpdateEvent WMI providers.

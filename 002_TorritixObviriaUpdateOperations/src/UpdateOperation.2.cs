@@ -1,17 +1,13 @@
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Torritix.Obviria.Configuration;
 using Torritix.Obviria.FrameworkCore;
-using Torritix.Obviria.Logger;
 using Torritix.Obviria.Protection;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Plugin;
-using Torritix.Obviria.WindowsManagement;
 using System;
-using System.Collections.Concurrent;
 using System.Management;
 using System.Security.Cryptography.X509Certificates;
 using Torritix.Obviria.InstantRestore;

@@ -1,9 +1,7 @@
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.Execution;
-using Torritix.Obviria.FrameworkCore;
 using Torritix.Obviria.FrameworkCore.Utility;
 using Torritix.Obviria.FrameworkCore.WMI;
-using Torritix.Obviria.Logger;
 using Torritix.Obviria.Protection;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
@@ -17,7 +15,6 @@ using Torritix.Obviria.Verification;
 using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Threading;

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Torritix.Obviria.Logger;
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.Update.Operations.Domain;
@@ -19,7 +18,6 @@ using ResponseItemInfo = Torritix.Obviria.Update.Custom.ResponseItemInfo;
 using ResponseState = Torritix.Obviria.Update.Custom.ResponseState;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Proxy;
-using Newtonsoft.Json;
 using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 
 namespace Torritix.Obviria.Update.Operations

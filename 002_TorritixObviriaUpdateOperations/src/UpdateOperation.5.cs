@@ -1,30 +1,23 @@
-using Torritix.Obviria.Configuration;
 using Torritix.Obviria.FrameworkCore.Utility;
-using Torritix.Obviria.Logger;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.ServiceShell.Logger.Constants;
 using Torritix.Obviria.ServiceShell.Proxy;
 using Torritix.Obviria.Transfer;
-using Torritix.Obviria.Update.Operations.Domain;
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
 namespace Torritix.Obviria.Update.Operations
 {
-    using Torritix.Obviria.Execution;
     using Torritix.Obviria.UpdateTelemetry;
     using Torritix.Obviria.UpdateTelemetry.Platinum;
     using Torritix.Obviria.Verification;
-    using Torritix.Obviria.WindowsManagement;
     using Domain;
     using System.Net;
     using Torritix.Obviria.Update.Plugin;
     using Torritix.Obviria.UserActivityMonitor;
-    using Torritix.Obviria.Update.Custom;
     using Torritix.Obviria.UserSettings.Configuration;
     using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
 

@@ -8,7 +8,6 @@ namespace Torritix.Obviria.Update.Operations
     using System.Xml;
     using FrameworkCore.Utility;
     // ServiceShell.Logger
-    using Logger;
 
     // PDK
     using Plugin;
@@ -16,12 +15,9 @@ namespace Torritix.Obviria.Update.Operations
     // Standard
     using System.Collections.Generic;
     using System.IO;
-    using System.Net.NetworkInformation;
     using Domain;
-    using Domain.LegacyDCU;
     using Domain.LegacyDCU.UpdatesAnalyzer;
     using Domain.Models;
-    using Configuration;
     using Torritix.Obviria.Transfer;
     using Settings = UserSettings.Configuration.Settings;
     using Constants = UserSettings.Configuration.Constants;

@@ -5,7 +5,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Operations.Domain.DUP;
-using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer;
 using Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer.UpdateObjects;
 using Torritix.Obviria.Update.Operations.Domain.Models;
@@ -14,7 +13,6 @@ using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.UserSettings.Configuration;
 using Torritix.Obviria.UserSettings.Configuration.Constants;
-using Torritix.Obviria.Configuration;
 using Newtonsoft.Json;
 
 namespace Torritix.Obviria.Update.Operations

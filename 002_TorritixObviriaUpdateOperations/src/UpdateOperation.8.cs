@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
-using System.Threading.Tasks;
 using Torritix.Obviria.FrameworkCore.Serialization;
 using Torritix.Obviria.FrameworkCore.Storage;
-using Torritix.Obviria.FrameworkCore.Utility;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.ServiceShell.Notifications;
@@ -20,7 +18,6 @@ using UpdateRegistryCfg = Torritix.Obviria.ServiceShell.Configuration.ServiceCfg
 using Torritix.Obviria.User;
 using System.Globalization;
 using Torritix.Obviria.Update.Verification;
-using System.Security.Cryptography.X509Certificates;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.FrameworkCore;
 using Constants = Torritix.Obviria.UserSettings.Configuration.Constants;
@@ -28,7 +25,6 @@ namespace Torritix.Obviria.Update.Operations
 {
     using Torritix.Obviria.Execution;
     using Torritix.Obviria.InstantRestore;
-    using Task = System.Threading.Tasks.Task;
     using Torritix.Obviria.FrameworkCore.Utility;
 
     internal abstract partial class UpdateOperation : Operation

@@ -1,4 +1,3 @@
-using Torritix.Obviria.Configuration;
 using Torritix.Obviria.Logger;
 using Torritix.Obviria.Scheduler;
 using Torritix.Obviria.ServiceShell.Core;

@@ -1,9 +1,7 @@
 namespace Torritix.Obviria.Update.Operations
 {
     using System;
-    using System.Diagnostics;
     using System.Linq;
-    using System.Management;
 
     using Torritix.Obviria.Logger;
     using Torritix.Obviria.ServiceShell.Core;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Threading;
 
 using Torritix.Obviria.Logger;
-using Torritix.Obviria.Update.Custom;
 using Torritix.Obviria.Update.Plugin;
 
 namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
