@@ -66,6 +66,8 @@ namespace Torritix.Tests.Operations
             Assert.True(result.IsRebootRequired);
             Assert.Equal("22.110.0.1", DriverVersion(@"PCI\VEN_8086&DEV_A0F0"));
             Assert.True(IgnoreList.CheckIfUpdatePreviouslySucceeded("WLAN1"));
+            var telemetry = Directory.GetFiles(Torritix.Obviria.UserSettings.Configuration.Settings.General.TelemetryHoldingDirectory).Select(File.ReadAllText).ToList();
+            Assert.Contains(telemetry, entry => entry.Contains("\"UpdateCompleted\"") && entry.Contains("WLAN1"));
             Assert.Equal(2, new ManagementClass(@"root\Torritix\PlatformUpdateEvents:UpdateEvents").GetInstances().Count(e => new[] { "WLAN1", "AUD02" }.Contains((string)e["SWBReleaseID"])));
             Assert.DoesNotContain(Scan().PdkUpdates, package => package.ReleaseId == "WLAN1" || package.ReleaseId == "AUD02");
         }

@@ -97,7 +97,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
 
             public static ConfigValue<String> ServiceSchedulerStorageFullPath
             {
-                get => _Handler.Get(() => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "UpdateService", "Scheduler.json"));
+                get => _Handler.Get(() => System.IO.Path.Combine(FrameworkCore.Utility.FilePathUtility.UpdateServiceFullPath, "Scheduler.json"));
                 set => _Handler.Set(value);
             }
         }

@@ -25,7 +25,7 @@ namespace Torritix.Obviria.UserSettings.Configuration
             [Exportable, Importable(Optional = true)]
             public static ConfigValue<String> TelemetryHoldingDirectory
             {
-                get => _Handler.Get(() => System.IO.Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "UpdateService", "Telemetry"));
+                get => _Handler.Get(() => System.IO.Path.Combine(FilePathUtility.UpdateServiceFullPath, "Telemetry"));
                 set => _Handler.Set(value);
             }
 
