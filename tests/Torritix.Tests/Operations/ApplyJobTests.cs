@@ -137,6 +137,8 @@ namespace Torritix.Tests.Operations
 
             Assert.Equal(ExtensibleApplyResultCode.SelfUpdatePending, Apply(Scanned("TCU07"))["TCU07"]);
             Assert.Contains(PersistentPendingInstallUpdate.Get().PendingInstallUpdates, package => package.ReleaseId == "TCU07");
+            Assert.Equal(ExtensibleApplyResultCode.Success, Apply(Scanned("TCU07"))["TCU07"]);
+            Assert.Equal("5.1.0", new ManagementClass(@"root\cimv2:Win32_Product").GetInstances().Single()["Version"]);
 
             var source = new CancellationTokenSource();
             var operation = new ApplyUpdateOperation(Client, Scanned("CHP01", "AUD02"), new PluginManager(PluginGroup.Global), extendedParameters: _Parameters, extendedResults: true);
