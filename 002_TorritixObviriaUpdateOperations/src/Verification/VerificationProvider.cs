@@ -23,12 +23,19 @@ namespace Torritix.Obviria.Verification
         /// </summary>
         public static bool VerifyHash(String file, String hash, String algorithm)
         {
+            return String.Equals(ComputeHash(file, algorithm), hash?.Trim(), StringComparison.OrdinalIgnoreCase);
+        }
+
+        /// <summary>
+        /// The file's hash with <paramref name="algorithm"/> (SHA256 when none is named), in lower-case hex.
+        /// </summary>
+        public static String ComputeHash(String file, String algorithm)
+        {
             using (var hasher = HashAlgorithm.Create(String.IsNullOrEmpty(algorithm) ? "SHA256" : algorithm.ToUpperInvariant())
                 ?? throw new ArgumentException(String.Format("Unknown hash algorithm '{0}'", algorithm)))
             using (var stream = File.OpenRead(file))
             {
-                var actual = String.Concat(hasher.ComputeHash(stream).Select(value => value.ToString("x2")));
-                return String.Equals(actual, hash?.Trim(), StringComparison.OrdinalIgnoreCase);
+                return String.Concat(hasher.ComputeHash(stream).Select(value => value.ToString("x2")));
             }
         }
 

@@ -1,9 +1,7 @@
 using System;
-using System.IO;
-using System.Linq;
-using System.Security.Cryptography;
 
 using Torritix.Obviria.Update.Operations.Domain.DUP;
+using Torritix.Obviria.Verification;
 
 namespace Torritix.Obviria.Update.Operations.Domain.Models
 {
@@ -71,11 +69,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
             SourceCatalogPath = sourceCatalogPath;
             LocalCatalogPath = localCatalogPath;
             Manifest = manifest;
-            using (var sha = SHA256.Create())
-            using (var stream = File.OpenRead(localCatalogPath))
-            {
-                CatalogFileHash = String.Concat(sha.ComputeHash(stream).Select(value => value.ToString("x2")));
-            }
+            CatalogFileHash = VerificationProvider.ComputeHash(localCatalogPath, "SHA256");
         }
 
         /// <summary>
