@@ -27,6 +27,9 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
             var days = Client.IsDCUClient(applicationName) && int.TryParse((String)Settings.General.ExcludeUpdatesFromLastNDays, NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : 0;
             var applicable = new List<ComponentInfo>();
             var components = config.Catalog?.Manifest?.Components ?? new List<ComponentInfo>();
+            var installedBefore = new HashSet<String>(IgnoreList.GetInstalledReleaseIds());
+            var failedBefore = new HashSet<String>(IgnoreList.GetUpdatesApplicableForRetry(
+                components.Select(component => new TorritixUpdatePackageInfo { ReleaseId = component.ReleaseId }).ToList(), false).Select(package => package.ReleaseId));
             foreach (var component in components.Where(item => item.SystemIds.Count == 0 || item.SystemIds.Contains(inventory.SystemId, StringComparer.OrdinalIgnoreCase)))
             {
                 component.InventoryVersion = inventory.FindVersion(component.TargetComponentId);
@@ -41,11 +44,11 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
                 {
                     _Logger.Info(String.Format("{0} was released within the last {1} days and is left out", component.ReleaseId, days));
                 }
-                else if (IgnoreList.CheckIfUpdatePreviouslySucceeded(component.ReleaseId))
+                else if (installedBefore.Contains(component.ReleaseId))
                 {
                     _Logger.Info(String.Format("{0} was installed before and is left out", component.ReleaseId));
                 }
-                else if (!config.IgnoreCustomLists && IgnoreList.GetUpdatesApplicableForRetry(new List<TorritixUpdatePackageInfo> { Map(component, config.BaseLocationUri, components) }, false).Any())
+                else if (!config.IgnoreCustomLists && failedBefore.Contains(component.ReleaseId))
                 {
                     config.Results?.AddFailedTorritixUpdatePackageInfo(Map(component, config.BaseLocationUri, components));
                 }
