@@ -35,6 +35,11 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
 
         private static PluginManager GlobalPluginManager => _GlobalPluginManager.Value;
 
+        /// <summary>
+        /// Configures the service on first use.
+        /// </summary>
+        private static void EnsureStarted() => _ = _GlobalPluginManager.Value;
+
         private static PluginManager Start()
         {
             ServiceConfiguration.Configure();
@@ -97,12 +102,14 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
 
         public static Task<DateTime> GetLastCheckForUpdate(String clientRequestID, ApplicationInfo appinfo)
         {
-            return Task.FromResult(GlobalPluginManager == null ? DateTime.MinValue : (DateTime)ServiceCfg.LastCheckTimestamp);
+            EnsureStarted();
+            return Task.FromResult((DateTime)ServiceCfg.LastCheckTimestamp);
         }
 
         public static Task<List<String>> GetInstalledComponentList(String clientRequestID, ApplicationInfo appinfo)
         {
-            return Task.FromResult(GlobalPluginManager == null ? new List<String>() : IgnoreList.GetInstalledReleaseIds());
+            EnsureStarted();
+            return Task.FromResult(IgnoreList.GetInstalledReleaseIds());
         }
 
         public static Task CancelCurrentOperation(String clientRequestID, ApplicationInfo appinfo)
@@ -120,7 +127,8 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         /// </summary>
         public static Task<bool> RegisterForSelfUpdate(String clientRequestID, ApplicationInfo appinfo, SelfUpdateClient client)
         {
-            if (GlobalPluginManager == null || appinfo == null || String.IsNullOrWhiteSpace(client?.ComponentId))
+            EnsureStarted();
+            if (appinfo == null || String.IsNullOrWhiteSpace(client?.ComponentId))
                 return Task.FromResult(false);
 
             var key = ServiceCfg.UpdateRegistry.GetRegistryFullPath() + @"\" + (appinfo.Identifier ?? appinfo.Name);
@@ -136,8 +144,9 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         /// </summary>
         public static Task<bool> UnRegisterForSelfUpdate(String clientRequestID, ApplicationInfo appinfo, String componentId)
         {
+            EnsureStarted();
             var removed = false;
-            foreach (var key in GlobalPluginManager == null ? new String[0] : Registry.EnumerateKeys(ServiceCfg.UpdateRegistry.GetRegistryFullPath()))
+            foreach (var key in Registry.EnumerateKeys(ServiceCfg.UpdateRegistry.GetRegistryFullPath()))
             {
                 if (Registry.GetValue(key + @"\" + ServiceCfg.UpdateRegistry.COMPONENT_ID, null) as String != componentId)
                     continue;
