@@ -63,6 +63,17 @@ namespace Torritix.Tests
             File.WriteAllText(WmiRepository, root.ToString());
         }
 
+        /// <summary>
+        /// Puts the stand-in plugin, with its description, into the service's global plugin folder.
+        /// </summary>
+        public static void InstallStandInPlugin(String description)
+        {
+            var folder = Torritix.Obviria.Update.Plugin.PluginManager.GetPluginDirectory(Torritix.Obviria.Update.Plugin.PluginGroup.Global);
+            Directory.CreateDirectory(folder);
+            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin", "Torritix.Stubs.StandInPlugin.dll"), Path.Combine(folder, "Torritix.Stubs.StandInPlugin.dll"), true);
+            File.WriteAllText(Path.Combine(folder, "StandInPlugin.json"), description);
+        }
+
         public static JObject Instance(this JObject nameSpace, String className, int index = 0)
         {
             return (JObject)nameSpace[className]["Instances"][index];

@@ -152,10 +152,7 @@ namespace Torritix.Tests.Operations
         [Fact]
         public void PluginPackagesInstallThroughTheStandInPlugin()
         {
-            var folder = PluginManager.GetPluginDirectory(PluginGroup.Global);
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin", "Torritix.Stubs.StandInPlugin.dll"), Path.Combine(folder, "Torritix.Stubs.StandInPlugin.dll"), true);
-            File.Copy(Path.Combine(TestEnvironment.Catalog, "plugin", "StandInPlugin.json"), Path.Combine(folder, "StandInPlugin.json"), true);
+            TestEnvironment.InstallStandInPlugin(File.ReadAllText(Path.Combine(TestEnvironment.Catalog, "plugin", "StandInPlugin.json")));
             var installed = Path.Combine(TestEnvironment.Catalog, "machine", "component.bin");
             if (File.Exists(installed))
                 File.Delete(installed);

@@ -22,16 +22,13 @@ namespace Torritix.Tests.Operations
         public PluginHostTests()
         {
             TestEnvironment.Use();
-            var folder = PluginManager.GetPluginDirectory(PluginGroup.Global);
-            Directory.CreateDirectory(folder);
-            File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "plugin", "Torritix.Stubs.StandInPlugin.dll"), Path.Combine(folder, "Torritix.Stubs.StandInPlugin.dll"), true);
             File.WriteAllText(_Payload, "component version 2");
             if (File.Exists(_InstalledFile))
                 File.Delete(_InstalledFile);
             string sha256;
             using (var sha = SHA256.Create())
                 sha256 = string.Concat(sha.ComputeHash(File.ReadAllBytes(_Payload)).Select(b => b.ToString("x2")));
-            File.WriteAllText(Path.Combine(folder, "StandInPlugin.json"), new JObject
+            TestEnvironment.InstallStandInPlugin(new JObject
             {
                 ["releaseId"] = "PLG01", ["name"] = "Stand-in component", ["version"] = "2.0", ["installTo"] = _InstalledFile, ["rebootRequired"] = true,
                 ["file"] = new JObject { ["name"] = "component.bin", ["uri"] = new Uri(_Payload).AbsoluteUri, ["sha256"] = sha256, ["size"] = new FileInfo(_Payload).Length },
