@@ -1,7 +1,7 @@
 // Stand-in for a vendor update package (DUP): a console program that takes the DUP switches, writes its log,
 // applies its package's change to the WMI stand-in and exits with its package's exit code. The package's
-// description (Package.Json) is compiled into each package file by stubs/catalog/build.sh; without one it
-// installs nothing and exits 0 (the demo package).
+// description (Package.Json) is compiled into each package file by stubs/catalog/build.py; with the empty one
+// of DemoPackage.cs it installs nothing and exits 0 (the demo package, DemoDup.exe).
 using System;
 using System.Collections.Generic;
 using System.IO;

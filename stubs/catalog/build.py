@@ -6,6 +6,8 @@
                                description, signed by the "Torritix" code-signing certificate
   ic/InventoryCollector.cab    the inventory collector stand-in of stubs/InventoryCollector with the WMI stand-in
   plugin/                      the stand-in plugin's component and its StandInPlugin.json
+  DemoDup.exe                  the demo package (stubs/Dup with stubs/Dup/DemoPackage.cs), which the service's installer
+                               puts in the service's folder for demo and test mode
 with real sizes and SHA-256 hashes. The CA and the certificates are made with openssl (OUT/keys) and Mono is made
 to trust the CA. It also leaves two packages that must be refused: samples/unsigned.exe, samples/other-publisher.exe.
 
@@ -17,6 +19,7 @@ from xml.sax.saxutils import quoteattr
 
 HERE = os.path.dirname(os.path.abspath(__file__))
 DUP_SOURCE = os.path.join(HERE, "..", "Dup", "Dup.cs")
+DEMO_SOURCE = os.path.join(HERE, "..", "Dup", "DemoPackage.cs")
 
 
 def run(*command):
@@ -47,10 +50,12 @@ def make_certificates(keys):
 
 
 def compile_dup(description, target, refs, work):
-    """Compiles the DUP stand-in with the package description built in."""
-    source = os.path.join(work, os.path.basename(target) + ".Package.cs")
-    with open(source, "w") as f:
-        f.write("public static class Package\n{\n    public const string Json = %s;\n}\n" % json.dumps(json.dumps(description)))
+    """Compiles the DUP stand-in with the package description built in; without one, the demo package's."""
+    source = DEMO_SOURCE
+    if description is not None:
+        source = os.path.join(work, os.path.basename(target) + ".Package.cs")
+        with open(source, "w") as f:
+            f.write("public static class Package\n{\n    public const string Json = %s;\n}\n" % json.dumps(json.dumps(description)))
     run("mcs", "-nologo", "-out:" + target, "-r:" + os.path.join(refs, "Torritix.Stubs.System.Management.dll"),
         "-r:" + os.path.join(refs, "Newtonsoft.Json.dll"), DUP_SOURCE, source)
 
@@ -103,6 +108,8 @@ def main(out, refs, base):
         unsigned = os.path.join(work, package["file"])
         compile_dup(package, unsigned, refs, work)
         sign(unsigned, os.path.join(packages, package["file"]), keys)
+
+    compile_dup(None, os.path.join(out, "DemoDup.exe"), refs, work)
 
     first = os.path.join(work, source["packages"][0]["file"])
     subprocess.run(["cp", first, os.path.join(samples, "unsigned.exe")], check=True)

@@ -150,6 +150,27 @@ namespace Torritix.Tests.Operations
         }
 
         [Fact]
+        public void DemoModeRunsTheDemoPackageInsteadOfEachPackage()
+        {
+            var packages = Scanned("CHP01", "FW001");
+            // Where the service's installer puts the demo package.
+            File.Copy(Path.Combine(TestEnvironment.Catalog, Updates.DEMO_DUP_FILE_NAME), Path.Combine(Torritix.Obviria.FrameworkCore.Utility.FilePathUtility.UpdateServiceFullPath, Updates.DEMO_DUP_FILE_NAME), true);
+            Torritix.Obviria.ServiceShell.Configuration.ServiceCfg.DemoMode.IsEnabled = true;
+            try
+            {
+                var codes = Apply(packages);
+                Assert.Equal(ExtensibleApplyResultCode.Success, codes["CHP01"]);
+                Assert.Equal(ExtensibleApplyResultCode.SuccessWithRebootNeeded, codes["FW001"]);
+                Assert.Equal("10.1.2.3", DriverVersion(@"PCI\VEN_8086&DEV_9A14"));
+                Assert.Equal("1.2.0", DriverVersion(@"ACPI\TRX0001"));
+            }
+            finally
+            {
+                Torritix.Obviria.ServiceShell.Configuration.ServiceCfg.DemoMode.IsEnabled = false;
+            }
+        }
+
+        [Fact]
         public void PluginPackagesInstallThroughTheStandInPlugin()
         {
             TestEnvironment.InstallStandInPlugin(File.ReadAllText(Path.Combine(TestEnvironment.Catalog, "plugin", "StandInPlugin.json")));
