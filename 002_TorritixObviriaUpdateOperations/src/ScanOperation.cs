@@ -5,6 +5,7 @@ namespace Torritix.Obviria.Update.Operations
     using System.Runtime.CompilerServices;
     using System.Threading;
 
+    using Torritix.Obviria.Transfer;
     using Torritix.Obviria.Update.Operations.Domain;
     using Torritix.Obviria.Update.Operations.Domain.Models;
     using Torritix.Obviria.Update.Plugin;
@@ -36,9 +37,22 @@ namespace Torritix.Obviria.Update.Operations
 
         protected override OperationResult Main(CancellationToken cancellationToken)
         {
-            var results = GetPdkUpdatesWithCaching(UpdateOperationType.GetPdkUpdates, ApplicationName, _GlobalPluginManager, _CatalogUri, false, cancellationToken, _ExtendedParameters);
-            ReportOperationComplete();
-            return results;
+            var baseDownloadLocationParameter = ExtendedParameters.GetValidExtendedParameter("BASE_DOWNLOAD_LOCATION", _ExtendedParameters);
+            if (baseDownloadLocationParameter != null)
+            {
+                RemoteFile.CheckBaseDownloadLocation((string)baseDownloadLocationParameter);
+            }
+
+            try
+            {
+                var results = GetPdkUpdatesWithCaching(UpdateOperationType.GetPdkUpdates, ApplicationName, _GlobalPluginManager, _CatalogUri, false, cancellationToken, _ExtendedParameters);
+                ReportOperationComplete();
+                return results;
+            }
+            finally
+            {
+                RemoteFile.baseDownloadLocation = "downloads.vendor.example";
+            }
         }
     }
 

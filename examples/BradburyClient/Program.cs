@@ -12,7 +12,7 @@ using Torritix.Obviria.Update.Operations.Domain;
 
 public static class Program
 {
-    private const string USAGE = "usage: BradburyClient state|scan|download|apply|last-check|installed|register|unregister|cancel [--catalog URI] [--scheduled] [ARGS]\n" +
+    private const string USAGE = "usage: BradburyClient state|scan|download|apply|last-check|installed|register|unregister|cancel [--catalog URI] [--base URI] [--scheduled] [ARGS]\n" +
         "  download|apply RELEASE_ID...   register COMPONENT_ID Notify|SilentInstall [CALLBACK]   unregister COMPONENT_ID";
 
     private static readonly ApplicationInfo Client = new ApplicationInfo { Name = "Torritix Command Update", Identifier = "bradbury-client", Version = "1.0", TelemetryConsent = false };
@@ -24,6 +24,10 @@ public static class Program
         var options = args.ToList();
         Uri catalog = TakeOption(options, "--catalog") is string location ? new Uri(location) : null;
         var parameters = new Dictionary<string, object>();
+        if (TakeOption(options, "--base") is string baseLocation)
+        {
+            parameters["BASE_DOWNLOAD_LOCATION"] = baseLocation;
+        }
         if (options.Remove("--scheduled"))
             parameters["IS_SCHEDULED_ACTION"] = true;
         if (options.Count == 0)

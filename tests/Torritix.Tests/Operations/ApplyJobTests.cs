@@ -25,14 +25,11 @@ namespace Torritix.Tests.Operations
             TestEnvironment.Use();
             TestEnvironment.ResetMachine();
             Torritix.Obviria.Configuration.ConfigManager.ResetAll(typeof(Torritix.Obviria.ServiceShell.Configuration.ServiceCfg));
-            Torritix.Obviria.Transfer.RemoteFile.baseDownloadLocation = (string)_Parameters["BASE_DOWNLOAD_LOCATION"];
             ApplicabilityCachesManager.GetCacheInstance(CacheCatalogType.Pdk).ClearCache();
         }
 
         private ExtendedApplicableUpdatesData Scan()
         {
-            // An apply puts the download server back to the vendor's; the service's owner points it at the stand-in.
-            Torritix.Obviria.Transfer.RemoteFile.baseDownloadLocation = (string)_Parameters["BASE_DOWNLOAD_LOCATION"];
             return (ExtendedApplicableUpdatesData)new ScanOperation(Client, new PluginManager(PluginGroup.Global), extendedParameters: _Parameters).Run(CancellationToken.None);
         }
 
@@ -46,6 +43,7 @@ namespace Torritix.Tests.Operations
             Assert.Equal(ExtendedApplicableUpdatesData.ScanReturnCodes.Success, first.GetReturnCode());
             Assert.Equal(new[] { "AUD02", "BIOS1", "CHP01", "DOCK1", "FW001", "RDR03", "TCU07", "WLAN1" }, first.PdkUpdates.Select(package => package.ReleaseId).OrderBy(id => id));
             Assert.False(first.TestAnyAuxiliaryFlags(ExtendedApplicableUpdatesData.AuxiliaryScanCodes.WasCachedResult));
+            Assert.Equal("downloads.vendor.example", Torritix.Obviria.Transfer.RemoteFile.baseDownloadLocation);
 
             var second = Scan();
             Assert.True(second.TestAnyAuxiliaryFlags(ExtendedApplicableUpdatesData.AuxiliaryScanCodes.WasCachedResult));
@@ -206,7 +204,7 @@ namespace Torritix.Tests.Operations
             try
             {
                 Scan();
-                new ScanOperation(Client, new PluginManager(PluginGroup.Global), extendedParameters: new Dictionary<string, object> { { "IS_SCHEDULED_ACTION", true } }).Run(CancellationToken.None);
+                new ScanOperation(Client, new PluginManager(PluginGroup.Global), extendedParameters: new Dictionary<string, object>(_Parameters) { { "IS_SCHEDULED_ACTION", true } }).Run(CancellationToken.None);
                 Assert.Equal("5.1.0", new ManagementClass(@"root\cimv2:Win32_Product").GetInstances().Single()["Version"]);
             }
             finally
