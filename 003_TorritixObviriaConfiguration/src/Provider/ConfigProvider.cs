@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using System.Reflection;
 
 using Torritix.Obviria.Configuration.Transform;
 
@@ -50,6 +51,19 @@ namespace Torritix.Obviria.Configuration.Provider
         public void OnConfigure(Type topContainerType, Type providerType = null)
         {
             _TopContainerType = topContainerType;
+            AddKeysOfTree(topContainerType);
+        }
+
+        /// <summary>
+        /// A container's handler adds its keys when it is created, on the container's first use; creates them for the whole tree.
+        /// </summary>
+        private static void AddKeysOfTree(Type containerType)
+        {
+            ConfigManager.FindHandler(containerType);
+            foreach (var nestedType in containerType.GetTypeInfo().DeclaredNestedTypes)
+            {
+                AddKeysOfTree(nestedType.AsType());
+            }
         }
 
         public void AddFullKey(String fullKey, bool isReadOnly)

@@ -183,6 +183,17 @@ namespace Torritix.Tests.Configuration
         }
 
         [Fact]
+        public void ResetAllReachesContainersNotReadBefore()
+        {
+            const string path = @"HKLM\SOFTWARE\TorritixTests\LazyCfg";
+            Registry.SetValue(path + @"\Inner\Level", 5, Microsoft.Win32.RegistryValueKind.DWord);
+            ConfigManager.Configure(typeof(LazyCfg), new RegistryConfigProvider(path));
+
+            Assert.True(ConfigManager.ResetAll(typeof(LazyCfg)));
+            Assert.Equal(1, (int)LazyCfg.Inner.Level);
+        }
+
+        [Fact]
         public void SnapshotRestoresValuesAndRemovedProviderForgetsTheContainer()
         {
             ConfigManager.Configure(typeof(OtherCfg), new RegistryConfigProvider(@"HKLM\SOFTWARE\TorritixTests\OtherCfg"));

@@ -46,4 +46,16 @@ namespace Torritix.Tests.Configuration
 
         public static ConfigValue<int> Level { get => _Handler.Get(1); set => _Handler.Set(value); }
     }
+
+    public static class LazyCfg
+    {
+        private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(LazyCfg));
+
+        public static class Inner
+        {
+            private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(Inner));
+
+            public static ConfigValue<int> Level { get => _Handler.Get(1); set => _Handler.Set(value); }
+        }
+    }
 }
