@@ -26,7 +26,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         private static readonly Lazy<PluginManager> _GlobalPluginManager = new Lazy<PluginManager>(Start);
 
         private static Operation _RunningOperation;
-        private static String _RunningOperationName;
+        private static string _RunningOperationName;
         private static CancellationTokenSource _Cancellation;
 
         public static event EventHandler<OperationProgressChangedEventArgs> RaiseProgressChangedEventProxy;
@@ -46,11 +46,11 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             StateMonitorFactory.GetInstance().NotificationSent += OnServiceNotification;
             var pluginManager = new PluginManager(PluginGroup.Global);
             pluginManager.LoadAsync(CancellationToken.None).Wait();
-            _Logger.Info(String.Format("Started with {0} global plugin(s)", pluginManager.PluginHoodList.Count));
+            _Logger.Info(string.Format("Started with {0} global plugin(s)", pluginManager.PluginHoodList.Count));
             return pluginManager;
         }
 
-        private static void OnServiceNotification(object sender, String content)
+        private static void OnServiceNotification(object sender, string content)
         {
             var parts = content.Split(new[] { ';' }, 2);
             if (parts.Length == 2 && parts[0] == ServiceStateMonitor.SSMNotificationTypes.SendSelfUpdateAvailablNotification.ToString())
@@ -65,58 +65,58 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             }
         }
 
-        public static bool GetApplicableUpdatesDataAsyncPrecheck(String clientRequestID, ApplicationInfo appinfo, ProxyInfo proxyCredentials, Uri catalogLocation, Dictionary<String, object> extendedParameters)
+        public static bool GetApplicableUpdatesDataAsyncPrecheck(string clientRequestID, ApplicationInfo appinfo, ProxyInfo proxyCredentials, Uri catalogLocation, Dictionary<string, object> extendedParameters)
         {
             return Precheck(clientRequestID, appinfo, null, false);
         }
 
-        public static bool DownloadUpdatesAsyncPrecheck(String clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials,
-            Uri catalogLocation, Dictionary<String, object> extendedParameters)
+        public static bool DownloadUpdatesAsyncPrecheck(string clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials,
+            Uri catalogLocation, Dictionary<string, object> extendedParameters)
         {
             return Precheck(clientRequestID, appinfo, updateComponents, true);
         }
 
-        public static bool ApplyUpdatesAsyncPrecheck(String clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials,
-            Uri catalogLocation, Dictionary<String, object> extendedParameters)
+        public static bool ApplyUpdatesAsyncPrecheck(string clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials,
+            Uri catalogLocation, Dictionary<string, object> extendedParameters)
         {
             return Precheck(clientRequestID, appinfo, updateComponents, true);
         }
 
-        public static Task GetApplicableUpdatesDataAsync(String clientRequestID, ApplicationInfo appinfo, ProxyInfo proxyCredentials, Uri catalogLocation, Dictionary<String, object> extendedParameters)
+        public static Task GetApplicableUpdatesDataAsync(string clientRequestID, ApplicationInfo appinfo, ProxyInfo proxyCredentials, Uri catalogLocation, Dictionary<string, object> extendedParameters)
         {
             return Run(clientRequestID, "Scan", () => new ScanOperation(appinfo, GlobalPluginManager, proxyCredentials, catalogLocation, extendedParameters), true);
         }
 
-        public static Task DownloadUpdatesAsync(String clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials,
-            Uri catalogLocation, Dictionary<String, object> extendedParameters)
+        public static Task DownloadUpdatesAsync(string clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials,
+            Uri catalogLocation, Dictionary<string, object> extendedParameters)
         {
             return Run(clientRequestID, "Download", () => new DownloadOperation(appinfo, updateComponents, proxyCredentials, extendedParameters), false);
         }
 
-        public static Task ApplyUpdatesAsync(String clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials,
-            Uri catalogLocation, Dictionary<String, object> extendedParameters)
+        public static Task ApplyUpdatesAsync(string clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, ProxyInfo proxyCredentials,
+            Uri catalogLocation, Dictionary<string, object> extendedParameters)
         {
             return Run(clientRequestID, "Apply", () => new ApplyUpdateOperation(appinfo, updateComponents, GlobalPluginManager, false, proxyCredentials, catalogLocation,
                 extendedParameters, true), false);
         }
 
-        public static Task<DateTime> GetLastCheckForUpdate(String clientRequestID, ApplicationInfo appinfo)
+        public static Task<DateTime> GetLastCheckForUpdate(string clientRequestID, ApplicationInfo appinfo)
         {
             EnsureStarted();
             return Task.FromResult((DateTime)ServiceCfg.LastCheckTimestamp);
         }
 
-        public static Task<List<String>> GetInstalledComponentList(String clientRequestID, ApplicationInfo appinfo)
+        public static Task<List<string>> GetInstalledComponentList(string clientRequestID, ApplicationInfo appinfo)
         {
             EnsureStarted();
             return Task.FromResult(IgnoreList.GetInstalledReleaseIds());
         }
 
-        public static Task CancelCurrentOperation(String clientRequestID, ApplicationInfo appinfo)
+        public static Task CancelCurrentOperation(string clientRequestID, ApplicationInfo appinfo)
         {
             lock (_Lock)
             {
-                _Logger.Info(String.Format("[{0}] Cancel requested for [{1}]", clientRequestID, _RunningOperationName));
+                _Logger.Info(string.Format("[{0}] Cancel requested for [{1}]", clientRequestID, _RunningOperationName));
                 _Cancellation?.Cancel();
             }
             return Task.CompletedTask;
@@ -125,30 +125,30 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         /// <summary>
         /// Records the application's component, update action and callback where the service's self-update check reads them.
         /// </summary>
-        public static Task<bool> RegisterForSelfUpdate(String clientRequestID, ApplicationInfo appinfo, SelfUpdateClient client)
+        public static Task<bool> RegisterForSelfUpdate(string clientRequestID, ApplicationInfo appinfo, SelfUpdateClient client)
         {
             EnsureStarted();
-            if (appinfo == null || String.IsNullOrWhiteSpace(client?.ComponentId))
+            if (appinfo == null || string.IsNullOrWhiteSpace(client?.ComponentId))
                 return Task.FromResult(false);
 
             var key = ServiceCfg.UpdateRegistry.GetRegistryFullPath() + @"\" + (appinfo.Identifier ?? appinfo.Name);
             Registry.SetValue(key + @"\" + ServiceCfg.UpdateRegistry.COMPONENT_ID, client.ComponentId, Microsoft.Win32.RegistryValueKind.String);
             Registry.SetValue(key + @"\" + ServiceCfg.UpdateRegistry.UPDATE_ACTION, (int)client.UpdateAction, Microsoft.Win32.RegistryValueKind.DWord);
-            Registry.SetValue(key + @"\" + ServiceCfg.UpdateRegistry.UPDATE_CALLBACK, client.CallbackPath ?? String.Empty, Microsoft.Win32.RegistryValueKind.String);
-            _Logger.Info(String.Format("[{0}] '{1}' registered component {2} for {3}", clientRequestID, appinfo.Name, client.ComponentId, client.UpdateAction));
+            Registry.SetValue(key + @"\" + ServiceCfg.UpdateRegistry.UPDATE_CALLBACK, client.CallbackPath ?? string.Empty, Microsoft.Win32.RegistryValueKind.String);
+            _Logger.Info(string.Format("[{0}] '{1}' registered component {2} for {3}", clientRequestID, appinfo.Name, client.ComponentId, client.UpdateAction));
             return Task.FromResult(true);
         }
 
         /// <summary>
         /// Removes the registrations of <paramref name="componentId"/>; false when there were none.
         /// </summary>
-        public static Task<bool> UnRegisterForSelfUpdate(String clientRequestID, ApplicationInfo appinfo, String componentId)
+        public static Task<bool> UnRegisterForSelfUpdate(string clientRequestID, ApplicationInfo appinfo, string componentId)
         {
             EnsureStarted();
             var removed = false;
             foreach (var key in Registry.EnumerateKeys(ServiceCfg.UpdateRegistry.GetRegistryFullPath()))
             {
-                if (Registry.GetValue(key + @"\" + ServiceCfg.UpdateRegistry.COMPONENT_ID, null) as String != componentId)
+                if (Registry.GetValue(key + @"\" + ServiceCfg.UpdateRegistry.COMPONENT_ID, null) as string != componentId)
                     continue;
 
                 foreach (var value in new[] { ServiceCfg.UpdateRegistry.COMPONENT_ID, ServiceCfg.UpdateRegistry.UPDATE_ACTION, ServiceCfg.UpdateRegistry.UPDATE_CALLBACK })
@@ -160,17 +160,17 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             return Task.FromResult(removed);
         }
 
-        private static String ServiceState => StateMonitorFactory.GetInstance().CurrentServiceState.ToString();
+        private static string ServiceState => StateMonitorFactory.GetInstance().CurrentServiceState.ToString();
 
-        private static bool Precheck(String clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, bool needsUpdates)
+        private static bool Precheck(string clientRequestID, ApplicationInfo appinfo, List<TorritixUpdatePackageInfo> updateComponents, bool needsUpdates)
         {
-            String error;
+            string error;
             lock (_Lock)
             {
-                error = String.IsNullOrWhiteSpace(clientRequestID) ? "A client request id is required"
+                error = string.IsNullOrWhiteSpace(clientRequestID) ? "A client request id is required"
                     : appinfo == null ? "The application info is required"
                     : needsUpdates && !(updateComponents?.Count > 0) ? "No updates were requested"
-                    : _RunningOperation != null ? String.Format("The service is busy with [{0}]", _RunningOperationName)
+                    : _RunningOperation != null ? string.Format("The service is busy with [{0}]", _RunningOperationName)
                     : null;
             }
             if (error == null)
@@ -180,9 +180,9 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             return false;
         }
 
-        private static void RaiseError(String clientRequestID, String error)
+        private static void RaiseError(string clientRequestID, string error)
         {
-            _Logger.Warn(String.Format("[{0}] Refused: {1}", clientRequestID, error));
+            _Logger.Warn(string.Format("[{0}] Refused: {1}", clientRequestID, error));
             RaiseProgressChangedEventProxy?.Invoke(null, new OperationProgressChangedEventArgs
             {
                 ClientRequestID = clientRequestID,
@@ -192,7 +192,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             });
         }
 
-        private static Task Run(String clientRequestID, String name, Func<Operation> createOperation, bool watchCatalog)
+        private static Task Run(string clientRequestID, string name, Func<Operation> createOperation, bool watchCatalog)
         {
             Operation operation;
             CancellationToken token;
@@ -200,7 +200,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             {
                 if (_RunningOperation != null)
                 {
-                    RaiseError(clientRequestID, String.Format("The service is busy with [{0}]", _RunningOperationName));
+                    RaiseError(clientRequestID, string.Format("The service is busy with [{0}]", _RunningOperationName));
                     return Task.CompletedTask;
                 }
                 operation = createOperation();
@@ -220,14 +220,14 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             return Task.Run(() =>
             {
                 OperationResult result = null;
-                String error = null;
+                string error = null;
                 try
                 {
                     result = operation.Run(token);
                 }
                 catch (Exception ex)
                 {
-                    _Logger.Error(String.Format("[{0}] {1} failed", clientRequestID, name), ex);
+                    _Logger.Error(string.Format("[{0}] {1} failed", clientRequestID, name), ex);
                     error = ex.Message;
                 }
                 finally

@@ -23,8 +23,8 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public class ApplicabilityCacheData
     {
-        public String CatalogChecksum { get; }
-        public String CatalogSource { get; }
+        public string CatalogChecksum { get; }
+        public string CatalogSource { get; }
         public List<TorritixUpdatePackageInfo> TorritixUpdatePackageInfoList { get; }
         public List<TorritixUpdatePackageInfo> UpToDateTorritixUpdatePackageInfoList { get; }
         public List<TorritixUpdatePackageInfo> FailedTorritixUpdatePackageInfoList { get; }
@@ -32,9 +32,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public PluginManager LocalPluginManager { get; }
         public Dictionary<Guid, ComponentRequestInfo> ComponentRequestInfoDictionary { get; }
         public bool IsBKCCompliant { get; }
-        public String NumberOfDays { get; }
+        public string NumberOfDays { get; }
 
-        public ApplicabilityCacheData(String catalogChecksum, String catalogLocation, String numberOfDays, bool isBkcCompliant,
+        public ApplicabilityCacheData(string catalogChecksum, string catalogLocation, string numberOfDays, bool isBkcCompliant,
             List<TorritixUpdatePackageInfo> updates = null, PluginManager localPluginManager = null, Dictionary<Guid, ComponentRequestInfo> pluginRequestInfo = null,
             List<TorritixUpdatePackageInfo> upToDateUpdates = null, List<TorritixUpdatePackageInfo> failedUpdates = null, List<IsvDevice> isv = null)
         {
@@ -65,7 +65,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         private readonly object _Lock = new object();
         private ApplicabilityCacheData _Data;
-        private String _CacheKey;
+        private string _CacheKey;
         private DateTime _Stored;
 
         public bool IsEmpty
@@ -73,17 +73,17 @@ namespace Torritix.Obviria.Update.Operations.Domain
             get { lock (_Lock) return _Data == null; }
         }
 
-        public bool IsEmptyExpiredOrDirty(ApplicabilityCacheConfig config, CatalogInfo catalogInfo, String numberOfDays)
+        public bool IsEmptyExpiredOrDirty(ApplicabilityCacheConfig config, CatalogInfo catalogInfo, string numberOfDays)
         {
             lock (_Lock)
             {
-                String reason = _Data == null ? "empty"
+                string reason = _Data == null ? "empty"
                     : DateTime.UtcNow - _Stored > Lifetime ? "expired"
                     : _Data.CatalogChecksum != catalogInfo?.CatalogFileHash ? "catalog changed"
                     : _CacheKey != config?.LegacyDcuConfig?.CacheKey ? "check changed"
                     : _Data.NumberOfDays != numberOfDays ? "day window changed"
                     : null;
-                _Logger.Info(String.Format("Applicability cache: {0}", reason ?? "valid"));
+                _Logger.Info(string.Format("Applicability cache: {0}", reason ?? "valid"));
                 return reason != null;
             }
         }

@@ -10,7 +10,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public static class ApplicabilityConfig
     {
-        public static LegacyDcuConfig GetPdkUpdateConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        public static LegacyDcuConfig GetPdkUpdateConfig(string applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
         {
             return Create(ClientCatalogType.Pdk, applicationId, parameters, parameters.BaseLocationUri);
         }
@@ -18,16 +18,16 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// The prescribed updates of the PDK catalog; without a catalog given, that of this system from the index.
         /// </summary>
-        public static LegacyDcuConfig GetMandatoryUpdatesConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        public static LegacyDcuConfig GetMandatoryUpdatesConfig(string applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
         {
             var config = Create(ClientCatalogType.Pdk, applicationId, parameters, parameters.BaseLocationUri);
             config.PrescribedOnly = true;
             config.Catalog = config.Catalog ?? CatalogDomain.GetSystemCatalogInfo(parameters.Results ?? ExtendedApplicableUpdatesData.CreateEmptyExtendedApplicableUpdatesData(),
-                applicationId, proxy, CancellationToken.None, String.Empty, InventoryDomain.IsDefaultSourceLocation, InventoryDomain.GetSystemId(), out _);
+                applicationId, proxy, CancellationToken.None, string.Empty, InventoryDomain.IsDefaultSourceLocation, InventoryDomain.GetSystemId(), out _);
             return config;
         }
 
-        public static LegacyDcuConfig GetIsvUpdateConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        public static LegacyDcuConfig GetIsvUpdateConfig(string applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
         {
             return Create(ClientCatalogType.Isv, applicationId, parameters, parameters.IsvBaseLocationUri ?? parameters.BaseLocationUri);
         }
@@ -35,17 +35,17 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// What a cached PDK outcome depends on.
         /// </summary>
-        public static LegacyDcuConfig GetCachingRelatedPdkUpdateConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        public static LegacyDcuConfig GetCachingRelatedPdkUpdateConfig(string applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
         {
             return Create(ClientCatalogType.Pdk, applicationId, parameters, null);
         }
 
-        public static LegacyDcuConfig GetCachingRelatedIsvUpdateConfig(String applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
+        public static LegacyDcuConfig GetCachingRelatedIsvUpdateConfig(string applicationId, ProxyInfo proxy, LegacyDcuConfigParameters parameters)
         {
             return Create(ClientCatalogType.Isv, applicationId, parameters, null);
         }
 
-        private static LegacyDcuConfig Create(ClientCatalogType catalogType, String applicationId, LegacyDcuConfigParameters parameters, Uri baseLocationUri)
+        private static LegacyDcuConfig Create(ClientCatalogType catalogType, string applicationId, LegacyDcuConfigParameters parameters, Uri baseLocationUri)
         {
             return new LegacyDcuConfig
             {

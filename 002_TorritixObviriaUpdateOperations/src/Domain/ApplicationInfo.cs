@@ -7,11 +7,11 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public class ApplicationInfo
     {
-        public String Name { get; set; }
+        public string Name { get; set; }
 
-        public String Identifier { get; set; }
+        public string Identifier { get; set; }
 
-        public String Version { get; set; }
+        public string Version { get; set; }
 
         /// <summary>
         /// The client's telemetry consent; null leaves the decision to the service setting.

@@ -20,8 +20,8 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public static class CatalogDomain
     {
-        public const String INDEX_CATALOG_PATH = "catalog/CatalogIndexPC.xml";
-        public const String ISV_CATALOG_PATH = "catalog/CatalogISV.xml";
+        public const string INDEX_CATALOG_PATH = "catalog/CatalogIndexPC.xml";
+        public const string ISV_CATALOG_PATH = "catalog/CatalogISV.xml";
 
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(CatalogDomain));
 
@@ -30,7 +30,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// </summary>
         public static bool isBkcCompliant { get; private set; }
 
-        private static String CatalogDirectory => Path.Combine(FilePathUtility.UpdateServiceFullPath, "Catalogs");
+        private static string CatalogDirectory => Path.Combine(FilePathUtility.UpdateServiceFullPath, "Catalogs");
 
         /// <summary>
         /// The download server's root.
@@ -41,11 +41,11 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// The catalog for <paramref name="systemId"/>, null when none fits (the results then say why);
         /// <paramref name="manifestUsedByIC"/> is the catalog entry that names the inventory collector.
         /// </summary>
-        public static CatalogInfo GetSystemCatalogInfo(ExtendedApplicableUpdatesData results, String applicationName, ProxyInfo proxy, CancellationToken cancellationToken,
-            String catalogLocation, bool isDefaultSourceLocation, String systemId, out PdkCatalog manifestUsedByIC)
+        public static CatalogInfo GetSystemCatalogInfo(ExtendedApplicableUpdatesData results, string applicationName, ProxyInfo proxy, CancellationToken cancellationToken,
+            string catalogLocation, bool isDefaultSourceLocation, string systemId, out PdkCatalog manifestUsedByIC)
         {
             manifestUsedByIC = null;
-            var customCatalogs = String.IsNullOrEmpty(catalogLocation) ? ((String[])Settings.General.CustomCatalogPaths ?? new String[0]) : new[] { catalogLocation };
+            var customCatalogs = string.IsNullOrEmpty(catalogLocation) ? ((string[])Settings.General.CustomCatalogPaths ?? new string[0]) : new[] { catalogLocation };
             foreach (var location in customCatalogs)
             {
                 var local = Download(results, ToUri(location), proxy, cancellationToken);
@@ -55,7 +55,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
                 if (manifest.SystemIds.Contains(systemId, StringComparer.OrdinalIgnoreCase))
                 {
-                    _Logger.Info(String.Format("Custom catalog '{0}' supports system {1}", location, systemId));
+                    _Logger.Info(string.Format("Custom catalog '{0}' supports system {1}", location, systemId));
                     isBkcCompliant = false;
                     manifestUsedByIC = ManifestToPdkCatalog(null, manifest, location);
                     return new CatalogInfo(location, local, manifest);
@@ -63,7 +63,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 Unsupported(results, location, systemId);
             }
 
-            if (!String.IsNullOrEmpty(catalogLocation) || !isDefaultSourceLocation)
+            if (!string.IsNullOrEmpty(catalogLocation) || !isDefaultSourceLocation)
                 return null;
 
             var index = GetIndexCatalog(results, applicationName, proxy, cancellationToken);
@@ -85,12 +85,12 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// Downloads the vendor's index catalog; null (with the download flag set) when it cannot be had.
         /// </summary>
-        public static String GetIndexCatalog(ExtendedApplicableUpdatesData results, String applicationName, ProxyInfo proxy, CancellationToken cancellationToken)
+        public static string GetIndexCatalog(ExtendedApplicableUpdatesData results, string applicationName, ProxyInfo proxy, CancellationToken cancellationToken)
         {
             return Download(results, new Uri(BaseDownloadUri, INDEX_CATALOG_PATH), proxy, cancellationToken);
         }
 
-        public static String Downloadcatalog(ExtendedApplicableUpdatesData results)
+        public static string Downloadcatalog(ExtendedApplicableUpdatesData results)
         {
             return GetIndexCatalog(results, null, null, CancellationToken.None);
         }
@@ -98,8 +98,8 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// The index catalog's entry for <paramref name="systemId"/>; null, with the failed catalog recorded, when it has none.
         /// </summary>
-        public static PdkCatalog GetCatalogInformationFromIndexCatalog(ExtendedApplicableUpdatesData results, String indexCatalogPath, String applicationName,
-            CancellationToken cancellationToken, String systemId)
+        public static PdkCatalog GetCatalogInformationFromIndexCatalog(ExtendedApplicableUpdatesData results, string indexCatalogPath, string applicationName,
+            CancellationToken cancellationToken, string systemId)
         {
             XElement root;
             try
@@ -108,13 +108,13 @@ namespace Torritix.Obviria.Update.Operations.Domain
             }
             catch (XmlException ex)
             {
-                _Logger.Error(String.Format("Index catalog '{0}' cannot be read: {1}", indexCatalogPath, ex.Message));
+                _Logger.Error(string.Format("Index catalog '{0}' cannot be read: {1}", indexCatalogPath, ex.Message));
                 results.SetScanAuxiliaryFlags(ExtendedApplicableUpdatesData.AuxiliaryScanCodes.ScanFailedBadCatalog);
                 return null;
             }
 
             var group = root?.Elements("GroupManifest").FirstOrDefault(entry =>
-                entry.Elements("SystemId").Any(id => String.Equals(id.Value.Trim(), systemId, StringComparison.OrdinalIgnoreCase)));
+                entry.Elements("SystemId").Any(id => string.Equals(id.Value.Trim(), systemId, StringComparison.OrdinalIgnoreCase)));
             if (group == null)
             {
                 Unsupported(results, indexCatalogPath, systemId);
@@ -124,12 +124,12 @@ namespace Torritix.Obviria.Update.Operations.Domain
             isBkcCompliant = (bool?)group.Attribute("bkc") ?? false;
             return new PdkCatalog
             {
-                Path = (String)group.Attribute("path"),
-                BaseLocation = (String)root.Attribute("baseLocation") ?? RemoteFile.baseDownloadLocation,
-                BaseLocationProtocols = (String)root.Attribute("baseLocationAccessProtocols"),
-                Version = Version.TryParse((String)root.Attribute("version"), out var version) ? version : new Version(0, 0),
-                ICManifestSourceURL = (String)group.Attribute("icManifest"),
-                ICCabSourceURL = (String)group.Attribute("icCab"),
+                Path = (string)group.Attribute("path"),
+                BaseLocation = (string)root.Attribute("baseLocation") ?? RemoteFile.baseDownloadLocation,
+                BaseLocationProtocols = (string)root.Attribute("baseLocationAccessProtocols"),
+                Version = Version.TryParse((string)root.Attribute("version"), out var version) ? version : new Version(0, 0),
+                ICManifestSourceURL = (string)group.Attribute("icManifest"),
+                ICCabSourceURL = (string)group.Attribute("icCab"),
                 IsBkcCompliant = isBkcCompliant,
             };
         }
@@ -146,9 +146,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// An absolute base location as it is, or a host path reached by the first of the protocols (https when none); null when there is none.
         /// </summary>
-        public static Uri MakeBaseLocationUri(String baseLocation, String protocols)
+        public static Uri MakeBaseLocationUri(string baseLocation, string protocols)
         {
-            if (String.IsNullOrWhiteSpace(baseLocation))
+            if (string.IsNullOrWhiteSpace(baseLocation))
                 return null;
             if (baseLocation.Contains("://"))
                 return new Uri(baseLocation.TrimEnd('/') + "/");
@@ -160,7 +160,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// The catalog entry of a loaded catalog, with the inventory collector of <paramref name="indexEntry"/> when there is one, else its own.
         /// </summary>
-        public static PdkCatalog ManifestToPdkCatalog(PdkCatalog indexEntry, DupCatalogManifest manifest, String path)
+        public static PdkCatalog ManifestToPdkCatalog(PdkCatalog indexEntry, DupCatalogManifest manifest, string path)
         {
             return new PdkCatalog
             {
@@ -182,28 +182,28 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// Downloads the ISV catalog; null when it cannot be had.
         /// </summary>
-        public static String GetIsvCatalog(String applicationName, ProxyInfo proxy, CancellationToken cancellationToken)
+        public static string GetIsvCatalog(string applicationName, ProxyInfo proxy, CancellationToken cancellationToken)
         {
             return Download(ExtendedApplicableUpdatesData.CreateEmptyExtendedApplicableUpdatesData(), IsvCatalogCabUri(), proxy, cancellationToken);
         }
 
-        private static Uri ToUri(String location)
+        private static Uri ToUri(string location)
         {
             return Uri.TryCreate(location, UriKind.Absolute, out var uri) ? uri : new Uri(Path.GetFullPath(location));
         }
 
-        private static String Download(ExtendedApplicableUpdatesData results, Uri source, ProxyInfo proxy, CancellationToken cancellationToken)
+        private static string Download(ExtendedApplicableUpdatesData results, Uri source, ProxyInfo proxy, CancellationToken cancellationToken)
         {
             var local = Path.Combine(CatalogDirectory, Path.GetFileName(source.LocalPath));
             if (RemoteFile.Download(null, source, local, proxy, cancellationToken, false, null, true))
                 return local;
 
-            _Logger.Error(String.Format("Catalog '{0}' could not be downloaded", source));
+            _Logger.Error(string.Format("Catalog '{0}' could not be downloaded", source));
             results.SetScanAuxiliaryFlags(ExtendedApplicableUpdatesData.AuxiliaryScanCodes.ScanFailedCatalogDownload);
             return null;
         }
 
-        private static DupCatalogManifest Load(ExtendedApplicableUpdatesData results, String local, String baseLocation, ClientCatalogType type)
+        private static DupCatalogManifest Load(ExtendedApplicableUpdatesData results, string local, string baseLocation, ClientCatalogType type)
         {
             try
             {
@@ -213,15 +213,15 @@ namespace Torritix.Obviria.Update.Operations.Domain
             }
             catch (XmlException ex)
             {
-                _Logger.Error(String.Format("Catalog '{0}' cannot be read: {1}", local, ex.Message));
+                _Logger.Error(string.Format("Catalog '{0}' cannot be read: {1}", local, ex.Message));
             }
             results.SetScanAuxiliaryFlags(ExtendedApplicableUpdatesData.AuxiliaryScanCodes.ScanFailedBadCatalog);
             return null;
         }
 
-        private static void Unsupported(ExtendedApplicableUpdatesData results, String location, String systemId)
+        private static void Unsupported(ExtendedApplicableUpdatesData results, string location, string systemId)
         {
-            _Logger.Warn(String.Format("Catalog '{0}' does not support system {1}", location, systemId));
+            _Logger.Warn(string.Format("Catalog '{0}' does not support system {1}", location, systemId));
             results.SetScanAuxiliaryFlags(ExtendedApplicableUpdatesData.AuxiliaryScanCodes.ScanFailedUnsupportedSystemId);
             results.AddFailedCatalog(new SupportedCatalogInformation { Location = location, Reason = "System ID " + systemId + " is not supported" });
         }

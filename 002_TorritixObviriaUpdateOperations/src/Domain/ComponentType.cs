@@ -16,23 +16,23 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public static readonly ComponentType Application = new ComponentType("Application");
         public static readonly ComponentType Utility = new ComponentType("Utility");
 
-        public String Name { get; }
+        public string Name { get; }
 
         /// <summary>
         /// The component type of a catalog's name for it.
         /// </summary>
-        public static ComponentType FromName(String name)
+        public static ComponentType FromName(string name)
         {
             return new[] { Driver, Bios, Firmware, Application, Utility }.FirstOrDefault(type => type == new ComponentType(name)) ?? new ComponentType(name);
         }
 
         [JsonConstructor]
-        private ComponentType(String name)
+        private ComponentType(string name)
         {
             Name = name;
         }
 
-        public bool Equals(ComponentType other) => other != null && String.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase);
+        public bool Equals(ComponentType other) => other != null && string.Equals(Name, other.Name, StringComparison.OrdinalIgnoreCase);
 
         public override bool Equals(object obj) => Equals(obj as ComponentType);
 
@@ -42,7 +42,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         public static bool operator !=(ComponentType left, ComponentType right) => !(left == right);
 
-        public override String ToString() => Name;
+        public override string ToString() => Name;
     }
 
     /// <summary>
@@ -52,15 +52,15 @@ namespace Torritix.Obviria.Update.Operations.Domain
     {
         public static readonly Category Application = new Category("Application");
 
-        public String Name { get; }
+        public string Name { get; }
 
         [JsonConstructor]
-        public Category(String name)
+        public Category(string name)
         {
             Name = name;
         }
 
-        public override String ToString() => Name;
+        public override string ToString() => Name;
     }
 
     /// <summary>
@@ -68,8 +68,8 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public sealed class DependencyInfo
     {
-        public List<String> Requires { get; set; } = new List<String>();
+        public List<string> Requires { get; set; } = new List<string>();
 
-        public List<String> RequiredBy { get; set; } = new List<String>();
+        public List<string> RequiredBy { get; set; } = new List<string>();
     }
 }

@@ -56,9 +56,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
             scanStateCorruptValues,
         }
 
-        private readonly List<String> _UpToDateUpdates = new List<String>();
-        private readonly List<String> _FailedUpdates = new List<String>();
-        private readonly List<String> _DiagnosticMessages = new List<String>();
+        private readonly List<string> _UpToDateUpdates = new List<string>();
+        private readonly List<string> _FailedUpdates = new List<string>();
+        private readonly List<string> _DiagnosticMessages = new List<string>();
         private readonly List<SupportedCatalogInformation> _FailedCatalogs = new List<SupportedCatalogInformation>();
         private ScanReturnCodes _ReturnCode = ScanReturnCodes.ScanFailed;
         private AuxiliaryScanCodes _AuxiliaryFlags;
@@ -70,8 +70,6 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public ExtendedAuxiliaryScanCodes ExtendedAuxiliaryErrorCode { get; private set; }
 
         public bool IsBkcCompliant { get; private set; }
-
-        public IReadOnlyList<String> DiagnosticMessages => _DiagnosticMessages;
 
         public static ExtendedApplicableUpdatesData CreateEmptyExtendedApplicableUpdatesData()
         {
@@ -108,16 +106,16 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// The up-to-date packages, each as JSON.
         /// </summary>
-        public List<String> GetUpToDateTorritixUpdatePackageInfoList() => _UpToDateUpdates;
+        public List<string> GetUpToDateTorritixUpdatePackageInfoList() => _UpToDateUpdates;
 
         public void AddFailedTorritixUpdatePackageInfo(TorritixUpdatePackageInfo package) => _FailedUpdates.Add(JsonConvert.SerializeObject(package));
 
         /// <summary>
         /// The packages whose applicability could not be decided, each as JSON.
         /// </summary>
-        public List<String> GetFailedTorritixUpdatePackageInfoList() => _FailedUpdates;
+        public List<string> GetFailedTorritixUpdatePackageInfoList() => _FailedUpdates;
 
-        public void AddDiagnosticMessage(String message) => _DiagnosticMessages.Add(message);
+        public void AddDiagnosticMessage(string message) => _DiagnosticMessages.Add(message);
 
         public void AddFailedCatalog(SupportedCatalogInformation catalog) => _FailedCatalogs.Add(catalog);
 

@@ -21,27 +21,27 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public static class InventoryCollector
     {
-        public const String EXECUTABLE_NAME = "InvColPC.exe";
+        public const string EXECUTABLE_NAME = "InvColPC.exe";
 
         /// <summary>
         /// Remediation options of the current scan; set, the scan is not answered from or kept in the cache.
         /// </summary>
-        public static String RemediationParameters { get; set; }
+        public static string RemediationParameters { get; set; }
 
         /// <summary>
         /// A component id the current scan is limited to; set, the scan is not answered from or kept in the cache.
         /// </summary>
-        public static String ComponentIdParameter { get; set; }
+        public static string ComponentIdParameter { get; set; }
 
-        public static String Directory => Path.Combine(FilePathUtility.UpdateServiceFullPath, InventoryDomainManifest.SanitizeRelativePaths(ServiceCfg.ICRootDir));
+        public static string Directory => Path.Combine(FilePathUtility.UpdateServiceFullPath, InventoryDomainManifest.SanitizeRelativePaths(ServiceCfg.ICRootDir));
 
-        public static String ExecutablePathName => Path.Combine(Directory, EXECUTABLE_NAME);
+        public static string ExecutablePathName => Path.Combine(Directory, EXECUTABLE_NAME);
 
-        public static String GetNewInventoryDirectory() => Path.Combine(FilePathUtility.UpdateServiceFullPath, "Inventory");
+        public static string GetNewInventoryDirectory() => Path.Combine(FilePathUtility.UpdateServiceFullPath, "Inventory");
 
-        public static bool IsRemediationParametersSet() => !String.IsNullOrEmpty(RemediationParameters);
+        public static bool IsRemediationParametersSet() => !string.IsNullOrEmpty(RemediationParameters);
 
-        public static bool IsComponentIdParameterSet() => !String.IsNullOrEmpty(ComponentIdParameter);
+        public static bool IsComponentIdParameterSet() => !string.IsNullOrEmpty(ComponentIdParameter);
     }
 
     /// <summary>
@@ -49,7 +49,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public class InventoryDomain
     {
-        private const String INVENTORY_PATTERN = "inventory-*.xml";
+        private const string INVENTORY_PATTERN = "inventory-*.xml";
 
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(InventoryDomain));
 
@@ -60,14 +60,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         public static bool IsDefaultSourceLocation => IsDefaultSourceLocationFromApi ?? (bool)Settings.General.DefaultSourceLocation;
 
-        public static String GetSystemId() => WmiQuery.GetSystemDetailsWmi().SystemId;
+        public static string GetSystemId() => WmiQuery.GetSystemDetailsWmi().SystemId;
 
-        public bool ICExist(String executablePath) => File.Exists(executablePath);
+        public bool ICExist(string executablePath) => File.Exists(executablePath);
 
         /// <summary>
         /// Runs the inventory collector (fetching it first when it is missing) and returns the inventory it wrote; null when it could not run.
         /// </summary>
-        public static String GetLatestInventoryXmlFile(String applicationId, CancellationToken cancellationToken, Action<float> progress, ProxyInfo proxy, PdkCatalog catalog)
+        public static string GetLatestInventoryXmlFile(string applicationId, CancellationToken cancellationToken, Action<float> progress, ProxyInfo proxy, PdkCatalog catalog)
         {
             if (!File.Exists(InventoryCollector.ExecutablePathName) && catalog != null)
                 FallbackToOlderICWorkflow(applicationId, proxy, cancellationToken, catalog);
@@ -77,9 +77,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 return null;
             }
 
-            var output = Path.Combine(InventoryCollector.GetNewInventoryDirectory(), String.Format("inventory-{0:yyyyMMddHHmmssfff}.xml", DateTime.Now));
+            var output = Path.Combine(InventoryCollector.GetNewInventoryDirectory(), string.Format("inventory-{0:yyyyMMddHHmmssfff}.xml", DateTime.Now));
             System.IO.Directory.CreateDirectory(Path.GetDirectoryName(output));
-            using (var process = Process.Start(new ProcessStartInfo(InventoryCollector.ExecutablePathName, String.Format("/o=\"{0}\"", output)) { UseShellExecute = false, CreateNoWindow = true }))
+            using (var process = Process.Start(new ProcessStartInfo(InventoryCollector.ExecutablePathName, string.Format("/o=\"{0}\"", output)) { UseShellExecute = false, CreateNoWindow = true }))
             {
                 while (!process.WaitForExit(200))
                 {
@@ -90,7 +90,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
                     }
                 }
                 progress?.Invoke(1.0f);
-                _Logger.Info(String.Format("[{0}] Inventory collector exited with {1}", applicationId, process.ExitCode));
+                _Logger.Info(string.Format("[{0}] Inventory collector exited with {1}", applicationId, process.ExitCode));
                 return process.ExitCode == 0 && File.Exists(output) ? output : null;
             }
         }
@@ -104,7 +104,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
             return latest == null ? null : Inventory.Load(latest);
         }
 
-        public static Inventory GetInventory(String applicationId, CancellationToken cancellationToken, Action<float> progress, PdkCatalog catalog)
+        public static Inventory GetInventory(string applicationId, CancellationToken cancellationToken, Action<float> progress, PdkCatalog catalog)
         {
             var file = GetLatestInventoryXmlFile(applicationId, cancellationToken, progress, null, catalog);
             return file == null ? null : Inventory.Load(file);
@@ -127,9 +127,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// Downloads the inventory collector's cabinet named by the catalog and unpacks it into the collector's folder.
         /// </summary>
-        public static void FallbackToOlderICWorkflow(String applicationId, ProxyInfo proxy, CancellationToken cancellationToken, PdkCatalog catalog)
+        public static void FallbackToOlderICWorkflow(string applicationId, ProxyInfo proxy, CancellationToken cancellationToken, PdkCatalog catalog)
         {
-            if (String.IsNullOrEmpty(catalog?.ICCabSourceURL) || catalog.BaseLocationUri == null)
+            if (string.IsNullOrEmpty(catalog?.ICCabSourceURL) || catalog.BaseLocationUri == null)
             {
                 _Logger.Warn("The catalog names no inventory collector");
                 return;
@@ -145,10 +145,10 @@ namespace Torritix.Obviria.Update.Operations.Domain
             Updates.TryDeleteFile(cab);
         }
 
-        private static IEnumerable<String> LatestInventoryFiles()
+        private static IEnumerable<string> LatestInventoryFiles()
         {
             var directory = InventoryCollector.GetNewInventoryDirectory();
-            return System.IO.Directory.Exists(directory) ? System.IO.Directory.GetFiles(directory, INVENTORY_PATTERN).OrderByDescending(file => file) : Enumerable.Empty<String>();
+            return System.IO.Directory.Exists(directory) ? System.IO.Directory.GetFiles(directory, INVENTORY_PATTERN).OrderByDescending(file => file) : Enumerable.Empty<string>();
         }
     }
 
@@ -166,7 +166,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         public long DownloadSize { get; set; }
 
-        public String Message { get; set; }
+        public string Message { get; set; }
     }
 
     /// <summary>
@@ -183,13 +183,13 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// A relative path with no root and no parent steps.
         /// </summary>
-        public static String SanitizeRelativePaths(String path)
+        public static string SanitizeRelativePaths(string path)
         {
-            return String.Join(Path.DirectorySeparatorChar.ToString(),
-                (path ?? String.Empty).Split('\\', '/').Where(part => part.Length > 0 && part != "." && part != ".." && !part.EndsWith(":")));
+            return string.Join(Path.DirectorySeparatorChar.ToString(),
+                (path ?? string.Empty).Split('\\', '/').Where(part => part.Length > 0 && part != "." && part != ".." && !part.EndsWith(":")));
         }
 
-        public static ICOperationInfo UpdateInventoryCollectorFromCatalogManifest(String applicationId, ProxyInfo proxy, CancellationToken cancellationToken, PdkCatalog catalog)
+        public static ICOperationInfo UpdateInventoryCollectorFromCatalogManifest(string applicationId, ProxyInfo proxy, CancellationToken cancellationToken, PdkCatalog catalog)
         {
             var temp = Path.Combine(FilePathUtility.TempPath, SanitizeRelativePaths(ServiceCfg.ICRootDir));
             var manifestPath = Path.Combine(temp, "manifest.xml");
@@ -200,14 +200,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
             long size = 0;
             foreach (var file in XDocument.Load(manifestPath).Root.Elements("File"))
             {
-                var relative = SanitizeRelativePaths((String)file.Attribute("path"));
+                var relative = SanitizeRelativePaths((string)file.Attribute("path"));
                 var target = Path.Combine(InventoryCollector.Directory, relative);
-                var sha256 = (String)file.Attribute("sha256");
+                var sha256 = (string)file.Attribute("sha256");
                 if (File.Exists(target) && VerificationProvider.VerifyHash(target, sha256, "SHA256"))
                     continue;
 
                 var download = Path.Combine(temp, relative);
-                if (!RemoteFile.Download(applicationId, new Uri(manifestUri, (String)file.Attribute("path")), download, proxy, cancellationToken))
+                if (!RemoteFile.Download(applicationId, new Uri(manifestUri, (string)file.Attribute("path")), download, proxy, cancellationToken))
                     return new ICOperationInfo { ReturnCode = ReturnCode.DownloadFailed, DownloadSize = size, Message = relative + " could not be downloaded" };
                 if (!VerificationProvider.VerifyHash(download, sha256, "SHA256"))
                     return new ICOperationInfo { ReturnCode = ReturnCode.VerificationFailed, DownloadSize = size, Message = relative + " has a wrong hash" };
@@ -216,7 +216,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(target));
                 File.Copy(download, target, true);
             }
-            _Logger.Info(String.Format("Inventory collector manifest applied, {0} bytes downloaded", size));
+            _Logger.Info(string.Format("Inventory collector manifest applied, {0} bytes downloaded", size));
             return new ICOperationInfo { ReturnCode = size > 0 ? ReturnCode.Succeeded : ReturnCode.UpToDate, DownloadSize = size, Message = "OK" };
         }
     }

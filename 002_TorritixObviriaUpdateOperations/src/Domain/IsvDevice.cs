@@ -7,17 +7,17 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public class IsvDevice : IEquatable<IsvDevice>
     {
-        public String ComponentId { get; set; }
+        public string ComponentId { get; set; }
 
-        public String Name { get; set; }
+        public string Name { get; set; }
 
-        public String VendorVersion { get; set; }
+        public string VendorVersion { get; set; }
 
         public Uri DownloadUri { get; set; }
 
         public bool Equals(IsvDevice other) => other != null
-            && String.Equals(ComponentId, other.ComponentId, StringComparison.OrdinalIgnoreCase)
-            && String.Equals(VendorVersion, other.VendorVersion, StringComparison.OrdinalIgnoreCase);
+            && string.Equals(ComponentId, other.ComponentId, StringComparison.OrdinalIgnoreCase)
+            && string.Equals(VendorVersion, other.VendorVersion, StringComparison.OrdinalIgnoreCase);
 
         public override bool Equals(object obj) => Equals(obj as IsvDevice);
 
@@ -31,9 +31,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
     {
         public Uri Address { get; set; }
 
-        public String UserName { get; set; }
+        public string UserName { get; set; }
 
-        public String Password { get; set; }
+        public string Password { get; set; }
     }
 
     /// <summary>
@@ -41,8 +41,8 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public class SupportedCatalogInformation
     {
-        public String Location { get; set; }
+        public string Location { get; set; }
 
-        public String Reason { get; set; }
+        public string Reason { get; set; }
     }
 }

@@ -13,8 +13,8 @@ namespace Torritix.Obviria.Update.Operations.Domain
             if (ReferenceEquals(x, y))
                 return true;
             return x != null && y != null
-                && String.Equals(x.ReleaseId, y.ReleaseId, StringComparison.OrdinalIgnoreCase)
-                && String.Equals(x.VendorVersion, y.VendorVersion, StringComparison.OrdinalIgnoreCase);
+                && string.Equals(x.ReleaseId, y.ReleaseId, StringComparison.OrdinalIgnoreCase)
+                && string.Equals(x.VendorVersion, y.VendorVersion, StringComparison.OrdinalIgnoreCase);
         }
 
         public int GetHashCode(TorritixUpdatePackageInfo obj) => obj.ReleaseId?.ToUpperInvariant().GetHashCode() ?? 0;
@@ -29,7 +29,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         {
             if (ReferenceEquals(x, y))
                 return true;
-            return x != null && y != null && String.Equals(x.ReleaseId, y.ReleaseId, StringComparison.OrdinalIgnoreCase);
+            return x != null && y != null && string.Equals(x.ReleaseId, y.ReleaseId, StringComparison.OrdinalIgnoreCase);
         }
 
         public int GetHashCode(TorritixUpdatePackageInfo obj) => obj.ReleaseId?.ToUpperInvariant().GetHashCode() ?? 0;

@@ -7,11 +7,11 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public class SelfUpdateInfo
     {
-        public String ReleaseId { get; set; }
+        public string ReleaseId { get; set; }
 
-        public String ExecutionArguments { get; set; }
+        public string ExecutionArguments { get; set; }
 
-        public SelfUpdateInfo(String releaseId, String executionArguments)
+        public SelfUpdateInfo(string releaseId, string executionArguments)
         {
             ReleaseId = releaseId;
             ExecutionArguments = executionArguments;
@@ -23,13 +23,13 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public class SelfUpdateNotificationInfo : EventArgs
     {
-        public String ComponentId { get; set; }
+        public string ComponentId { get; set; }
 
-        public String VendorVersion { get; set; }
+        public string VendorVersion { get; set; }
 
-        public String ReleaseId { get; set; }
+        public string ReleaseId { get; set; }
 
-        public SelfUpdateNotificationInfo(String componentId, String vendorVersion, String releaseId)
+        public SelfUpdateNotificationInfo(string componentId, string vendorVersion, string releaseId)
         {
             ComponentId = componentId;
             VendorVersion = vendorVersion;

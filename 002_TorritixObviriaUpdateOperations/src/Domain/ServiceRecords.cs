@@ -36,8 +36,8 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// </summary>
         public static PendingInstallUpdateData Get()
         {
-            var json = (String)ServiceCfg.Records.PendingInstallUpdates;
-            return String.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<PendingInstallUpdateData>(json);
+            var json = (string)ServiceCfg.Records.PendingInstallUpdates;
+            return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<PendingInstallUpdateData>(json);
         }
 
         /// <summary>
@@ -66,14 +66,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
             if (data == null)
                 return;
 
-            var releaseIds = new HashSet<String>(packages.Select(package => package.ReleaseId));
+            var releaseIds = new HashSet<string>(packages.Select(package => package.ReleaseId));
             data.PendingInstallUpdates.RemoveAll(pending => releaseIds.Contains(pending.ReleaseId));
             Save(data);
         }
 
         private static void Save(PendingInstallUpdateData data)
         {
-            _Logger.Info(String.Format("Pending installs [{0}]", String.Join(",", data.PendingInstallUpdates.Select(package => package.ReleaseId))));
+            _Logger.Info(string.Format("Pending installs [{0}]", string.Join(",", data.PendingInstallUpdates.Select(package => package.ReleaseId))));
             ServiceCfg.Records.PendingInstallUpdates = JsonConvert.SerializeObject(data);
         }
     }
@@ -92,14 +92,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
             public int ExitCode { get; set; }
         }
 
-        public static void RememberInstalledUpdate(String releaseId, bool success, DateTime date, int exitCode = 0)
+        public static void RememberInstalledUpdate(string releaseId, bool success, DateTime date, int exitCode = 0)
         {
             var records = Load();
             records[releaseId] = new InstallRecord { Success = success, Date = date, ExitCode = exitCode };
             ServiceCfg.Records.InstalledUpdates = JsonConvert.SerializeObject(records);
         }
 
-        public static bool CheckIfUpdatePreviouslySucceeded(String releaseId)
+        public static bool CheckIfUpdatePreviouslySucceeded(string releaseId)
         {
             return Load().TryGetValue(releaseId, out var record) && record.Success;
         }
@@ -117,15 +117,15 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// The release ids whose last install succeeded.
         /// </summary>
-        public static List<String> GetInstalledReleaseIds()
+        public static List<string> GetInstalledReleaseIds()
         {
             return Load().Where(record => record.Value.Success).Select(record => record.Key).ToList();
         }
 
-        private static Dictionary<String, InstallRecord> Load()
+        private static Dictionary<string, InstallRecord> Load()
         {
-            var json = (String)ServiceCfg.Records.InstalledUpdates;
-            return String.IsNullOrEmpty(json) ? new Dictionary<String, InstallRecord>() : JsonConvert.DeserializeObject<Dictionary<String, InstallRecord>>(json);
+            var json = (string)ServiceCfg.Records.InstalledUpdates;
+            return string.IsNullOrEmpty(json) ? new Dictionary<string, InstallRecord>() : JsonConvert.DeserializeObject<Dictionary<string, InstallRecord>>(json);
         }
     }
 
@@ -152,13 +152,13 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// </summary>
         public static SelfUpdateData Get()
         {
-            var json = (String)ServiceCfg.Records.SelfUpdateData;
-            return String.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<SelfUpdateData>(json);
+            var json = (string)ServiceCfg.Records.SelfUpdateData;
+            return string.IsNullOrEmpty(json) ? null : JsonConvert.DeserializeObject<SelfUpdateData>(json);
         }
 
         public static void Clear()
         {
-            ServiceCfg.Records.SelfUpdateData = Torritix.Obviria.Configuration.ConfigValue<String>.Default;
+            ServiceCfg.Records.SelfUpdateData = Torritix.Obviria.Configuration.ConfigValue<string>.Default;
         }
     }
 
@@ -170,7 +170,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// The percentage, as text, of the BKC updates among the applicable, up-to-date and failed ones that are up to date.
         /// </summary>
-        public static String CalculatePenetrationRate(List<TorritixUpdatePackageInfo> applicableUpdates, List<String> upToDateUpdates, List<String> failedUpdates)
+        public static string CalculatePenetrationRate(List<TorritixUpdatePackageInfo> applicableUpdates, List<string> upToDateUpdates, List<string> failedUpdates)
         {
             return CalculatePenetrationRate(applicableUpdates, upToDateUpdates, failedUpdates, new List<TorritixUpdatePackageInfo>());
         }
@@ -178,10 +178,10 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// As the scan's rate, with <paramref name="installedUpdates"/> (among the applicable ones) counted as up to date.
         /// </summary>
-        public static String CalculatePenetrationRate(List<TorritixUpdatePackageInfo> applicableUpdates, List<String> upToDateUpdates, List<String> failedUpdates,
+        public static string CalculatePenetrationRate(List<TorritixUpdatePackageInfo> applicableUpdates, List<string> upToDateUpdates, List<string> failedUpdates,
             List<TorritixUpdatePackageInfo> installedUpdates)
         {
-            Func<List<String>, int> countBkc = list => (list ?? new List<String>())
+            Func<List<string>, int> countBkc = list => (list ?? new List<string>())
                 .Count(json => JsonConvert.DeserializeObject<TorritixUpdatePackageInfo>(json).IsBkcSupportedPackage());
             var upToDate = countBkc(upToDateUpdates) + (installedUpdates ?? new List<TorritixUpdatePackageInfo>()).Count(package => package.IsBkcSupportedPackage());
             var total = countBkc(upToDateUpdates) + countBkc(failedUpdates) + (applicableUpdates ?? new List<TorritixUpdatePackageInfo>()).Count(package => package.IsBkcSupportedPackage());
@@ -196,7 +196,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         {
             var releaseIds = notInstalledUpdates.Select(package => package.ReleaseId).Distinct().ToArray();
             ServiceCfg.BestKnownCfg.NotInstalledUpdates = releaseIds;
-            PlatformUpdateEventsProvider.Update_NonComplianceListWmiClass(String.Join(",", releaseIds));
+            PlatformUpdateEventsProvider.Update_NonComplianceListWmiClass(string.Join(",", releaseIds));
             PlatformUpdateEventsProvider.Update_PenetrationRateWmiClass(ServiceCfg.BestKnownCfg.PenetrationRate);
         }
     }
@@ -205,7 +205,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
     {
         public static void RemoveBkcPenerationRateHistory()
         {
-            ServiceCfg.BestKnownCfg.PenetrationRate = Torritix.Obviria.Configuration.ConfigValue<String>.Default;
+            ServiceCfg.BestKnownCfg.PenetrationRate = Torritix.Obviria.Configuration.ConfigValue<string>.Default;
         }
 
         public static void RemoveAllBkcHistory()
@@ -219,7 +219,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public static class ClientApplicationInfo
     {
-        public const String NAME = "Torritix Client Management Service";
+        public const string NAME = "Torritix Client Management Service";
 
         public static ApplicationInfo GetAppInfo()
         {

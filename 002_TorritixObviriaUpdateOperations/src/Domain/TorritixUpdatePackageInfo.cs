@@ -9,35 +9,35 @@ namespace Torritix.Obviria.Update.Operations.Domain
     public class TorritixUpdatePackageInfo
     {
         // Criticalities that the best known configuration counts.
-        private static readonly String[] _BkcCriticalities = { "Urgent", "Recommended" };
+        private static readonly string[] _BkcCriticalities = { "Urgent", "Recommended" };
 
-        public String Identifier { get; set; }
-        public String ReleaseId { get; set; }
-        public String Name { get; set; }
-        public String VendorVersion { get; set; }
-        public String TorritixVersion { get; set; }
+        public string Identifier { get; set; }
+        public string ReleaseId { get; set; }
+        public string Name { get; set; }
+        public string VendorVersion { get; set; }
+        public string TorritixVersion { get; set; }
         public DateTime ReleaseDate { get; set; }
-        public String Criticality { get; set; }
+        public string Criticality { get; set; }
         public ComponentType ComponentType { get; set; }
         public Category Category { get; set; }
         public bool IsInventoryComponent { get; set; }
         public bool IsIsvLocked { get; set; }
         public Uri DownloadUri { get; set; }
-        public String File { get; set; }
+        public string File { get; set; }
         public long FileSize { get; set; }
-        public String HashValue { get; set; }
-        public String HashAlgorithm { get; set; }
-        public String Description { get; set; }
+        public string HashValue { get; set; }
+        public string HashAlgorithm { get; set; }
+        public string Description { get; set; }
         public DependencyInfo Dependencies { get; set; }
         public bool HasDependency { get; set; }
         public bool IsDependency { get; set; }
         public bool IsDockUpdate { get; set; }
         public bool IsRebootRequiredToContinue { get; set; }
-        public String ImportantInfoUrl { get; set; }
-        public String ComponentIdMatchingInventory { get; set; }
-        public String InventoryVersion { get; set; }
-        public List<String> SharedModules { get; set; }
-        public List<String> Certifications { get; set; }
+        public string ImportantInfoUrl { get; set; }
+        public string ComponentIdMatchingInventory { get; set; }
+        public string InventoryVersion { get; set; }
+        public List<string> SharedModules { get; set; }
+        public List<string> Certifications { get; set; }
         public Guid? PluginId { get; set; }
         public bool IsPowerAdapterRequired { get; set; }
         public bool IsBitLockerSuspended { get; set; }
@@ -47,12 +47,12 @@ namespace Torritix.Obviria.Update.Operations.Domain
         {
         }
 
-        public TorritixUpdatePackageInfo(String identifier, String releaseId, String name, String vendorVersion, String torritixVersion,
-            DateTime releaseDate, String criticality, ComponentType componentType, Category category, bool isInventoryComponent,
-            bool isIsvLocked, Uri downloadUri, String file, long fileSize, String hashValue, String hashAlgorithm, String description,
+        public TorritixUpdatePackageInfo(string identifier, string releaseId, string name, string vendorVersion, string torritixVersion,
+            DateTime releaseDate, string criticality, ComponentType componentType, Category category, bool isInventoryComponent,
+            bool isIsvLocked, Uri downloadUri, string file, long fileSize, string hashValue, string hashAlgorithm, string description,
             DependencyInfo dependencies, bool hasDependency, bool isDependency, bool isDockUpdate, bool isRebootRequiredToContinue,
-            String importantInfoUrl, String componentIdMatchingInventory, String inventoryVersion, List<String> sharedModules,
-            List<String> certifications, Guid? pluginId, bool isPowerAdapterRequired)
+            string importantInfoUrl, string componentIdMatchingInventory, string inventoryVersion, List<string> sharedModules,
+            List<string> certifications, Guid? pluginId, bool isPowerAdapterRequired)
         {
             Identifier = identifier;
             ReleaseId = releaseId;
@@ -90,9 +90,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// </summary>
         public bool IsBkcSupportedPackage()
         {
-            return Array.Exists(_BkcCriticalities, criticality => String.Equals(criticality, Criticality, StringComparison.OrdinalIgnoreCase));
+            return Array.Exists(_BkcCriticalities, criticality => string.Equals(criticality, Criticality, StringComparison.OrdinalIgnoreCase));
         }
 
-        public override String ToString() => String.Format("{0} [{1}]", Name, ReleaseId);
+        public override string ToString() => string.Format("{0} [{1}]", Name, ReleaseId);
     }
 }

@@ -26,14 +26,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
     /// </summary>
     public static class Updates
     {
-        public const String DEMO_DUP_FILE_NAME = "DemoDup.exe";
+        public const string DEMO_DUP_FILE_NAME = "DemoDup.exe";
 
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(Updates));
 
         /// <summary>
         /// Where a package's installer writes its log.
         /// </summary>
-        public static String DefaultLogPath(TorritixUpdatePackageInfo package)
+        public static string DefaultLogPath(TorritixUpdatePackageInfo package)
         {
             return Path.Combine(FilePathUtility.UpdateServiceFullPath, "Logs", package.ReleaseId + ".log");
         }
@@ -63,7 +63,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
             }
             catch (Exception ex)
             {
-                _Logger.Warn(String.Format("Unable to make '{0}' a demo package: {1}", package.File, ex.Message));
+                _Logger.Warn(string.Format("Unable to make '{0}' a demo package: {1}", package.File, ex.Message));
                 return false;
             }
         }
@@ -71,12 +71,12 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// The name <c>VerificationProvider.VerifyHash</c> knows a plugin file's hash algorithm by.
         /// </summary>
-        public static String MapHash(System.Security.Cryptography.HashAlgorithmName algorithmName)
+        public static string MapHash(System.Security.Cryptography.HashAlgorithmName algorithmName)
         {
-            return String.IsNullOrEmpty(algorithmName.Name) ? "SHA256" : algorithmName.Name.ToUpperInvariant();
+            return string.IsNullOrEmpty(algorithmName.Name) ? "SHA256" : algorithmName.Name.ToUpperInvariant();
         }
 
-        public static bool TryDeleteFile(String file)
+        public static bool TryDeleteFile(string file)
         {
             try
             {
@@ -85,7 +85,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
             }
             catch (Exception ex)
             {
-                _Logger.Warn(String.Format("Unable to delete '{0}': {1}", file, ex.Message));
+                _Logger.Warn(string.Format("Unable to delete '{0}': {1}", file, ex.Message));
                 return false;
             }
         }
@@ -93,7 +93,7 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <summary>
         /// True when <paramref name="path"/> resolves to a place inside <paramref name="root"/>.
         /// </summary>
-        public static bool CheckPathIsCanonicalized(String root, String path)
+        public static bool CheckPathIsCanonicalized(string root, string path)
         {
             var fullRoot = Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Path.GetFullPath(Path.Combine(root, path)).StartsWith(fullRoot, StringComparison.Ordinal);

@@ -35,9 +35,9 @@ namespace Torritix.Obviria.Execution
     {
         /// <param name="suppressReboot">The program's reboot switch (<c>/r</c>) is left out.</param>
         /// <param name="timeout">Milliseconds the program may run when waited for; -1 for no limit.</param>
-        public static IExecutionOperation CreateExecution(String file, String arguments, bool waitForExit, bool noWindow, bool suppressReboot = false, int timeout = -1)
+        public static IExecutionOperation CreateExecution(string file, string arguments, bool waitForExit, bool noWindow, bool suppressReboot = false, int timeout = -1)
         {
-            return new ProcessExecution(file, suppressReboot ? Regex.Replace(arguments ?? String.Empty, @"(^|\s)/r(?=\s|$)", String.Empty) : arguments,
+            return new ProcessExecution(file, suppressReboot ? Regex.Replace(arguments ?? string.Empty, @"(^|\s)/r(?=\s|$)", string.Empty) : arguments,
                 waitForExit, noWindow, timeout);
         }
 
@@ -53,9 +53,9 @@ namespace Torritix.Obviria.Execution
 
             public int ExitCode { get; private set; } = -1;
 
-            public ProcessExecution(String file, String arguments, bool waitForExit, bool noWindow, int timeout)
+            public ProcessExecution(string file, string arguments, bool waitForExit, bool noWindow, int timeout)
             {
-                _StartInfo = new ProcessStartInfo(file, arguments ?? String.Empty) { UseShellExecute = false, CreateNoWindow = noWindow };
+                _StartInfo = new ProcessStartInfo(file, arguments ?? string.Empty) { UseShellExecute = false, CreateNoWindow = noWindow };
                 _WaitForExit = waitForExit;
                 _Timeout = timeout;
             }
@@ -76,14 +76,14 @@ namespace Torritix.Obviria.Execution
                         }
                         else
                         {
-                            _Logger.Warn(String.Format("'{0}' ran past {1} ms and is ended", _StartInfo.FileName, _Timeout));
+                            _Logger.Warn(string.Format("'{0}' ran past {1} ms and is ended", _StartInfo.FileName, _Timeout));
                             process.Kill();
                         }
                     }
                 }
                 catch (Exception ex)
                 {
-                    _Logger.Error(String.Format("Unable to run '{0}'", _StartInfo.FileName), ex);
+                    _Logger.Error(string.Format("Unable to run '{0}'", _StartInfo.FileName), ex);
                 }
             }
         }

@@ -9,7 +9,7 @@ namespace Torritix.Obviria.Update.Operations
     /// </summary>
     public static class ExtendedParameters
     {
-        private static readonly Dictionary<String, Type> _KnownParameters = new Dictionary<String, Type>(StringComparer.OrdinalIgnoreCase)
+        private static readonly Dictionary<string, Type> _KnownParameters = new Dictionary<string, Type>(StringComparer.OrdinalIgnoreCase)
         {
             { "IS_SCHEDULED_ACTION", typeof(bool) },
             { "FORCE", typeof(bool) },
@@ -20,13 +20,13 @@ namespace Torritix.Obviria.Update.Operations
             { "SUPPRESS_NOTIFICATION", typeof(bool) },
             { "SUSPEND_BITLOCKER", typeof(bool) },
             { "PROXY_FALLBACK_TO_DIRECT_CONNECTION", typeof(bool) },
-            { "BASE_DOWNLOAD_LOCATION", typeof(String) },
-            { "BIOS_PASSWORD_BLOB", typeof(String) },
-            { "BIOS_PASSWORD_ENCRYPTION_KEY", typeof(String) },
-            { "SYSTEM_BIOSPASSWORD", typeof(String) },
+            { "BASE_DOWNLOAD_LOCATION", typeof(string) },
+            { "BIOS_PASSWORD_BLOB", typeof(string) },
+            { "BIOS_PASSWORD_ENCRYPTION_KEY", typeof(string) },
+            { "SYSTEM_BIOSPASSWORD", typeof(string) },
         };
 
-        public static bool CheckExtendedParamsExists(Dictionary<String, object> extendedParameters)
+        public static bool CheckExtendedParamsExists(Dictionary<string, object> extendedParameters)
         {
             return extendedParameters != null && extendedParameters.Count > 0;
         }
@@ -34,21 +34,21 @@ namespace Torritix.Obviria.Update.Operations
         /// <summary>
         /// The value of a known parameter when it has the expected type; otherwise null.
         /// </summary>
-        public static object GetValidExtendedParameter(String name, Dictionary<String, object> extendedParameters)
+        public static object GetValidExtendedParameter(string name, Dictionary<string, object> extendedParameters)
         {
             if (!CheckExtendedParamsExists(extendedParameters) || !_KnownParameters.TryGetValue(name, out var expectedType))
                 return null;
 
-            var value = extendedParameters.FirstOrDefault(item => String.Equals(item.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
+            var value = extendedParameters.FirstOrDefault(item => string.Equals(item.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
             return expectedType.IsInstanceOfType(value) ? value : null;
         }
 
         /// <summary>
         /// The known parameters with values of the expected type.
         /// </summary>
-        public static IEnumerable<KeyValuePair<String, object>> EnumerateExtendedParameters(Dictionary<String, object> extendedParameters)
+        public static IEnumerable<KeyValuePair<string, object>> EnumerateExtendedParameters(Dictionary<string, object> extendedParameters)
         {
-            return (extendedParameters ?? new Dictionary<String, object>())
+            return (extendedParameters ?? new Dictionary<string, object>())
                 .Where(item => GetValidExtendedParameter(item.Key, extendedParameters) != null).ToList();
         }
     }

@@ -30,11 +30,11 @@ namespace Torritix.Obviria.Update.Operations
 
         public ApplicationInfo ApplicationInfo => OperationRequest.ApplicationInfo;
 
-        public String ApplicationName => ApplicationInfo?.Name;
+        public string ApplicationName => ApplicationInfo?.Name;
 
-        public String ApplicationIdentifier => ApplicationInfo?.Identifier;
+        public string ApplicationIdentifier => ApplicationInfo?.Identifier;
 
-        public String ApplicationVersion => ApplicationInfo?.Version;
+        public string ApplicationVersion => ApplicationInfo?.Version;
 
         protected ProgressState ProgressState { get; } = new ProgressState();
 
@@ -54,7 +54,7 @@ namespace Torritix.Obviria.Update.Operations
         {
             var monitor = StateMonitorFactory.GetInstance();
             monitor.CurrentServiceState = ServiceStateMonitor.ServiceStates.Operational_Busy;
-            _Logger.Info(String.Format("Running {0} for '{1}'", GetType().Name, ApplicationName));
+            _Logger.Info(string.Format("Running {0} for '{1}'", GetType().Name, ApplicationName));
             try
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -62,7 +62,7 @@ namespace Torritix.Obviria.Update.Operations
             }
             catch (OperationCanceledException)
             {
-                _Logger.Info(String.Format("{0} canceled", GetType().Name));
+                _Logger.Info(string.Format("{0} canceled", GetType().Name));
                 return new CanceledOperationResult();
             }
             finally

@@ -12,9 +12,9 @@ namespace Torritix.Obviria.Update.Operations
     {
         public ApplicationInfo ApplicationInfo { get; }
 
-        public String InvocationName { get; }
+        public string InvocationName { get; }
 
-        public OperationRequest(ApplicationInfo applicationInfo, String invocationName)
+        public OperationRequest(ApplicationInfo applicationInfo, string invocationName)
         {
             ApplicationInfo = applicationInfo;
             InvocationName = invocationName;
@@ -30,10 +30,10 @@ namespace Torritix.Obviria.Update.Operations
 
         public bool RebootConsent { get; }
 
-        public Dictionary<String, object> ExtendedParameters { get; }
+        public Dictionary<string, object> ExtendedParameters { get; }
 
-        public UpdatesApplyRequest(ApplicationInfo applicationInfo, String invocationName, List<TorritixUpdatePackageInfo> updateComponents,
-            bool rebootConsent, Dictionary<String, object> extendedParameters) : base(applicationInfo, invocationName)
+        public UpdatesApplyRequest(ApplicationInfo applicationInfo, string invocationName, List<TorritixUpdatePackageInfo> updateComponents,
+            bool rebootConsent, Dictionary<string, object> extendedParameters) : base(applicationInfo, invocationName)
         {
             UpdateComponents = updateComponents;
             RebootConsent = rebootConsent;

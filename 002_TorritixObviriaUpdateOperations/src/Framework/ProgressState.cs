@@ -30,8 +30,8 @@ namespace Torritix.Obviria.Update.Operations
         private int _Depth;
 
         public ProgressStage Stage { get; set; }
-        public String ItemName { get; set; } = String.Empty;
-        public String ItemId { get; set; } = String.Empty;
+        public string ItemName { get; set; } = string.Empty;
+        public string ItemId { get; set; } = string.Empty;
         public int CurrentItem { get; set; }
         public int TotalItem { get; set; }
         public float StageCompletion { get; set; }

@@ -45,7 +45,7 @@ namespace Torritix.Obviria.Update.Operations
             get { return _CurrentServiceState; }
             set
             {
-                _Logger.Info(String.Format("Service state [{0}] -> [{1}]", _CurrentServiceState, value));
+                _Logger.Info(string.Format("Service state [{0}] -> [{1}]", _CurrentServiceState, value));
                 _CurrentServiceState = value;
             }
         }
@@ -55,13 +55,13 @@ namespace Torritix.Obviria.Update.Operations
         /// <summary>
         /// Raised with the content of every notification sent to the clients.
         /// </summary>
-        public event EventHandler<String> NotificationSent;
+        public event EventHandler<string> NotificationSent;
 
         public static bool IsSelfUpdate(ServiceStates state) => state == ServiceStates.SelfUpdating;
 
         public static bool IsChainedUpdate(ServiceStates state) => state == ServiceStates.ChainedUpdating;
 
-        public void SendNotification(String content)
+        public void SendNotification(string content)
         {
             _Logger.Debug("Sending notification: " + content);
             NotificationSent?.Invoke(this, content);

@@ -7,13 +7,13 @@ namespace Torritix.Obviria.InstantRestore
     /// </summary>
     public class InstantRestoreInterface
     {
-        private readonly Func<String, bool> _CreateRestorePoint;
+        private readonly Func<string, bool> _CreateRestorePoint;
 
-        public InstantRestoreInterface(Func<String, bool> createRestorePoint)
+        public InstantRestoreInterface(Func<string, bool> createRestorePoint)
         {
             _CreateRestorePoint = createRestorePoint;
         }
 
-        public bool CreateInstantRestorePoint(String name) => _CreateRestorePoint(name);
+        public bool CreateInstantRestorePoint(string name) => _CreateRestorePoint(name);
     }
 }

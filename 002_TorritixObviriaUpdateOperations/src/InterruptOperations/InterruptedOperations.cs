@@ -27,7 +27,7 @@ namespace Torritix.Obviria.InterruptOperations
 
         public List<TorritixUpdatePackageInfo> Packages { get; set; }
 
-        public String CatalogUri { get; set; }
+        public string CatalogUri { get; set; }
     }
 
     /// <summary>
@@ -35,7 +35,7 @@ namespace Torritix.Obviria.InterruptOperations
     /// </summary>
     public class InterruptedOperations
     {
-        public void AddInterruptedOperation(InterruptedOperationsTypes operationType, InterruptionTypes interruptionType, List<TorritixUpdatePackageInfo> packages, String catalogUri)
+        public void AddInterruptedOperation(InterruptedOperationsTypes operationType, InterruptionTypes interruptionType, List<TorritixUpdatePackageInfo> packages, string catalogUri)
         {
             var operations = Load();
             operations[operationType] = new InterruptedOperation { InterruptionType = interruptionType, Packages = packages, CatalogUri = catalogUri };
@@ -45,7 +45,7 @@ namespace Torritix.Obviria.InterruptOperations
         /// <summary>
         /// Replaces the interruption and packages of a recorded operation.
         /// </summary>
-        public void UpdateInterruptionType(InterruptedOperationsTypes operationType, InterruptionTypes interruptionType, List<TorritixUpdatePackageInfo> packages, String catalogUri)
+        public void UpdateInterruptionType(InterruptedOperationsTypes operationType, InterruptionTypes interruptionType, List<TorritixUpdatePackageInfo> packages, string catalogUri)
         {
             AddInterruptedOperation(operationType, interruptionType, packages, catalogUri);
         }
@@ -62,8 +62,8 @@ namespace Torritix.Obviria.InterruptOperations
         /// </summary>
         public Dictionary<InterruptedOperationsTypes, InterruptedOperation> Load()
         {
-            var json = (String)ServiceCfg.Records.InterruptedOperations;
-            return String.IsNullOrEmpty(json) ? new Dictionary<InterruptedOperationsTypes, InterruptedOperation>() :
+            var json = (string)ServiceCfg.Records.InterruptedOperations;
+            return string.IsNullOrEmpty(json) ? new Dictionary<InterruptedOperationsTypes, InterruptedOperation>() :
                 JsonConvert.DeserializeObject<Dictionary<InterruptedOperationsTypes, InterruptedOperation>>(json);
         }
 

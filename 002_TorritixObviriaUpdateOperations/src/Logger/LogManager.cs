@@ -9,14 +9,14 @@ namespace Torritix.Obviria.Logger
     /// </summary>
     public static class LogManager
     {
-        public const String LOG_FILE_NAME = "UpdateService.log";
+        public const string LOG_FILE_NAME = "UpdateService.log";
 
         private static readonly object _Lock = new object();
 
         /// <summary>
         /// The service's log folder.
         /// </summary>
-        public static String LogDirectory { get; set; } = Path.Combine(
+        public static string LogDirectory { get; set; } = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "Torritix", "UpdateService", "Log");
 
         public static ILog GetLogger(Type type)
@@ -24,10 +24,10 @@ namespace Torritix.Obviria.Logger
             return new Log(type.FullName);
         }
 
-        private static void Write(String loggerName, String level, object message, Exception exception)
+        private static void Write(string loggerName, string level, object message, Exception exception)
         {
-            var line = String.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss.fff} [{1,-5}] {2} - {3}{4}{5}",
-                DateTime.Now, level, loggerName, message, exception == null ? String.Empty : Environment.NewLine, exception);
+            var line = string.Format(CultureInfo.InvariantCulture, "{0:yyyy-MM-dd HH:mm:ss.fff} [{1,-5}] {2} - {3}{4}{5}",
+                DateTime.Now, level, loggerName, message, exception == null ? string.Empty : Environment.NewLine, exception);
 
             lock (_Lock)
             {
@@ -42,9 +42,9 @@ namespace Torritix.Obviria.Logger
 
         private sealed class Log : ILog
         {
-            private readonly String _Name;
+            private readonly string _Name;
 
-            public Log(String name)
+            public Log(string name)
             {
                 _Name = name;
             }

@@ -15,9 +15,9 @@ namespace Torritix.Obviria.Protection
         /// <summary>
         /// Unprotects a base64 DPAPI blob of UTF-8 text; nothing stored gives an empty secret.
         /// </summary>
-        public static SecureString Unprotect(String protectedText)
+        public static SecureString Unprotect(string protectedText)
         {
-            var bytes = String.IsNullOrEmpty(protectedText) ? new byte[0] :
+            var bytes = string.IsNullOrEmpty(protectedText) ? new byte[0] :
                 ProtectedData.Unprotect(Convert.FromBase64String(protectedText), null, DataProtectionScope.LocalMachine);
             var secure = new SecureString();
             foreach (var character in Encoding.UTF8.GetString(bytes))
@@ -29,7 +29,7 @@ namespace Torritix.Obviria.Protection
             return secure;
         }
 
-        public static String ConvertSecureStringToString(this SecureString secure)
+        public static string ConvertSecureStringToString(this SecureString secure)
         {
             var pointer = Marshal.SecureStringToGlobalAllocUnicode(secure);
             try
@@ -51,7 +51,7 @@ namespace Torritix.Obviria.Protection
         /// <summary>
         /// Decrypts a base64 blob of a 16-byte IV and AES-256-CBC ciphertext whose key is the SHA-256 of <paramref name="key"/>.
         /// </summary>
-        public static String ConvertBlob(String blob, String key)
+        public static string ConvertBlob(string blob, string key)
         {
             var data = Convert.FromBase64String(blob);
             using (var aes = Aes.Create())

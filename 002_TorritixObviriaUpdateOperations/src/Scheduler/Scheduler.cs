@@ -14,7 +14,7 @@ namespace Torritix.Obviria.Scheduler
     /// </summary>
     public class ScheduledEvent
     {
-        public String AppId { get; set; }
+        public string AppId { get; set; }
 
         public int EventId { get; set; }
 
@@ -28,16 +28,16 @@ namespace Torritix.Obviria.Scheduler
     {
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(Scheduler));
 
-        private readonly String _StoragePath;
+        private readonly string _StoragePath;
         private readonly List<ScheduledEvent> _Events;
 
-        private Scheduler(String storagePath, List<ScheduledEvent> events)
+        private Scheduler(string storagePath, List<ScheduledEvent> events)
         {
             _StoragePath = storagePath;
             _Events = events;
         }
 
-        public static Scheduler CreateScheduler(String storagePath)
+        public static Scheduler CreateScheduler(string storagePath)
         {
             var events = File.Exists(storagePath) ? JsonConvert.DeserializeObject<List<ScheduledEvent>>(File.ReadAllText(storagePath)) : null;
             return new Scheduler(storagePath, events ?? new List<ScheduledEvent>());
@@ -46,24 +46,24 @@ namespace Torritix.Obviria.Scheduler
         /// <summary>
         /// Registers an event that fires once; null when it cannot be registered.
         /// </summary>
-        public ScheduledEvent RegisterOneTimeEvent(String appId, int eventId, DateTime when)
+        public ScheduledEvent RegisterOneTimeEvent(string appId, int eventId, DateTime when)
         {
-            if (String.IsNullOrEmpty(appId))
+            if (string.IsNullOrEmpty(appId))
             {
-                _Logger.Warn(String.Format("Event {0} has no application to register for", eventId));
+                _Logger.Warn(string.Format("Event {0} has no application to register for", eventId));
                 return null;
             }
 
             var scheduledEvent = new ScheduledEvent { AppId = appId, EventId = eventId, When = when };
             _Events.Add(scheduledEvent);
-            _Logger.Info(String.Format("Registered event {0} for '{1}' at {2:o}", eventId, appId, when));
+            _Logger.Info(string.Format("Registered event {0} for '{1}' at {2:o}", eventId, appId, when));
             return scheduledEvent;
         }
 
         /// <summary>
         /// The application of each registered event, in registration order.
         /// </summary>
-        public List<String> GetEventsAppIdList()
+        public List<string> GetEventsAppIdList()
         {
             return _Events.Select(scheduledEvent => scheduledEvent.AppId).ToList();
         }

@@ -18,7 +18,7 @@ namespace Torritix.Obviria.Transfer
     {
         Uri RemoteUri { get; }
 
-        String LocalPath { get; }
+        string LocalPath { get; }
 
         long BytesTransferred { get; }
     }
@@ -35,7 +35,7 @@ namespace Torritix.Obviria.Transfer
         /// <summary>
         /// The vendor's download server: a host (https is used) or an absolute URI.
         /// </summary>
-        public static String baseDownloadLocation = "downloads.vendor.example";
+        public static string baseDownloadLocation = "downloads.vendor.example";
 
         /// <summary>
         /// Whether a download that fails through the proxy is tried again without it.
@@ -46,7 +46,7 @@ namespace Torritix.Obviria.Transfer
         {
             public Uri RemoteUri { get; set; }
 
-            public String LocalPath { get; set; }
+            public string LocalPath { get; set; }
 
             public long BytesTransferred { get; set; }
         }
@@ -54,30 +54,30 @@ namespace Torritix.Obviria.Transfer
         /// <summary>
         /// Takes <paramref name="location"/> as the download server when it names a usable host or URI; otherwise keeps the current one.
         /// </summary>
-        public static void CheckBaseDownloadLocation(String location)
+        public static void CheckBaseDownloadLocation(string location)
         {
-            if (!String.IsNullOrWhiteSpace(location)
+            if (!string.IsNullOrWhiteSpace(location)
                 && Uri.TryCreate(location.Contains("://") ? location : "https://" + location, UriKind.Absolute, out var uri)
                 && (uri.IsFile || Uri.CheckHostName(uri.Host) != UriHostNameType.Unknown))
             {
-                _Logger.Info(String.Format("Base download location [{0}]", location));
+                _Logger.Info(string.Format("Base download location [{0}]", location));
                 baseDownloadLocation = location;
             }
             else
             {
-                _Logger.Warn(String.Format("Base download location [{0}] is not usable, keeping [{1}]", location, baseDownloadLocation));
+                _Logger.Warn(string.Format("Base download location [{0}] is not usable, keeping [{1}]", location, baseDownloadLocation));
             }
         }
 
         /// <summary>
         /// The protocol to reach the download server with: the scheme of a URI location, else https.
         /// </summary>
-        public static String GetDefaultProtocol()
+        public static string GetDefaultProtocol()
         {
             return baseDownloadLocation.Contains("://") ? new Uri(baseDownloadLocation).Scheme : Uri.UriSchemeHttps;
         }
 
-        public static bool Download(String applicationId, Uri remote, String local, ProxyInfo proxyInfo, CancellationToken cancellationToken, Action<IFileTransferOperation> progress)
+        public static bool Download(string applicationId, Uri remote, string local, ProxyInfo proxyInfo, CancellationToken cancellationToken, Action<IFileTransferOperation> progress)
         {
             return Download(applicationId, remote, local, proxyInfo, cancellationToken, false, progress);
         }
@@ -86,12 +86,12 @@ namespace Torritix.Obviria.Transfer
         /// Downloads <paramref name="remote"/> to <paramref name="local"/>, calling <paramref name="progress"/> when it is complete;
         /// false, with no partial file left, when it fails or is canceled.
         /// </summary>
-        public static bool Download(String applicationId, Uri remote, String local, ProxyInfo proxyInfo, CancellationToken? cancellationToken,
+        public static bool Download(string applicationId, Uri remote, string local, ProxyInfo proxyInfo, CancellationToken? cancellationToken,
             bool useLongTimeOut = false, Action<IFileTransferOperation> progress = null, bool isCatalog = false)
         {
             var token = cancellationToken ?? CancellationToken.None;
             var partial = local + ".part";
-            _Logger.Info(String.Format("[{0}] Downloading {1}{2} to {3}", applicationId, isCatalog ? "catalog " : "", remote, local));
+            _Logger.Info(string.Format("[{0}] Downloading {1}{2} to {3}", applicationId, isCatalog ? "catalog " : "", remote, local));
             try
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(local)));
@@ -109,7 +109,7 @@ namespace Torritix.Obviria.Transfer
                     }
                     catch (Exception ex) when (proxy != null && _ProxyFallbackToDirectConnection && !token.IsCancellationRequested)
                     {
-                        _Logger.Warn(String.Format("Download through proxy {0} failed ({1}), trying a direct connection", proxy.Address, ex.Message));
+                        _Logger.Warn(string.Format("Download through proxy {0} failed ({1}), trying a direct connection", proxy.Address, ex.Message));
                         bytes = HttpDownload(remote, partial, null, useLongTimeOut ? _LongTimeout : _Timeout, token);
                     }
                 }
@@ -121,7 +121,7 @@ namespace Torritix.Obviria.Transfer
             }
             catch (Exception ex)
             {
-                _Logger.Warn(String.Format("Download of {0} failed: {1}", remote, ex.Message));
+                _Logger.Warn(string.Format("Download of {0} failed: {1}", remote, ex.Message));
                 TryDelete(partial);
                 return false;
             }
@@ -130,22 +130,22 @@ namespace Torritix.Obviria.Transfer
         /// <summary>
         /// Unpacks a cabinet file with the system's cabinet tool.
         /// </summary>
-        public static bool ExtractAllFilesFromCab(String file, String destination, Action<float> progress)
+        public static bool ExtractAllFilesFromCab(string file, string destination, Action<float> progress)
         {
             Directory.CreateDirectory(destination);
-            return Run("cabextract", String.Format("-q -d \"{0}\" \"{1}\"", destination, file), progress);
+            return Run("cabextract", string.Format("-q -d \"{0}\" \"{1}\"", destination, file), progress);
         }
 
         /// <summary>
         /// Unpacks a DUP with its extract switch.
         /// </summary>
-        public static bool ExtractAllFilesFromDup(String file, String destination, Action<float> progress)
+        public static bool ExtractAllFilesFromDup(string file, string destination, Action<float> progress)
         {
             Directory.CreateDirectory(destination);
-            return Run(file, String.Format("/s /e=\"{0}\"", destination), progress);
+            return Run(file, string.Format("/s /e=\"{0}\"", destination), progress);
         }
 
-        private static long HttpDownload(Uri remote, String partial, WebProxy proxy, TimeSpan timeout, CancellationToken token)
+        private static long HttpDownload(Uri remote, string partial, WebProxy proxy, TimeSpan timeout, CancellationToken token)
         {
             var handler = new HttpClientHandler { Proxy = proxy, UseProxy = proxy != null };
             using (var client = new HttpClient(handler) { Timeout = timeout })
@@ -156,7 +156,7 @@ namespace Torritix.Obviria.Transfer
             }
         }
 
-        private static long Copy(Stream source, String target, CancellationToken token)
+        private static long Copy(Stream source, string target, CancellationToken token)
         {
             using (source)
             using (var output = File.Create(target))
@@ -174,26 +174,26 @@ namespace Torritix.Obviria.Transfer
             }
         }
 
-        private static bool Run(String fileName, String arguments, Action<float> progress)
+        private static bool Run(string fileName, string arguments, Action<float> progress)
         {
             try
             {
                 using (var process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false, CreateNoWindow = true }))
                 {
                     process.WaitForExit();
-                    _Logger.Info(String.Format("{0} {1} exited with {2}", fileName, arguments, process.ExitCode));
+                    _Logger.Info(string.Format("{0} {1} exited with {2}", fileName, arguments, process.ExitCode));
                     progress?.Invoke(1.0f);
                     return process.ExitCode == 0;
                 }
             }
             catch (Exception ex)
             {
-                _Logger.Error(String.Format("Unable to run {0}", fileName), ex);
+                _Logger.Error(string.Format("Unable to run {0}", fileName), ex);
                 return false;
             }
         }
 
-        private static void TryDelete(String path)
+        private static void TryDelete(string path)
         {
             try
             {

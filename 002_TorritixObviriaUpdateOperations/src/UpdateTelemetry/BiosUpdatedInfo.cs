@@ -9,15 +9,15 @@ namespace Torritix.Obviria.UpdateTelemetry
     /// </summary>
     public class BiosUpdatedInfo
     {
-        public String ApplicationName { get; set; }
-        public String ApplicationVersion { get; set; }
-        public String VendorVersion { get; set; }
-        public String ReleaseId { get; set; }
+        public string ApplicationName { get; set; }
+        public string ApplicationVersion { get; set; }
+        public string VendorVersion { get; set; }
+        public string ReleaseId { get; set; }
         public int ExitCode { get; set; }
-        public String Arguments { get; set; }
-        public String SystemId { get; set; }
+        public string Arguments { get; set; }
+        public string SystemId { get; set; }
 
-        public BiosUpdatedInfo(String applicationName, String applicationVersion, String vendorVersion, String releaseId, int exitCode, String arguments, String systemId)
+        public BiosUpdatedInfo(string applicationName, string applicationVersion, string vendorVersion, string releaseId, int exitCode, string arguments, string systemId)
         {
             ApplicationName = applicationName;
             ApplicationVersion = applicationVersion;
@@ -28,6 +28,6 @@ namespace Torritix.Obviria.UpdateTelemetry
             SystemId = systemId;
         }
 
-        public String ToJsonString() => JsonConvert.SerializeObject(this);
+        public string ToJsonString() => JsonConvert.SerializeObject(this);
     }
 }

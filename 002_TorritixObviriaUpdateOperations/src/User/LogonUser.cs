@@ -15,7 +15,7 @@ namespace Torritix.Obviria.User
             {
                 using (var computerSystem = new ManagementClass(@"root\cimv2:Win32_ComputerSystem"))
                 {
-                    return computerSystem.GetInstances().Any(instance => !String.IsNullOrEmpty(instance["UserName"] as String));
+                    return computerSystem.GetInstances().Any(instance => !string.IsNullOrEmpty(instance["UserName"] as string));
                 }
             }
         }

@@ -37,7 +37,7 @@ namespace Torritix.Obviria.UserActivityMonitor
         private static bool IsBusy(bool force)
         {
             var isBusy = !force && (bool)ServiceCfg.UserActivity.IsUserBusy;
-            _Logger.Info(String.Format("User activity in progress [{0}] (forced [{1}])", isBusy, force));
+            _Logger.Info(string.Format("User activity in progress [{0}] (forced [{1}])", isBusy, force));
             return isBusy;
         }
     }

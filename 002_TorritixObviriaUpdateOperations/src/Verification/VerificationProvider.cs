@@ -14,28 +14,28 @@ namespace Torritix.Obviria.Verification
     /// </summary>
     public static class VerificationProvider
     {
-        private const String PUBLISHER = "Torritix";
+        private const string PUBLISHER = "Torritix";
 
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(VerificationProvider));
 
         /// <summary>
         /// True when the file's hash with <paramref name="algorithm"/> (SHA256 when none is named) is <paramref name="hash"/> in hex, in any case.
         /// </summary>
-        public static bool VerifyHash(String file, String hash, String algorithm)
+        public static bool VerifyHash(string file, string hash, string algorithm)
         {
-            return String.Equals(ComputeHash(file, algorithm), hash?.Trim(), StringComparison.OrdinalIgnoreCase);
+            return string.Equals(ComputeHash(file, algorithm), hash?.Trim(), StringComparison.OrdinalIgnoreCase);
         }
 
         /// <summary>
         /// The file's hash with <paramref name="algorithm"/> (SHA256 when none is named), in lower-case hex.
         /// </summary>
-        public static String ComputeHash(String file, String algorithm)
+        public static string ComputeHash(string file, string algorithm)
         {
-            using (var hasher = HashAlgorithm.Create(String.IsNullOrEmpty(algorithm) ? "SHA256" : algorithm.ToUpperInvariant())
-                ?? throw new ArgumentException(String.Format("Unknown hash algorithm '{0}'", algorithm)))
+            using (var hasher = HashAlgorithm.Create(string.IsNullOrEmpty(algorithm) ? "SHA256" : algorithm.ToUpperInvariant())
+                ?? throw new ArgumentException(string.Format("Unknown hash algorithm '{0}'", algorithm)))
             using (var stream = File.OpenRead(file))
             {
-                return String.Concat(hasher.ComputeHash(stream).Select(value => value.ToString("x2")));
+                return string.Concat(hasher.ComputeHash(stream).Select(value => value.ToString("x2")));
             }
         }
 
@@ -44,13 +44,13 @@ namespace Torritix.Obviria.Verification
         /// the signer and chains to a certificate the machine trusts; false for a file without a signature. A file that cannot
         /// be read throws.
         /// </summary>
-        public static bool IsTorritixSigned(String file)
+        public static bool IsTorritixSigned(string file)
         {
             var image = File.ReadAllBytes(file);
             var signature = ReadSignature(image, out var signedLength);
             if (signature == null)
             {
-                _Logger.Warn(String.Format("'{0}' carries no signature", file));
+                _Logger.Warn(string.Format("'{0}' carries no signature", file));
                 return false;
             }
 
@@ -62,20 +62,20 @@ namespace Torritix.Obviria.Verification
             }
             catch (CryptographicException ex)
             {
-                _Logger.Warn(String.Format("'{0}' has a broken signature: {1}", file, ex.Message));
+                _Logger.Warn(string.Format("'{0}' has a broken signature: {1}", file, ex.Message));
                 return false;
             }
 
-            if (!String.Equals(signer.GetNameInfo(X509NameType.SimpleName, false), PUBLISHER, StringComparison.OrdinalIgnoreCase)
+            if (!string.Equals(signer.GetNameInfo(X509NameType.SimpleName, false), PUBLISHER, StringComparison.OrdinalIgnoreCase)
                 && !signer.Subject.Contains("O=" + PUBLISHER))
             {
-                _Logger.Warn(String.Format("'{0}' is signed by {1}", file, signer.Subject));
+                _Logger.Warn(string.Format("'{0}' is signed by {1}", file, signer.Subject));
                 return false;
             }
 
             if (!DigestMatches(image, signedLength, signature.ContentInfo.Content))
             {
-                _Logger.Warn(String.Format("'{0}' was changed after it was signed", file));
+                _Logger.Warn(string.Format("'{0}' was changed after it was signed", file));
                 return false;
             }
 
@@ -83,7 +83,7 @@ namespace Torritix.Obviria.Verification
             {
                 chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
                 var trusted = chain.Build(signer);
-                _Logger.Info(String.Format("'{0}' is signed by {1}, chain trusted [{2}]", file, signer.Subject, trusted));
+                _Logger.Info(string.Format("'{0}' is signed by {1}, chain trusted [{2}]", file, signer.Subject, trusted));
                 return trusted;
             }
         }

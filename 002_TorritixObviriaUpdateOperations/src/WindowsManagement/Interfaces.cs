@@ -22,9 +22,9 @@ namespace Torritix.Obviria.WindowsManagement
         /// <summary>
         /// The stored list, null when there is none.
         /// </summary>
-        String Get();
+        string Get();
 
-        void CreateInstance(String nonComplianceList);
+        void CreateInstance(string nonComplianceList);
     }
 
     /// <summary>
@@ -32,9 +32,9 @@ namespace Torritix.Obviria.WindowsManagement
     /// </summary>
     public interface IPenetrationRate : IDisposable
     {
-        String Get();
+        string Get();
 
-        void CreateInstance(String penetrationRate);
+        void CreateInstance(string penetrationRate);
     }
 
     /// <summary>
@@ -42,6 +42,6 @@ namespace Torritix.Obviria.WindowsManagement
     /// </summary>
     public interface IUpdateEvents : IDisposable
     {
-        void CreateInstance(String releaseId, int componentType, int eventType, int executionReturnCode);
+        void CreateInstance(string releaseId, int componentType, int eventType, int executionReturnCode);
     }
 }

@@ -15,18 +15,18 @@ namespace Torritix.Obviria.WindowsManagement
         {
         }
 
-        public String Version => Get<String>(nameof(Version));
+        public string Version => Get<string>(nameof(Version));
 
-        public String OSArchitecture => Get<String>(nameof(OSArchitecture));
+        public string OSArchitecture => Get<string>(nameof(OSArchitecture));
 
-        public String Manufacturer => Get<String>(nameof(Manufacturer));
+        public string Manufacturer => Get<string>(nameof(Manufacturer));
     }
 
     internal abstract class WmiProvider : IDisposable
     {
-        protected const String PLATFORM_UPDATE_EVENTS_PATH = @"root\Torritix\PlatformUpdateEvents";
+        protected const string PLATFORM_UPDATE_EVENTS_PATH = @"root\Torritix\PlatformUpdateEvents";
 
-        protected static ManagementObject FirstInstance(String classPath)
+        protected static ManagementObject FirstInstance(string classPath)
         {
             using (var managementClass = new ManagementClass(classPath))
             {
@@ -37,11 +37,11 @@ namespace Torritix.Obviria.WindowsManagement
         /// <summary>
         /// The first instance's value of <paramref name="propertyName"/>, null when the class or instance does not exist.
         /// </summary>
-        protected static String ReadPlatformUpdateEvent(String className, String propertyName)
+        protected static string ReadPlatformUpdateEvent(string className, string propertyName)
         {
             try
             {
-                return FirstInstance(PLATFORM_UPDATE_EVENTS_PATH + ":" + className)?[propertyName] as String;
+                return FirstInstance(PLATFORM_UPDATE_EVENTS_PATH + ":" + className)?[propertyName] as string;
             }
             catch (ManagementException)
             {
@@ -49,7 +49,7 @@ namespace Torritix.Obviria.WindowsManagement
             }
         }
 
-        protected static void WritePlatformUpdateEvent(String className, params (String Name, object Value)[] values)
+        protected static void WritePlatformUpdateEvent(string className, params (string Name, object Value)[] values)
         {
             using (var managementClass = new ManagementClass(PLATFORM_UPDATE_EVENTS_PATH + ":" + className))
             {
@@ -79,21 +79,21 @@ namespace Torritix.Obviria.WindowsManagement
 
     internal sealed class NonComplianceListProvider : WmiProvider, INonComplianceList
     {
-        public String Get() => ReadPlatformUpdateEvent("NonComplianceList", "NCUpdateList");
+        public string Get() => ReadPlatformUpdateEvent("NonComplianceList", "NCUpdateList");
 
-        public void CreateInstance(String nonComplianceList) => WritePlatformUpdateEvent("NonComplianceList", ("NCUpdateList", nonComplianceList));
+        public void CreateInstance(string nonComplianceList) => WritePlatformUpdateEvent("NonComplianceList", ("NCUpdateList", nonComplianceList));
     }
 
     internal sealed class PenetrationRateProvider : WmiProvider, IPenetrationRate
     {
-        public String Get() => ReadPlatformUpdateEvent("PenetrationRate", "UpToDateRate");
+        public string Get() => ReadPlatformUpdateEvent("PenetrationRate", "UpToDateRate");
 
-        public void CreateInstance(String penetrationRate) => WritePlatformUpdateEvent("PenetrationRate", ("UpToDateRate", penetrationRate));
+        public void CreateInstance(string penetrationRate) => WritePlatformUpdateEvent("PenetrationRate", ("UpToDateRate", penetrationRate));
     }
 
     internal sealed class UpdateEventsProvider : WmiProvider, IUpdateEvents
     {
-        public void CreateInstance(String releaseId, int componentType, int eventType, int executionReturnCode)
+        public void CreateInstance(string releaseId, int componentType, int eventType, int executionReturnCode)
         {
             WritePlatformUpdateEvent("UpdateEvents", ("SWBReleaseID", releaseId), ("ComponentType", componentType),
                 ("EventType", eventType), ("ExecutionReturnCode", executionReturnCode));

@@ -136,6 +136,7 @@ namespace Torritix.Tests.Operations
             Assert.Equal(ExtensibleApplyResultCode.SelfUpdatePending, Apply(Scanned("TCU07"))["TCU07"]);
             Assert.Contains(PersistentPendingInstallUpdate.Get().PendingInstallUpdates, package => package.ReleaseId == "TCU07");
             Assert.Equal(ExtensibleApplyResultCode.Success, Apply(Scanned("TCU07"))["TCU07"]);
+            Assert.NotEqual(0, (int)Torritix.Obviria.ServiceShell.Configuration.ServiceCfg.UpdateScheduler.SelfUpdatePID);
             Assert.Equal("5.1.0", new ManagementClass(@"root\cimv2:Win32_Product").GetInstances().Single()["Version"]);
 
             var source = new CancellationTokenSource();

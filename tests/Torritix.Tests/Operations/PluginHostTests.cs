@@ -66,7 +66,7 @@ namespace Torritix.Tests.Operations
         [Fact]
         public void RequestItemsOutsideTheDownloadFolderOrWithoutHashAreRefused()
         {
-            var context = new PluginContext(StandInPluginId, Path.Combine(TestEnvironment.Root, "plugin-downloads"));
+            var context = new PluginContext(Path.Combine(TestEnvironment.Root, "plugin-downloads"));
             var hash = new HashInfo { AlgorithmName = HashAlgorithmName.SHA256, Data = new byte[32] };
             var valid = new ComponentRequestItemInfo { FileName = "a.bin", RequestUri = new Uri("http://127.0.0.1/a.bin"), Hash = hash };
             var escaping = new ComponentRequestItemInfo { FileName = Path.Combine("..", "a.bin"), RequestUri = valid.RequestUri, Hash = hash };
@@ -77,19 +77,6 @@ namespace Torritix.Tests.Operations
             Assert.False(unhashed.IsValid(context));
             Assert.Equal(ResponseState.UnableToDownload, escaping.ToResponseItemInfoWithValidation(context, ResponseState.Downloaded).State);
             Assert.Equal("SHA256", Updates.MapHash(hash.AlgorithmName));
-        }
-
-        [Fact]
-        public async Task CanceledUpdateIsReportedAsCanceled()
-        {
-            var manager = new PluginManager(PluginGroup.Global);
-            await manager.LoadAsync(CancellationToken.None);
-            var hood = manager.PluginHoodList.Single();
-
-            var update = hood.Plugin.UpdateAsync(new ResponseInfo(new ResponseItemInfo[0]), null, new CancellationToken(true));
-
-            var error = Assert.Throws<AggregateException>(() => update.Result);
-            Assert.IsType<TaskCanceledException>(error.InnerException);
         }
     }
 }

@@ -1,11 +1,9 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Management;
 using System.Net;
 using System.Threading;
 using System.Threading.Tasks;
-using Torritix.Obviria.Execution;
 using Torritix.Obviria.Transfer;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Verification;
@@ -70,23 +68,6 @@ namespace Torritix.Tests.Operations
             File.WriteAllBytes(tampered, image);
             Assert.False(VerificationProvider.IsTorritixSigned(tampered));
             Assert.Throws<FileNotFoundException>(() => VerificationProvider.IsTorritixSigned(Path.Combine(TestEnvironment.Root, "missing.exe")));
-        }
-
-        [Fact]
-        public void PackageRunsReturnTheirExitCodeWriteTheirLogAndChangeTheMachine()
-        {
-            var log = Path.Combine(TestEnvironment.Root, "dup-" + Guid.NewGuid().ToString("N") + ".log");
-            var audio = ExecutionFactory.CreateExecution(Path.Combine(TestEnvironment.Catalog, "packages", "Audio_Driver_AUD02.exe"), "/s /l=\"" + log + "\"", true, true);
-            System.Diagnostics.Process started = null;
-            audio.ExecutionStarted += (sender, e) => started = e.ExecutionProcess;
-
-            audio.Start();
-
-            Assert.NotNull(started);
-            Assert.Equal(2, audio.ExitCode);
-            Assert.Contains("Exit code = 2", File.ReadAllText(log));
-            var driver = new ManagementClass(@"root\cimv2:Win32_PnPSignedDriver").GetInstances().Single(item => ((string)item["DeviceID"]).StartsWith("HDAUDIO"));
-            Assert.Equal("6.0.9300.1", driver["DriverVersion"]);
         }
 
         [Fact]

@@ -16,28 +16,28 @@ namespace Torritix.Obviria.Update.Operations.Domain.DUP
     {
         public ClientCatalogType CatalogType { get; set; }
 
-        public String BaseLocation { get; set; }
+        public string BaseLocation { get; set; }
 
-        public String BaseLocationAccessProtocols { get; set; }
+        public string BaseLocationAccessProtocols { get; set; }
 
-        public String Version { get; set; }
+        public string Version { get; set; }
 
         /// <summary>
         /// The inventory collector's cabinet, relative to the base location, for catalogs used without the index.
         /// </summary>
-        public String ICCabSourceURL { get; set; }
+        public string ICCabSourceURL { get; set; }
 
         public List<ComponentInfo> Components { get; set; } = new List<ComponentInfo>();
 
         /// <summary>
         /// The system ids any component of the catalog supports.
         /// </summary>
-        public IEnumerable<String> SystemIds => Components.SelectMany(component => component.SystemIds).Distinct(StringComparer.OrdinalIgnoreCase);
+        public IEnumerable<string> SystemIds => Components.SelectMany(component => component.SystemIds).Distinct(StringComparer.OrdinalIgnoreCase);
 
         /// <summary>
         /// Reads a catalog file; null when its root is not a <c>Manifest</c>. <paramref name="baseLocation"/>, when given, replaces the catalog's own.
         /// </summary>
-        public static DupCatalogManifest Load(String path, String baseLocation, ClientCatalogType type)
+        public static DupCatalogManifest Load(string path, string baseLocation, ClientCatalogType type)
         {
             var root = XDocument.Load(path).Root;
             if (root?.Name != "Manifest")
@@ -46,17 +46,17 @@ namespace Torritix.Obviria.Update.Operations.Domain.DUP
             return new DupCatalogManifest
             {
                 CatalogType = type,
-                BaseLocation = String.IsNullOrEmpty(baseLocation) ? (String)root.Attribute("baseLocation") : baseLocation,
-                BaseLocationAccessProtocols = (String)root.Attribute("baseLocationAccessProtocols"),
-                Version = (String)root.Attribute("version"),
-                ICCabSourceURL = (String)root.Attribute("icCab"),
+                BaseLocation = string.IsNullOrEmpty(baseLocation) ? (string)root.Attribute("baseLocation") : baseLocation,
+                BaseLocationAccessProtocols = (string)root.Attribute("baseLocationAccessProtocols"),
+                Version = (string)root.Attribute("version"),
+                ICCabSourceURL = (string)root.Attribute("icCab"),
                 Components = root.Elements("SoftwareComponent").Select(ReadComponent).ToList(),
             };
         }
 
         private static ComponentInfo ReadComponent(XElement element)
         {
-            String Text(String name) => (String)element.Attribute(name);
+            string Text(string name) => (string)element.Attribute(name);
             return new ComponentInfo
             {
                 Identifier = Text("identifier") ?? Text("releaseID"),
@@ -75,8 +75,8 @@ namespace Torritix.Obviria.Update.Operations.Domain.DUP
                 HashAlgorithm = Text("hashAlgorithm") ?? "SHA256",
                 TargetComponentId = Text("target"),
                 SystemIds = element.Elements("SystemId").Select(system => system.Value.Trim()).ToList(),
-                Requires = element.Elements("Requires").Select(requirement => (String)requirement.Attribute("identifier")).ToList(),
-                SharedModules = (Text("sharedModules") ?? String.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList(),
+                Requires = element.Elements("Requires").Select(requirement => (string)requirement.Attribute("identifier")).ToList(),
+                SharedModules = (Text("sharedModules") ?? string.Empty).Split(new[] { ',' }, StringSplitOptions.RemoveEmptyEntries).ToList(),
                 IsPrescribed = (bool?)element.Attribute("prescribed") ?? false,
                 IsRebootRequiredToContinue = (bool?)element.Attribute("rebootRequiredToContinue") ?? false,
                 IsPowerAdapterRequired = (bool?)element.Attribute("powerAdapterRequired") ?? false,

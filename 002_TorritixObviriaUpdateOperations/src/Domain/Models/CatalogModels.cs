@@ -25,14 +25,14 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
         /// <summary>
         /// The catalog's path, relative to the base location, or its full location.
         /// </summary>
-        public String Path { get; set; }
+        public string Path { get; set; }
 
-        public String BaseLocation { get; set; }
+        public string BaseLocation { get; set; }
 
         /// <summary>
         /// The protocols the base location is reached by, e.g. <c>HTTPS,HTTP</c>.
         /// </summary>
-        public String BaseLocationProtocols { get; set; }
+        public string BaseLocationProtocols { get; set; }
 
         public Uri BaseLocationUri => CatalogDomain.MakeBaseLocationUri(BaseLocation, BaseLocationProtocols);
 
@@ -41,33 +41,30 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
         /// <summary>
         /// The inventory collector's file manifest, relative to the base location.
         /// </summary>
-        public String ICManifestSourceURL { get; set; }
+        public string ICManifestSourceURL { get; set; }
 
         /// <summary>
         /// The inventory collector's cabinet, relative to the base location.
         /// </summary>
-        public String ICCabSourceURL { get; set; }
+        public string ICCabSourceURL { get; set; }
 
         public bool IsBkcCompliant { get; set; }
     }
 
     /// <summary>
-    /// A catalog the scan uses: where it came from, the local copy, its hash (which the cache compares) and its content.
+    /// A catalog the scan uses: where it came from, the hash of its local copy (which the cache compares) and its content.
     /// </summary>
     public class CatalogInfo
     {
-        public String SourceCatalogPath { get; }
+        public string SourceCatalogPath { get; }
 
-        public String LocalCatalogPath { get; }
-
-        public String CatalogFileHash { get; }
+        public string CatalogFileHash { get; }
 
         public DupCatalogManifest Manifest { get; }
 
-        public CatalogInfo(String sourceCatalogPath, String localCatalogPath, DupCatalogManifest manifest)
+        public CatalogInfo(string sourceCatalogPath, string localCatalogPath, DupCatalogManifest manifest)
         {
             SourceCatalogPath = sourceCatalogPath;
-            LocalCatalogPath = localCatalogPath;
             Manifest = manifest;
             CatalogFileHash = VerificationProvider.ComputeHash(localCatalogPath, "SHA256");
         }
@@ -75,7 +72,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
         /// <summary>
         /// Reads a catalog file; null when it is not a catalog.
         /// </summary>
-        public static DupCatalogManifest LoadCatalogFile(String BaseLocation, String path, ClientCatalogType type)
+        public static DupCatalogManifest LoadCatalogFile(string BaseLocation, string path, ClientCatalogType type)
         {
             return DupCatalogManifest.Load(path, BaseLocation, type);
         }

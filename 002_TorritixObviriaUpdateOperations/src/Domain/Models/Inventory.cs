@@ -10,10 +10,10 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
     /// </summary>
     public class InventoryDevice
     {
-        public String ComponentId { get; set; }
-        public String DeviceId { get; set; }
-        public String Name { get; set; }
-        public String Version { get; set; }
+        public string ComponentId { get; set; }
+        public string DeviceId { get; set; }
+        public string Name { get; set; }
+        public string Version { get; set; }
     }
 
     /// <summary>
@@ -21,16 +21,14 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
     /// </summary>
     public class Inventory
     {
-        public String SystemId { get; set; }
-
-        public String OperatingSystemArchitecture { get; set; }
+        public string SystemId { get; set; }
 
         public List<InventoryDevice> Devices { get; set; } = new List<InventoryDevice>();
 
         /// <summary>
         /// Reads an inventory file; a malformed one raises the messages that the scan maps to its auxiliary error codes.
         /// </summary>
-        public static Inventory Load(String path)
+        public static Inventory Load(string path)
         {
             var root = XDocument.Load(path).Root;
             if (root?.Name != "SVMInventory")
@@ -41,18 +39,19 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
             var devices = root.Elements("Device").ToList();
             if (devices.Count == 0)
                 throw new ApplicationException("Missing Device nodes");
+            if (operatingSystem.Attribute("osArch") == null)
+                throw new ApplicationException("Inventory missing or corrupt OS data");
 
             return new Inventory
             {
-                SystemId = (String)system.Attribute("systemID") ?? throw new ApplicationException("Inventory missing or corrupt system info data"),
-                OperatingSystemArchitecture = (String)operatingSystem.Attribute("osArch") ?? throw new ApplicationException("Inventory missing or corrupt OS data"),
+                SystemId = (string)system.Attribute("systemID") ?? throw new ApplicationException("Inventory missing or corrupt system info data"),
                 Devices = devices.Select(device => new InventoryDevice
                 {
-                    ComponentId = (String)device.Attribute("componentID"),
-                    DeviceId = (String)device.Attribute("deviceID"),
-                    Name = (String)device.Attribute("display"),
-                    Version = (String)device.Attribute("version")
-                        ?? throw new ApplicationException("Invalid inventory data found: no version for " + (String)device.Attribute("display")),
+                    ComponentId = (string)device.Attribute("componentID"),
+                    DeviceId = (string)device.Attribute("deviceID"),
+                    Name = (string)device.Attribute("display"),
+                    Version = (string)device.Attribute("version")
+                        ?? throw new ApplicationException("Invalid inventory data found: no version for " + (string)device.Attribute("display")),
                 }).ToList(),
             };
         }
@@ -60,10 +59,10 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
         /// <summary>
         /// The version of the component with this component or device id; null when the machine does not have it.
         /// </summary>
-        public String FindVersion(String target)
+        public string FindVersion(string target)
         {
-            return Devices.FirstOrDefault(device => String.Equals(device.ComponentId, target, StringComparison.OrdinalIgnoreCase)
-                || String.Equals(device.DeviceId, target, StringComparison.OrdinalIgnoreCase))?.Version;
+            return Devices.FirstOrDefault(device => string.Equals(device.ComponentId, target, StringComparison.OrdinalIgnoreCase)
+                || string.Equals(device.DeviceId, target, StringComparison.OrdinalIgnoreCase))?.Version;
         }
     }
 }

@@ -8,15 +8,15 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
     public class LegacyDcuConfigParameters
     {
         public ExtendedApplicableUpdatesData Results { get; }
-        public String InventoryFile { get; }
+        public string InventoryFile { get; }
         public Uri BaseLocationUri { get; }
         public Uri IsvBaseLocationUri { get; }
-        public String ReleaseId { get; }
+        public string ReleaseId { get; }
         public bool IgnoreCustomLists { get; }
         public CatalogInfo Catalog { get; }
 
-        public LegacyDcuConfigParameters(ExtendedApplicableUpdatesData results, String inventoryFile, Uri baseLocationUri, Uri isvBaseLocationUri = null,
-            String releaseId = "", bool ignoreCustomLists = false, CatalogInfo catalog = null)
+        public LegacyDcuConfigParameters(ExtendedApplicableUpdatesData results, string inventoryFile, Uri baseLocationUri, Uri isvBaseLocationUri = null,
+            string releaseId = "", bool ignoreCustomLists = false, CatalogInfo catalog = null)
         {
             Results = results;
             InventoryFile = inventoryFile;
@@ -34,12 +34,12 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
     public class LegacyDcuConfig
     {
         public ClientCatalogType CatalogType { get; set; }
-        public String ApplicationId { get; set; }
+        public string ApplicationId { get; set; }
         public ExtendedApplicableUpdatesData Results { get; set; }
-        public String InventoryFile { get; set; }
+        public string InventoryFile { get; set; }
         public Uri BaseLocationUri { get; set; }
         public CatalogInfo Catalog { get; set; }
-        public String ReleaseId { get; set; }
+        public string ReleaseId { get; set; }
 
         /// <summary>
         /// Whether the user's custom lists (here, updates that failed before) are left out of the check.
@@ -54,6 +54,6 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
         /// <summary>
         /// The settings a cached outcome depends on; a different key makes the cache dirty.
         /// </summary>
-        public String CacheKey => String.Join("|", CatalogType, ApplicationId, IgnoreCustomLists, PrescribedOnly);
+        public string CacheKey => string.Join("|", CatalogType, ApplicationId, IgnoreCustomLists, PrescribedOnly);
     }
 }

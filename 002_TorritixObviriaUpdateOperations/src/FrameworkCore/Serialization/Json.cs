@@ -6,12 +6,12 @@ namespace Torritix.Obviria.FrameworkCore.Serialization
 {
     public static class Json
     {
-        public static String SerializeJSON<T>(T value)
+        public static string SerializeJSON<T>(T value)
         {
             return JsonConvert.SerializeObject(value);
         }
 
-        public static String Serialize<T>(T value)
+        public static string Serialize<T>(T value)
         {
             return SerializeJSON(value);
         }

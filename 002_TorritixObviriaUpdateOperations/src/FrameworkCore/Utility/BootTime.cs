@@ -16,8 +16,8 @@ namespace Torritix.Obviria.FrameworkCore.Utility
             {
                 using (var operatingSystem = new ManagementClass(@"root\cimv2:Win32_OperatingSystem"))
                 {
-                    var lastBootUpTime = operatingSystem.GetInstances().FirstOrDefault()?["LastBootUpTime"] as String;
-                    if (!String.IsNullOrEmpty(lastBootUpTime))
+                    var lastBootUpTime = operatingSystem.GetInstances().FirstOrDefault()?["LastBootUpTime"] as string;
+                    if (!string.IsNullOrEmpty(lastBootUpTime))
                         return DateTime.ParseExact(lastBootUpTime.Substring(0, 14), "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
                 }
             }
@@ -31,7 +31,7 @@ namespace Torritix.Obviria.FrameworkCore.Utility
         /// <summary>
         /// True when both settings are whole numbers of at least one.
         /// </summary>
-        public static bool IsValidDeferrals(String deferRestartInterval, String deferRestartCount)
+        public static bool IsValidDeferrals(string deferRestartInterval, string deferRestartCount)
         {
             return short.TryParse(deferRestartInterval, NumberStyles.None, CultureInfo.InvariantCulture, out var interval) && interval > 0
                 && short.TryParse(deferRestartCount, NumberStyles.None, CultureInfo.InvariantCulture, out var count) && count > 0;

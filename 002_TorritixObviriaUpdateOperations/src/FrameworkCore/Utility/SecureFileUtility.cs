@@ -16,10 +16,10 @@ namespace Torritix.Obviria.FrameworkCore.Utility
         private const uint DIRECTORY_MODE = 0x1C0;
         private const uint FILE_MODE = 0x180;
 
-        private static readonly ConcurrentDictionary<String, String> _Results = new ConcurrentDictionary<String, String>();
+        private static readonly ConcurrentDictionary<string, string> _Results = new ConcurrentDictionary<string, string>();
 
         [DllImport("libc", SetLastError = true)]
-        private static extern int chmod(String path, uint mode);
+        private static extern int chmod(string path, uint mode);
 
         /// <summary>
         /// Creates the folder when needed and restricts it (and, as asked, its folders and files) to the owner.
@@ -46,23 +46,23 @@ namespace Torritix.Obviria.FrameworkCore.Utility
             }
             catch (Exception ex)
             {
-                log.Error(String.Format("Unable to secure '{0}'", directory.FullName), ex);
+                log.Error(string.Format("Unable to secure '{0}'", directory.FullName), ex);
                 failed++;
             }
 
-            _Results[directory.FullName] = String.Format("{0} secured, {1} failed", secured, failed);
+            _Results[directory.FullName] = string.Format("{0} secured, {1} failed", secured, failed);
             return failed == 0;
         }
 
         /// <summary>
         /// Logs what the last <see cref="SecureDirectoryTree"/> of <paramref name="path"/> did.
         /// </summary>
-        public static void ReportSecureDirectoryTreeResults(ILog log, String path)
+        public static void ReportSecureDirectoryTreeResults(ILog log, string path)
         {
-            log.Info(String.Format("Secured '{0}': {1}", path, _Results.TryGetValue(Path.GetFullPath(path), out var result) ? result : "not secured"));
+            log.Info(string.Format("Secured '{0}': {1}", path, _Results.TryGetValue(Path.GetFullPath(path), out var result) ? result : "not secured"));
         }
 
-        private static void Secure(String path, uint mode, ref int secured, ref int failed)
+        private static void Secure(string path, uint mode, ref int secured, ref int failed)
         {
             if (chmod(path, mode) == 0)
                 secured++;

@@ -19,11 +19,11 @@ namespace Torritix.Obviria.FrameworkCore.WMI
             return GetInstances(@"root\cimv2:Win32_ComputerSystem", instance => new ComputerSystem(instance));
         }
 
-        public String Model => Get<String>(nameof(Model));
+        public string Model => Get<string>(nameof(Model));
 
-        public String ChassisSKUNumber => Get<String>(nameof(ChassisSKUNumber));
+        public string ChassisSKUNumber => Get<string>(nameof(ChassisSKUNumber));
 
-        public String SystemSKUNumber => Get<String>(nameof(SystemSKUNumber));
+        public string SystemSKUNumber => Get<string>(nameof(SystemSKUNumber));
     }
 
     /// <summary>
@@ -42,7 +42,7 @@ namespace Torritix.Obviria.FrameworkCore.WMI
 
         public bool BootVolume => Get<bool>(nameof(BootVolume));
 
-        public String DeviceID => Get<String>(nameof(DeviceID));
+        public string DeviceID => Get<string>(nameof(DeviceID));
     }
 
     /// <summary>
@@ -60,7 +60,7 @@ namespace Torritix.Obviria.FrameworkCore.WMI
 
         public uint IsOwned(out bool isOwned) => ReadFlag(nameof(IsOwned), out isOwned);
 
-        private uint ReadFlag(String methodName, out bool flag)
+        private uint ReadFlag(string methodName, out bool flag)
         {
             var returnValue = Invoke(methodName, out var outParameters);
             flag = (bool)outParameters[methodName];

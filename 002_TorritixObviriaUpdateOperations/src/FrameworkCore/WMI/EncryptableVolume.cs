@@ -33,9 +33,9 @@ namespace Torritix.Obviria.FrameworkCore.WMI
             return GetInstances(@"root\cimv2\security\microsoftvolumeencryption:Win32_EncryptableVolume", instance => new EncryptableVolume(instance));
         }
 
-        public String DeviceID => Get<String>(nameof(DeviceID));
+        public string DeviceID => Get<string>(nameof(DeviceID));
 
-        public String DriveLetter => Get<String>(nameof(DriveLetter));
+        public string DriveLetter => Get<string>(nameof(DriveLetter));
 
         public uint GetProtectionStatus(out uint protectionStatus)
         {

@@ -22,7 +22,7 @@ namespace Torritix.Obviria.FrameworkCore.WMI
         /// <summary>
         /// Records a restore point event; true when WMI accepts it.
         /// </summary>
-        public static bool CreateRestorePoint(String description, SystemRestoreEventType eventType, SystemRestorePointType restorePointType)
+        public static bool CreateRestorePoint(string description, SystemRestoreEventType eventType, SystemRestorePointType restorePointType)
         {
             using (var managementClass = new ManagementClass(@"root\default:SystemRestore"))
             {

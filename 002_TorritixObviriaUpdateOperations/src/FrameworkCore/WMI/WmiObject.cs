@@ -18,7 +18,7 @@ namespace Torritix.Obviria.FrameworkCore.WMI
             _Object = managementObject;
         }
 
-        protected static IEnumerable<T> GetInstances<T>(String classPath, Func<ManagementObject, T> create)
+        protected static IEnumerable<T> GetInstances<T>(string classPath, Func<ManagementObject, T> create)
         {
             using (var managementClass = new ManagementClass(classPath))
             {
@@ -26,7 +26,7 @@ namespace Torritix.Obviria.FrameworkCore.WMI
             }
         }
 
-        protected T Get<T>(String propertyName)
+        protected T Get<T>(string propertyName)
         {
             var value = _Object[propertyName];
             return value == null ? default(T) : (T)Convert.ChangeType(value, typeof(T), CultureInfo.InvariantCulture);
@@ -35,7 +35,7 @@ namespace Torritix.Obviria.FrameworkCore.WMI
         /// <summary>
         /// Invokes <paramref name="methodName"/> on the instance and returns its <c>ReturnValue</c>.
         /// </summary>
-        protected uint Invoke(String methodName, out ManagementBaseObject outParameters, params (String Name, object Value)[] inParameters)
+        protected uint Invoke(string methodName, out ManagementBaseObject outParameters, params (string Name, object Value)[] inParameters)
         {
             var parameters = _Object.GetMethodParameters(methodName);
             foreach (var parameter in inParameters)

@@ -10,7 +10,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
     /// </summary>
     public static class ServiceCfg
     {
-        public const String REGISTRY_PATH = @"HKLM\SOFTWARE\Torritix\UpdateService";
+        public const string REGISTRY_PATH = @"HKLM\SOFTWARE\Torritix\UpdateService";
 
         private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(ServiceCfg));
 
@@ -18,12 +18,12 @@ namespace Torritix.Obviria.ServiceShell.Configuration
 
         public static ConfigValue<DateTime> LastUpdateTimestamp { get => _Handler.Get(DateTime.MinValue); set => _Handler.Set(value); }
 
-        public static ConfigValue<String> LastICVersion { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+        public static ConfigValue<string> LastICVersion { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
         /// <summary>
         /// The inventory collector's folder, relative to the service's temporary folder.
         /// </summary>
-        public static ConfigValue<String> ICRootDir { get => _Handler.Get("InventoryCollector"); set => _Handler.Set(value); }
+        public static ConfigValue<string> ICRootDir { get => _Handler.Get("InventoryCollector"); set => _Handler.Set(value); }
 
         public static ConfigValue<bool> IsXMLEnabled { get => _Handler.Get(true); set => _Handler.Set(value); }
 
@@ -40,12 +40,12 @@ namespace Torritix.Obviria.ServiceShell.Configuration
 
             public static ConfigValue<bool> BkcCompliant { get => _Handler.Get(false); set => _Handler.Set(value); }
 
-            public static ConfigValue<String> PenetrationRate { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> PenetrationRate { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
             /// <summary>
             /// The release ids of the best known configuration's updates that are not installed.
             /// </summary>
-            public static ConfigValue<String[]> NotInstalledUpdates { get => _Handler.Get(default(String[])); set => _Handler.Set(value); }
+            public static ConfigValue<string[]> NotInstalledUpdates { get => _Handler.Get(default(string[])); set => _Handler.Set(value); }
         }
 
         public static class DemoMode
@@ -62,7 +62,7 @@ namespace Torritix.Obviria.ServiceShell.Configuration
             /// <summary>
             /// The last BIOS update, as JSON, for the event sent after the reboot.
             /// </summary>
-            public static ConfigValue<String> BiosUpdatedInfo { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> BiosUpdatedInfo { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
         }
 
         public static class UpdateScheduler
@@ -84,18 +84,18 @@ namespace Torritix.Obviria.ServiceShell.Configuration
 
             public static ConfigValue<bool> IsMandatoryUpdatesRebootPending { get => _Handler.Get(false); set => _Handler.Set(value); }
 
-            public static ConfigValue<String> MaximumDeferralRestartTime { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> MaximumDeferralRestartTime { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
             /// <summary>
             /// The deferral times of a scheduled restart, as JSON.
             /// </summary>
-            public static ConfigValue<String> RestartDeferralTimestamps { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> RestartDeferralTimestamps { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
-            public static ConfigValue<String[]> SelfUpdateInstalledReleaseIdArray { get => _Handler.Get(default(String[])); set => _Handler.Set(value); }
+            public static ConfigValue<string[]> SelfUpdateInstalledReleaseIdArray { get => _Handler.Get(default(string[])); set => _Handler.Set(value); }
 
             public static ConfigValue<int> SelfUpdatePID { get => _Handler.Get(0); set => _Handler.Set(value); }
 
-            public static ConfigValue<String> ServiceSchedulerStorageFullPath
+            public static ConfigValue<string> ServiceSchedulerStorageFullPath
             {
                 get => _Handler.Get(() => System.IO.Path.Combine(FrameworkCore.Utility.FilePathUtility.UpdateServiceFullPath, "Scheduler.json"));
                 set => _Handler.Set(value);
@@ -109,13 +109,13 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         {
             private static readonly ConfigHandler _Handler = ConfigManager.GetHandler(typeof(Records));
 
-            public static ConfigValue<String> PendingInstallUpdates { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> PendingInstallUpdates { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
-            public static ConfigValue<String> InstalledUpdates { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> InstalledUpdates { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
-            public static ConfigValue<String> SelfUpdateData { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> SelfUpdateData { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
-            public static ConfigValue<String> InterruptedOperations { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> InterruptedOperations { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
         }
 
         /// <summary>
@@ -133,11 +133,11 @@ namespace Torritix.Obviria.ServiceShell.Configuration
         /// </summary>
         public static class UpdateRegistry
         {
-            public const String COMPONENT_ID = "ComponentID";
-            public const String UPDATE_ACTION = "UpdateAction";
-            public const String UPDATE_CALLBACK = "UpdateCallback";
+            public const string COMPONENT_ID = "ComponentID";
+            public const string UPDATE_ACTION = "UpdateAction";
+            public const string UPDATE_CALLBACK = "UpdateCallback";
 
-            public static String GetRegistryFullPath() => REGISTRY_PATH + @"\" + nameof(UpdateRegistry);
+            public static string GetRegistryFullPath() => REGISTRY_PATH + @"\" + nameof(UpdateRegistry);
         }
     }
 

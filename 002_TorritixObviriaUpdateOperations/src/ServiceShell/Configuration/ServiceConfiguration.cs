@@ -11,8 +11,8 @@ namespace Torritix.Obviria.ServiceShell.Configuration
     /// </summary>
     public static class ServiceConfiguration
     {
-        public static readonly String SettingsRegistryPath = ServiceCfg.REGISTRY_PATH + @"\Settings";
-        public static readonly String MiscSettingsRegistryPath = ServiceCfg.REGISTRY_PATH + @"\Misc";
+        public static readonly string SettingsRegistryPath = ServiceCfg.REGISTRY_PATH + @"\Settings";
+        public static readonly string MiscSettingsRegistryPath = ServiceCfg.REGISTRY_PATH + @"\Misc";
 
         /// <summary>
         /// Configures <see cref="ServiceCfg"/>, <see cref="Settings"/> and <see cref="MiscSettings"/>; a container already configured stays as it is.

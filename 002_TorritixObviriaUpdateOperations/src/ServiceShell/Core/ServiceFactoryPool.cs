@@ -10,7 +10,7 @@ namespace Torritix.Obviria.ServiceShell.Core
     /// </summary>
     public static class ServiceFactoryPool
     {
-        private static readonly Dictionary<String, ServiceFactory> _Factories = new Dictionary<String, ServiceFactory>
+        private static readonly Dictionary<string, ServiceFactory> _Factories = new Dictionary<string, ServiceFactory>
         {
             { "WindowsManagement.Principal", new ServiceFactory(new Dictionary<Type, Func<IDisposable>>
                 {
@@ -23,12 +23,12 @@ namespace Torritix.Obviria.ServiceShell.Core
             },
         };
 
-        public static ServiceFactory Get(String groupName)
+        public static ServiceFactory Get(string groupName)
         {
             if (_Factories.TryGetValue(groupName, out var factory))
                 return factory;
 
-            throw new ArgumentException(String.Format("No service factory for '{0}'", groupName));
+            throw new ArgumentException(string.Format("No service factory for '{0}'", groupName));
         }
     }
 
@@ -47,7 +47,7 @@ namespace Torritix.Obviria.ServiceShell.Core
         public IDisposable Create<T>(out T provider) where T : class
         {
             if (!_Creators.TryGetValue(typeof(T), out var creator))
-                throw new ArgumentException(String.Format("No provider for '{0}'", typeof(T).Name));
+                throw new ArgumentException(string.Format("No provider for '{0}'", typeof(T).Name));
 
             var created = creator();
             provider = (T)created;

@@ -11,7 +11,7 @@ namespace Torritix.Obviria.ServiceShell.Logger
     /// <summary>
     /// Named values that travel with an activity entry.
     /// </summary>
-    public class LogPropertyDictionary : Dictionary<String, object>
+    public class LogPropertyDictionary : Dictionary<string, object>
     {
     }
 
@@ -21,11 +21,11 @@ namespace Torritix.Obviria.ServiceShell.Logger
     /// </summary>
     public static class LogExtension
     {
-        public const String ACTIVITY_LOG_FILE_NAME = "Activity.log";
+        public const string ACTIVITY_LOG_FILE_NAME = "Activity.log";
 
         private static readonly object _Lock = new object();
 
-        public static void ActivityNormal(this ILog log, String applicationName, String message, LogPropertyDictionary properties = null, String methodName = null)
+        public static void ActivityNormal(this ILog log, string applicationName, string message, LogPropertyDictionary properties = null, string methodName = null)
         {
             WriteActivity(log, "Normal", applicationName, message, properties, methodName);
         }
@@ -33,14 +33,14 @@ namespace Torritix.Obviria.ServiceShell.Logger
         /// <summary>
         /// Records diagnostic content, such as a failed installer's log.
         /// </summary>
-        public static void ActivityDiagnostic(this ILog log, String applicationName, String content, LogPropertyDictionary properties = null, String methodName = null)
+        public static void ActivityDiagnostic(this ILog log, string applicationName, string content, LogPropertyDictionary properties = null, string methodName = null)
         {
             WriteActivity(log, "Diagnostic", applicationName, content, properties, methodName);
         }
 
-        private static void WriteActivity(ILog log, String level, String applicationName, String message, LogPropertyDictionary properties, String methodName)
+        private static void WriteActivity(ILog log, string level, string applicationName, string message, LogPropertyDictionary properties, string methodName)
         {
-            log.Debug(String.Format("Activity [{0}] {1}: {2}", level, applicationName, message));
+            log.Debug(string.Format("Activity [{0}] {1}: {2}", level, applicationName, message));
             var entry = JsonConvert.SerializeObject(new
             {
                 Time = DateTime.Now,

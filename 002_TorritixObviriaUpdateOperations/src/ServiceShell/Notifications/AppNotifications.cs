@@ -52,12 +52,12 @@ namespace Torritix.Obviria.ServiceShell.Notifications
             {
                 try
                 {
-                    StateMonitorFactory.GetInstance().SendNotification(String.Format("{0};{1}", notificationType, JsonConvert.SerializeObject(applicationInfo)));
+                    StateMonitorFactory.GetInstance().SendNotification(string.Format("{0};{1}", notificationType, JsonConvert.SerializeObject(applicationInfo)));
                     return NotificationResult.Sent;
                 }
                 catch (Exception ex)
                 {
-                    _Logger.Error(String.Format("Unable to send the {0} notification", notificationType), ex);
+                    _Logger.Error(string.Format("Unable to send the {0} notification", notificationType), ex);
                     return NotificationResult.Failed;
                 }
             });

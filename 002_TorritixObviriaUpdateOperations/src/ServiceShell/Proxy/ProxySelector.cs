@@ -19,22 +19,22 @@ namespace Torritix.Obviria.ServiceShell.Proxy
         public static WebProxy GetAutoSelectedWebProxy(Uri target, ProxyInfo proxyInfo = null)
         {
             var address = proxyInfo?.Address?.ToString();
-            if (String.IsNullOrEmpty(address))
+            if (string.IsNullOrEmpty(address))
                 address = Settings.General.CustomProxySettings.ProxyAddress;
-            if (String.IsNullOrEmpty(address))
+            if (string.IsNullOrEmpty(address))
                 return null;
 
             var proxy = new WebProxy(address);
-            if (!String.IsNullOrEmpty(proxyInfo?.UserName))
+            if (!string.IsNullOrEmpty(proxyInfo?.UserName))
                 proxy.Credentials = new NetworkCredential(proxyInfo.UserName, proxyInfo.Password);
-            _Logger.Debug(String.Format("Proxy for {0}: {1}", target, proxy.Address));
+            _Logger.Debug(string.Format("Proxy for {0}: {1}", target, proxy.Address));
             return proxy;
         }
 
         /// <summary>
         /// True with no proxy; otherwise whether one request to <paramref name="url"/> through it gets an answer.
         /// </summary>
-        public static async Task<bool> TestWebProxyAsync(WebProxy proxy, String url)
+        public static async Task<bool> TestWebProxyAsync(WebProxy proxy, string url)
         {
             if (proxy == null)
                 return true;
@@ -49,7 +49,7 @@ namespace Torritix.Obviria.ServiceShell.Proxy
             }
             catch (Exception ex)
             {
-                _Logger.Warn(String.Format("Proxy {0} does not answer: {1}", proxy.Address, ex.Message));
+                _Logger.Warn(string.Format("Proxy {0} does not answer: {1}", proxy.Address, ex.Message));
                 return false;
             }
         }

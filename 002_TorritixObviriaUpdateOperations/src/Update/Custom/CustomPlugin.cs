@@ -29,25 +29,22 @@ namespace Torritix.Obviria.Update.Custom
     }
 
     /// <summary>
-    /// What the service hosts a plugin with: its identity, its download folder and the host's stages.
+    /// What the service hosts a plugin with: its download folder and the host's stages.
     /// </summary>
     public class PluginContext
     {
-        public Guid PluginId { get; }
-
         /// <summary>
         /// The folder the plugin's files are downloaded to.
         /// </summary>
-        public String DownloadFolder { get; }
+        public string DownloadFolder { get; }
 
         /// <summary>
         /// Raised when the host reaches a stage for one of the plugin's files.
         /// </summary>
         public event EventHandler<StateChangedEventArgs> StateChanged;
 
-        public PluginContext(Guid pluginId, String downloadFolder)
+        public PluginContext(string downloadFolder)
         {
-            PluginId = pluginId;
             DownloadFolder = downloadFolder;
         }
 
@@ -87,13 +84,13 @@ namespace Torritix.Obviria.Update.Custom
     /// </summary>
     public class ResponseItemInfo
     {
-        public String FileName { get; }
+        public string FileName { get; }
 
-        public String FilePathName { get; }
+        public string FilePathName { get; }
 
         public ResponseState State { get; }
 
-        public ResponseItemInfo(String fileName, String filePathName, ResponseState state)
+        public ResponseItemInfo(string fileName, string filePathName, ResponseState state)
         {
             FileName = fileName;
             FilePathName = filePathName;
@@ -120,6 +117,6 @@ namespace Torritix.Obviria.Update.Custom
     {
         public float Completion { get; set; }
 
-        public String Message { get; set; }
+        public string Message { get; set; }
     }
 }

@@ -28,23 +28,23 @@ namespace Torritix.Obviria.Update.Plugin
         /// <summary>
         /// The group with the identifier of a package; null when there is none.
         /// </summary>
-        public ComponentRequestGroupInfo GetGroup(String uniqueId)
+        public ComponentRequestGroupInfo GetGroup(string uniqueId)
         {
-            return GroupList.FirstOrDefault(group => String.Equals(group.UniqueID, uniqueId, StringComparison.OrdinalIgnoreCase));
+            return GroupList.FirstOrDefault(group => string.Equals(group.UniqueID, uniqueId, StringComparison.OrdinalIgnoreCase));
         }
     }
 
     public class ComponentRequestGroupInfo
     {
-        public String UniqueID { get; set; }
+        public string UniqueID { get; set; }
 
-        public String ReleaseId { get; set; }
+        public string ReleaseId { get; set; }
 
-        public String Name { get; set; }
+        public string Name { get; set; }
 
-        public String Description { get; set; }
+        public string Description { get; set; }
 
-        public String Version { get; set; }
+        public string Version { get; set; }
 
         public List<ComponentRequestItemInfo> RequestItemList { get; set; } = new List<ComponentRequestItemInfo>();
     }
@@ -54,7 +54,7 @@ namespace Torritix.Obviria.Update.Plugin
     /// </summary>
     public class ComponentRequestItemInfo
     {
-        public String FileName { get; set; }
+        public string FileName { get; set; }
 
         public Uri RequestUri { get; set; }
 
@@ -65,14 +65,14 @@ namespace Torritix.Obviria.Update.Plugin
         /// <summary>
         /// The file's full path, set by the host under the plugin's download folder.
         /// </summary>
-        public String FilePathName { get; set; }
+        public string FilePathName { get; set; }
 
         /// <summary>
         /// True when the file stays inside the plugin's download folder, comes from an absolute URI and has a hash.
         /// </summary>
         public bool IsValid(PluginContext context)
         {
-            if (String.IsNullOrEmpty(FileName) || RequestUri == null || !RequestUri.IsAbsoluteUri || Hash?.Data == null)
+            if (string.IsNullOrEmpty(FileName) || RequestUri == null || !RequestUri.IsAbsoluteUri || Hash?.Data == null)
                 return false;
 
             var folder = Path.GetFullPath(context.DownloadFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;

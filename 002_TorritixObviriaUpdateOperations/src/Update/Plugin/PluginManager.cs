@@ -71,7 +71,7 @@ namespace Torritix.Obviria.Update.Plugin
         /// <summary>
         /// The folder the group's plugin assemblies are loaded from.
         /// </summary>
-        public static String GetPluginDirectory(PluginGroup group)
+        public static string GetPluginDirectory(PluginGroup group)
         {
             return Path.Combine(FilePathUtility.UpdateServiceFullPath, group == PluginGroup.Global ? "Plugins" : "LocalPlugins");
         }
@@ -83,7 +83,7 @@ namespace Torritix.Obviria.Update.Plugin
                 var directory = GetPluginDirectory(Group);
                 var downloadFolder = UserSettings.Configuration.Settings.General.ServiceUniquePluginDownloadPath(out _);
                 var hoods = new List<PluginHood>();
-                foreach (var file in Directory.Exists(directory) ? Directory.GetFiles(directory, "*.dll") : new String[0])
+                foreach (var file in Directory.Exists(directory) ? Directory.GetFiles(directory, "*.dll") : new string[0])
                 {
                     cancellationToken.ThrowIfCancellationRequested();
                     try
@@ -91,13 +91,13 @@ namespace Torritix.Obviria.Update.Plugin
                         foreach (var type in Assembly.LoadFrom(file).GetTypes().Where(type => typeof(ICustomPlugin).IsAssignableFrom(type) && !type.IsAbstract))
                         {
                             var plugin = (ICustomPlugin)Activator.CreateInstance(type);
-                            hoods.Add(new PluginHood(plugin, new PluginContext(plugin.UniqueID, Path.Combine(downloadFolder, plugin.UniqueID.ToString("N")))));
-                            _Logger.Info(String.Format("Loaded {0} plugin {1} [{2}] from '{3}'", Group, type.FullName, plugin.UniqueID, file));
+                            hoods.Add(new PluginHood(plugin, new PluginContext(Path.Combine(downloadFolder, plugin.UniqueID.ToString("N")))));
+                            _Logger.Info(string.Format("Loaded {0} plugin {1} [{2}] from '{3}'", Group, type.FullName, plugin.UniqueID, file));
                         }
                     }
                     catch (Exception ex) when (!(ex is OperationCanceledException))
                     {
-                        _Logger.Error(String.Format("Unable to load plugins from '{0}'", file), ex);
+                        _Logger.Error(string.Format("Unable to load plugins from '{0}'", file), ex);
                     }
                 }
                 _PluginHoodList = hoods;
@@ -113,7 +113,7 @@ namespace Torritix.Obviria.Update.Plugin
                     (hood.Plugin as IDisposable)?.Dispose();
                 }
                 _PluginHoodList = new List<PluginHood>();
-                _Logger.Info(String.Format("Unloaded the {0} plugins", Group));
+                _Logger.Info(string.Format("Unloaded the {0} plugins", Group));
             });
         }
     }

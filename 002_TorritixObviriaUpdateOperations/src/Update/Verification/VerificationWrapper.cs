@@ -12,7 +12,7 @@ namespace Torritix.Obviria.Update.Verification
         /// <summary>
         /// As <see cref="VerificationProvider.IsTorritixSigned"/>, false where that throws (no signature, no file).
         /// </summary>
-        public static bool SafeIsTorritixSigned(String file)
+        public static bool SafeIsTorritixSigned(string file)
         {
             try
             {
@@ -20,7 +20,7 @@ namespace Torritix.Obviria.Update.Verification
             }
             catch (Exception ex)
             {
-                _Logger.Warn(String.Format("'{0}' is not signed: {1}", file, ex.Message));
+                _Logger.Warn(string.Format("'{0}' is not signed: {1}", file, ex.Message));
                 return false;
             }
         }

@@ -34,56 +34,56 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
     {
         private static readonly ILog _Logger = LogManager.GetLogger(typeof(PlatinumEventing));
 
-        private readonly String _ApplicationName;
-        private readonly String _ApplicationVersion;
-        private readonly String _HoldingDirectory;
+        private readonly string _ApplicationName;
+        private readonly string _ApplicationVersion;
+        private readonly string _HoldingDirectory;
         private readonly bool _IsConsent;
 
         /// <param name="proxy">The proxy the uploader is to use; events themselves are only written here.</param>
         /// <param name="timeout">Seconds the uploader may take per event.</param>
-        public PlatinumEventing(String ApplicationName, String ApplicationVersion, String holdingDirectory, WebProxy proxy, bool isConcent, int timeout = 60)
+        public PlatinumEventing(string ApplicationName, string ApplicationVersion, string holdingDirectory, WebProxy proxy, bool isConcent, int timeout = 60)
         {
             _ApplicationName = ApplicationName;
             _ApplicationVersion = ApplicationVersion;
             _HoldingDirectory = holdingDirectory;
             _IsConsent = isConcent;
-            _Logger.Debug(String.Format("Telemetry for '{0}' [consent {1}, proxy {2}, timeout {3}s]", ApplicationName, isConcent, proxy?.Address, timeout));
+            _Logger.Debug(string.Format("Telemetry for '{0}' [consent {1}, proxy {2}, timeout {3}s]", ApplicationName, isConcent, proxy?.Address, timeout));
         }
 
-        public void SendUpdateStartedEvent(String updateName, String componentType, String releaseId, String updateVersion, String customCatalogUsed,
-            String systemId, String nMinusOneIndexCatalogUsed)
+        public void SendUpdateStartedEvent(string updateName, string componentType, string releaseId, string updateVersion, string customCatalogUsed,
+            string systemId, string nMinusOneIndexCatalogUsed)
         {
             Send("UpdateStarted", new { updateName, componentType, releaseId, updateVersion, customCatalogUsed, systemId, nMinusOneIndexCatalogUsed });
         }
 
-        public void SendUpdateCompletedEvent(String updateName, String componentType, String releaseId, String updateVersion, String exitCode,
-            String customCatalogUsed, String systemId, String nMinusOneIndexCatalogUsed, String executionArguments, String duration)
+        public void SendUpdateCompletedEvent(string updateName, string componentType, string releaseId, string updateVersion, string exitCode,
+            string customCatalogUsed, string systemId, string nMinusOneIndexCatalogUsed, string executionArguments, string duration)
         {
             Send("UpdateCompleted", new { updateName, componentType, releaseId, updateVersion, exitCode, customCatalogUsed, systemId, nMinusOneIndexCatalogUsed, executionArguments, duration });
         }
 
-        public void SendUpdateFailedEvent(String updateName, String componentType, String releaseId, String updateVersion, String exitCode,
-            String customCatalogUsed, String systemId, String nMinusOneIndexCatalogUsed, String failureReason)
+        public void SendUpdateFailedEvent(string updateName, string componentType, string releaseId, string updateVersion, string exitCode,
+            string customCatalogUsed, string systemId, string nMinusOneIndexCatalogUsed, string failureReason)
         {
             Send("UpdateFailed", new { updateName, componentType, releaseId, updateVersion, exitCode, customCatalogUsed, systemId, nMinusOneIndexCatalogUsed, failureReason });
         }
 
-        public void SendDownloadStartedEvent(String address, String fileName, String releaseId)
+        public void SendDownloadStartedEvent(string address, string fileName, string releaseId)
         {
             Send("DownloadStarted", new { address, fileName, releaseId });
         }
 
-        public void SendDownloadFailedEvent(String FailureReason, String SHA256checksum, String FileName, String FileSize, String ReleaseID, String Address)
+        public void SendDownloadFailedEvent(string FailureReason, string SHA256checksum, string FileName, string FileSize, string ReleaseID, string Address)
         {
             Send("DownloadFailed", new { FailureReason, SHA256checksum, FileName, FileSize, ReleaseID, Address });
         }
 
-        public void SendDownloadCompletedEvent(String PackageFile, String hash, String ReleaseID, String Address)
+        public void SendDownloadCompletedEvent(string PackageFile, string hash, string ReleaseID, string Address)
         {
             Send("DownloadCompleted", new { PackageFile, hash, ReleaseID, Address });
         }
 
-        private void Send(String eventName, object fields)
+        private void Send(string eventName, object fields)
         {
             if (!_IsConsent)
                 return;
@@ -99,11 +99,11 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
                     Time = DateTime.UtcNow,
                     Fields = fields,
                 });
-                File.WriteAllText(Path.Combine(_HoldingDirectory, String.Format("{0}-{1:N}.json", eventName, Guid.NewGuid())), entry);
+                File.WriteAllText(Path.Combine(_HoldingDirectory, string.Format("{0}-{1:N}.json", eventName, Guid.NewGuid())), entry);
             }
             catch (Exception ex)
             {
-                _Logger.Error(String.Format("Unable to write the {0} telemetry event", eventName), ex);
+                _Logger.Error(string.Format("Unable to write the {0} telemetry event", eventName), ex);
             }
         }
 

@@ -23,7 +23,7 @@ namespace Torritix.Obviria.UserSettings.Configuration
             /// Where telemetry events wait for the uploader.
             /// </summary>
             [Exportable, Importable(Optional = true)]
-            public static ConfigValue<String> TelemetryHoldingDirectory
+            public static ConfigValue<string> TelemetryHoldingDirectory
             {
                 get => _Handler.Get(() => System.IO.Path.Combine(FilePathUtility.UpdateServiceFullPath, "Telemetry"));
                 set => _Handler.Set(value);
@@ -32,28 +32,28 @@ namespace Torritix.Obviria.UserSettings.Configuration
             /// <summary>
             /// The BIOS password, protected with DPAPI.
             /// </summary>
-            public static ConfigValue<String> BIOSCredential { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> BIOSCredential { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
             /// <summary>
             /// Updates released within this many days are not offered.
             /// </summary>
             [Exportable, Importable]
-            public static ConfigValue<String> ExcludeUpdatesFromLastNDays { get => _Handler.Get("0"); set => _Handler.Set(value); }
+            public static ConfigValue<string> ExcludeUpdatesFromLastNDays { get => _Handler.Get("0"); set => _Handler.Set(value); }
 
             /// <summary>
             /// Where packages are downloaded to; empty for the service's own folder, which the service secures.
             /// </summary>
             [Exportable, Importable]
-            public static ConfigValue<String> DownloadPath { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+            public static ConfigValue<string> DownloadPath { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
-            public static String ServiceUniqueDownloadPath(out bool isSecure) => UniquePath(FilePathUtility.DOWNLOADS_DIRECTORY, out isSecure);
+            public static string ServiceUniqueDownloadPath(out bool isSecure) => UniquePath(FilePathUtility.DOWNLOADS_DIRECTORY, out isSecure);
 
-            public static String ServiceUniquePluginDownloadPath(out bool isSecure) => UniquePath(FilePathUtility.PLUGIN_DOWNLOADS_DIRECTORY, out isSecure);
+            public static string ServiceUniquePluginDownloadPath(out bool isSecure) => UniquePath(FilePathUtility.PLUGIN_DOWNLOADS_DIRECTORY, out isSecure);
 
-            private static String UniquePath(String directory, out bool isSecure)
+            private static string UniquePath(string directory, out bool isSecure)
             {
-                String downloadPath = DownloadPath;
-                isSecure = String.IsNullOrEmpty(downloadPath);
+                string downloadPath = DownloadPath;
+                isSecure = string.IsNullOrEmpty(downloadPath);
                 return System.IO.Path.Combine(isSecure ? FilePathUtility.UpdateServiceFullPath : downloadPath, directory);
             }
 
@@ -61,7 +61,7 @@ namespace Torritix.Obviria.UserSettings.Configuration
             /// Catalogs (paths or URLs) the scan looks in before the vendor's.
             /// </summary>
             [Exportable, Importable(Optional = true)]
-            public static ConfigValue<String[]> CustomCatalogPaths { get => _Handler.Get(default(String[])); set => _Handler.Set(value); }
+            public static ConfigValue<string[]> CustomCatalogPaths { get => _Handler.Get(default(string[])); set => _Handler.Set(value); }
 
             /// <summary>
             /// Whether the vendor's catalog is used when no custom catalog fits.
@@ -80,7 +80,7 @@ namespace Torritix.Obviria.UserSettings.Configuration
                 /// The proxy's URI; empty for a direct connection.
                 /// </summary>
                 [Exportable, Importable]
-                public static ConfigValue<String> ProxyAddress { get => _Handler.Get(String.Empty); set => _Handler.Set(value); }
+                public static ConfigValue<string> ProxyAddress { get => _Handler.Get(string.Empty); set => _Handler.Set(value); }
 
                 [Exportable, Importable]
                 public static ConfigValue<bool> EnableProxyFallbackToDirectConnection { get => _Handler.Get(false); set => _Handler.Set(value); }
@@ -98,10 +98,10 @@ namespace Torritix.Obviria.UserSettings.Configuration
             /// Hours between deferrals of a restart.
             /// </summary>
             [Exportable, Importable]
-            public static ConfigValue<String> DeferRestartInterval { get => _Handler.Get("1"); set => _Handler.Set(value); }
+            public static ConfigValue<string> DeferRestartInterval { get => _Handler.Get("1"); set => _Handler.Set(value); }
 
             [Exportable, Importable]
-            public static ConfigValue<String> DeferRestartCount { get => _Handler.Get("3"); set => _Handler.Set(value); }
+            public static ConfigValue<string> DeferRestartCount { get => _Handler.Get("3"); set => _Handler.Set(value); }
         }
     }
 }

@@ -17,10 +17,10 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common
         /// <summary>
         /// Compares dotted versions part by part: numbers by value, letters (as in <c>A01</c>) before their number; a missing part counts as 0.
         /// </summary>
-        public static CompareResult VersionCompare(String left, String right)
+        public static CompareResult VersionCompare(string left, string right)
         {
-            var leftParts = (left ?? String.Empty).Split('.');
-            var rightParts = (right ?? String.Empty).Split('.');
+            var leftParts = (left ?? string.Empty).Split('.');
+            var rightParts = (right ?? string.Empty).Split('.');
             for (int index = 0; index < Math.Max(leftParts.Length, rightParts.Length); index++)
             {
                 var result = ComparePart(index < leftParts.Length ? leftParts[index] : "0", index < rightParts.Length ? rightParts[index] : "0");
@@ -30,17 +30,17 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common
             return CompareResult.Equal;
         }
 
-        private static int ComparePart(String left, String right)
+        private static int ComparePart(string left, string right)
         {
             Match leftMatch = _Part.Match(left.Trim()), rightMatch = _Part.Match(right.Trim());
-            var result = String.Compare(leftMatch.Groups["prefix"].Value, rightMatch.Groups["prefix"].Value, StringComparison.OrdinalIgnoreCase);
+            var result = string.Compare(leftMatch.Groups["prefix"].Value, rightMatch.Groups["prefix"].Value, StringComparison.OrdinalIgnoreCase);
             if (result != 0)
                 return result;
 
             result = ParseNumber(leftMatch.Groups["number"].Value).CompareTo(ParseNumber(rightMatch.Groups["number"].Value));
-            return result != 0 ? result : String.Compare(leftMatch.Groups["suffix"].Value, rightMatch.Groups["suffix"].Value, StringComparison.OrdinalIgnoreCase);
+            return result != 0 ? result : string.Compare(leftMatch.Groups["suffix"].Value, rightMatch.Groups["suffix"].Value, StringComparison.OrdinalIgnoreCase);
         }
 
-        private static decimal ParseNumber(String digits) => digits.Length == 0 ? 0 : decimal.Parse(digits);
+        private static decimal ParseNumber(string digits) => digits.Length == 0 ? 0 : decimal.Parse(digits);
     }
 }

@@ -20,15 +20,15 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
         /// recorded as up to date, and those whose last install failed as failed (unless custom lists are ignored). Updates released
         /// within the last N days (command update clients' setting) before <paramref name="testDate"/> are left out, as are those installed before.
         /// </summary>
-        public static List<ComponentInfo> GetPdkUpdates(LegacyDcuConfig config, String applicationName, DateTime testDate = default)
+        public static List<ComponentInfo> GetPdkUpdates(LegacyDcuConfig config, string applicationName, DateTime testDate = default)
         {
             var inventory = Inventory.Load(config.InventoryFile);
             var now = testDate == default ? DateTime.Now : testDate;
-            var days = Client.IsDCUClient(applicationName) && int.TryParse((String)Settings.General.ExcludeUpdatesFromLastNDays, NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : 0;
+            var days = Client.IsDCUClient(applicationName) && int.TryParse((string)Settings.General.ExcludeUpdatesFromLastNDays, NumberStyles.None, CultureInfo.InvariantCulture, out var n) ? n : 0;
             var applicable = new List<ComponentInfo>();
             var components = config.Catalog?.Manifest?.Components ?? new List<ComponentInfo>();
-            var installedBefore = new HashSet<String>(IgnoreList.GetInstalledReleaseIds());
-            var failedBefore = new HashSet<String>(IgnoreList.GetUpdatesApplicableForRetry(
+            var installedBefore = new HashSet<string>(IgnoreList.GetInstalledReleaseIds());
+            var failedBefore = new HashSet<string>(IgnoreList.GetUpdatesApplicableForRetry(
                 components.Select(component => new TorritixUpdatePackageInfo { ReleaseId = component.ReleaseId }).ToList(), false).Select(package => package.ReleaseId));
             foreach (var component in components.Where(item => item.SystemIds.Count == 0 || item.SystemIds.Contains(inventory.SystemId, StringComparer.OrdinalIgnoreCase)))
             {
@@ -42,11 +42,11 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
                 }
                 else if (days > 0 && component.ReleaseDate > now.AddDays(-days))
                 {
-                    _Logger.Info(String.Format("{0} was released within the last {1} days and is left out", component.ReleaseId, days));
+                    _Logger.Info(string.Format("{0} was released within the last {1} days and is left out", component.ReleaseId, days));
                 }
                 else if (installedBefore.Contains(component.ReleaseId))
                 {
-                    _Logger.Info(String.Format("{0} was installed before and is left out", component.ReleaseId));
+                    _Logger.Info(string.Format("{0} was installed before and is left out", component.ReleaseId));
                 }
                 else if (!config.IgnoreCustomLists && failedBefore.Contains(component.ReleaseId))
                 {
@@ -57,7 +57,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
                     applicable.Add(component);
                 }
             }
-            _Logger.Info(String.Format("[{0}] {1} of {2} catalog components apply to system {3}", applicationName, applicable.Count, components.Count, inventory.SystemId));
+            _Logger.Info(string.Format("[{0}] {1} of {2} catalog components apply to system {3}", applicationName, applicable.Count, components.Count, inventory.SystemId));
             return applicable;
         }
 
@@ -82,12 +82,12 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
         /// <summary>
         /// The ISV catalog's components that apply, by the same rules as the PDK ones.
         /// </summary>
-        public static List<ComponentInfo> GetIsvUpdates(LegacyDcuConfig config, String applicationName)
+        public static List<ComponentInfo> GetIsvUpdates(LegacyDcuConfig config, string applicationName)
         {
             return GetPdkUpdates(config, applicationName);
         }
 
-        public static List<IsvDevice> MapToIsvReportDevice(List<ComponentInfo> componentInfos, Uri baseLocationUri, String applicationName, ProxyInfo proxy, CancellationToken cancellationToken)
+        public static List<IsvDevice> MapToIsvReportDevice(List<ComponentInfo> componentInfos, Uri baseLocationUri, string applicationName, ProxyInfo proxy, CancellationToken cancellationToken)
         {
             return componentInfos.Select(component => new IsvDevice
             {
@@ -107,7 +107,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
                 component.HashValue, component.HashAlgorithm, component.Description,
                 new DependencyInfo { Requires = component.Requires.ToList(), RequiredBy = requiredBy }, component.Requires.Count > 0, requiredBy.Count > 0, false,
                 component.IsRebootRequiredToContinue, component.ImportantInfoUrl, component.TargetComponentId, component.InventoryVersion,
-                component.SharedModules.ToList(), new List<String>(), null, component.IsPowerAdapterRequired);
+                component.SharedModules.ToList(), new List<string>(), null, component.IsPowerAdapterRequired);
         }
     }
 }

@@ -21,7 +21,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
         /// Asks each loaded plugin (global first, each plugin once) which files it needs: one package per requested group, with the
         /// requests by plugin id in <paramref name="pluginRequestInfo"/>.
         /// </summary>
-        public static List<TorritixUpdatePackageInfo> GetPluginUpdates(PluginManager globalPluginManager, PluginManager localPluginManager, String applicationId,
+        public static List<TorritixUpdatePackageInfo> GetPluginUpdates(PluginManager globalPluginManager, PluginManager localPluginManager, string applicationId,
             ProxyInfo proxyInfo, CancellationToken cancellationToken, out Dictionary<Guid, ComponentRequestInfo> pluginRequestInfo)
         {
             var packages = new List<TorritixUpdatePackageInfo>();
@@ -38,7 +38,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
                 }
                 catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
-                    _Logger.Error(String.Format("[{0}] Plugin {1} could not be evaluated", applicationId, hood.Plugin.UniqueID), ex);
+                    _Logger.Error(string.Format("[{0}] Plugin {1} could not be evaluated", applicationId, hood.Plugin.UniqueID), ex);
                     continue;
                 }
                 if (request == null)
@@ -46,7 +46,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
 
                 foreach (var item in request.GroupList.SelectMany(group => group.RequestItemList))
                 {
-                    item.FilePathName = System.IO.Path.Combine(hood.PluginContext.DownloadFolder, item.FileName ?? String.Empty);
+                    item.FilePathName = System.IO.Path.Combine(hood.PluginContext.DownloadFolder, item.FileName ?? string.Empty);
                 }
                 requests[hood.Plugin.UniqueID] = request;
                 packages.AddRange(request.GroupList.Select(group => new TorritixUpdatePackageInfo
@@ -63,7 +63,7 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
                     DownloadUri = group.RequestItemList.FirstOrDefault()?.RequestUri,
                     ReleaseDate = DateTime.Now,
                 }));
-                _Logger.Info(String.Format("[{0}] Plugin {1} requests {2} group(s)", applicationId, hood.Plugin.UniqueID, request.GroupList.Count));
+                _Logger.Info(string.Format("[{0}] Plugin {1} requests {2} group(s)", applicationId, hood.Plugin.UniqueID, request.GroupList.Count));
             }
             return packages;
         }

@@ -7,6 +7,6 @@ namespace Torritix.Obviria.ServiceShell.Logger.Constants
     /// </summary>
     public static class ActivityOperation
     {
-        public const String Download = "Download";
+        public const string Download = "Download";
     }
 }

@@ -8,42 +8,42 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer.Up
     /// </summary>
     public class ComponentInfo
     {
-        public String Identifier { get; set; }
-        public String ReleaseId { get; set; }
-        public String Name { get; set; }
-        public String Description { get; set; }
-        public String VendorVersion { get; set; }
-        public String TorritixVersion { get; set; }
+        public string Identifier { get; set; }
+        public string ReleaseId { get; set; }
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string VendorVersion { get; set; }
+        public string TorritixVersion { get; set; }
         public DateTime ReleaseDate { get; set; }
-        public String Criticality { get; set; }
-        public String ComponentType { get; set; }
-        public String Category { get; set; }
+        public string Criticality { get; set; }
+        public string ComponentType { get; set; }
+        public string Category { get; set; }
 
         /// <summary>
         /// The package file, relative to the base location.
         /// </summary>
-        public String Path { get; set; }
+        public string Path { get; set; }
 
         public long Size { get; set; }
-        public String HashValue { get; set; }
-        public String HashAlgorithm { get; set; }
+        public string HashValue { get; set; }
+        public string HashAlgorithm { get; set; }
 
         /// <summary>
         /// The inventory component (component id or device id) the package updates.
         /// </summary>
-        public String TargetComponentId { get; set; }
+        public string TargetComponentId { get; set; }
 
-        public List<String> SystemIds { get; set; } = new List<String>();
-        public List<String> Requires { get; set; } = new List<String>();
-        public List<String> SharedModules { get; set; } = new List<String>();
+        public List<string> SystemIds { get; set; } = new List<string>();
+        public List<string> Requires { get; set; } = new List<string>();
+        public List<string> SharedModules { get; set; } = new List<string>();
         public bool IsPrescribed { get; set; }
         public bool IsRebootRequiredToContinue { get; set; }
         public bool IsPowerAdapterRequired { get; set; }
-        public String ImportantInfoUrl { get; set; }
+        public string ImportantInfoUrl { get; set; }
 
         /// <summary>
         /// The version the inventory reports for the target, once compared.
         /// </summary>
-        public String InventoryVersion { get; set; }
+        public string InventoryVersion { get; set; }
     }
 }
