@@ -26,7 +26,9 @@ namespace Torritix.Obviria.Configuration
                 default:
                     var converter = TypeDescriptor.GetConverter(value.GetType());
                     if (converter.CanConvertFrom(typeof(String)))
+                    {
                         return converter.ConvertToInvariantString(value);
+                    }
 
                     var writer = new StringWriter(CultureInfo.InvariantCulture);
                     new XmlSerializer(value.GetType()).Serialize(writer, value);
@@ -37,10 +39,14 @@ namespace Torritix.Obviria.Configuration
         public static object FromText(String text, Type type)
         {
             if (type == typeof(String[]))
+            {
                 return text.Split(ARRAY_DELIMITER);
+            }
 
             if (type == typeof(DateTime))
+            {
                 return DateTime.Parse(text, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind);
+            }
 
             var converter = TypeDescriptor.GetConverter(type);
             return converter.CanConvertFrom(typeof(String)) ?

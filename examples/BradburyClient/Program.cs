@@ -29,7 +29,10 @@ public static class Program
             parameters["BASE_DOWNLOAD_LOCATION"] = baseLocation;
         }
         if (options.Remove("--scheduled"))
+        {
             parameters["IS_SCHEDULED_ACTION"] = true;
+        }
+
         if (options.Count == 0)
         {
             Console.Error.WriteLine(USAGE);
@@ -74,7 +77,7 @@ public static class Program
                     Console.WriteLine("unregistered: {0}", plugin.UnRegisterForSelfUpdate("unregister", Client, arguments[0]).Result);
                     break;
                 case "cancel":
-                    plugin.RaiseProgressChangedEvent += (sender, e) => { if (e.ClientRequestID == "scan" && !e.IsComplete) plugin.CancelCurrentOperationAsync("cancel", Client).Wait(); };
+                    plugin.RaiseProgressChangedEvent += (sender, e) => { if (e.ClientRequestID == "scan" && !e.IsComplete) { plugin.CancelCurrentOperationAsync("cancel", Client).Wait(); } };
                     Run(() => plugin.GetApplicableUpdatesDataAsync("scan", Client, null, catalog, parameters));
                     break;
                 default:
@@ -93,7 +96,10 @@ public static class Program
     {
         var index = options.IndexOf(name);
         if (index < 0 || index + 1 >= options.Count)
+        {
             return null;
+        }
+
         var value = options[index + 1];
         options.RemoveRange(index, 2);
         return value;
@@ -120,15 +126,24 @@ public static class Program
             case ExtendedApplicableUpdatesData scan:
                 Console.WriteLine("  scan result: {0}", scan.GetReturnCode());
                 foreach (var package in scan.PdkUpdates)
+                {
                     Console.WriteLine("  {0}  {1,-12} {2} {3} (installed {4})", package.ReleaseId, package.ComponentType, package.Name, package.VendorVersion, package.InventoryVersion);
+                }
+
                 break;
             case UpdatesDownloadResult download:
                 foreach (var item in download.UpdateComponentDownloadResultList)
+                {
                     Console.WriteLine("  {0}  {1}", item.UpdateComponent.ReleaseId, item.Code);
+                }
+
                 break;
             case ExtendedUpdatesApplyResult apply:
                 foreach (var item in apply.UpdateComponentApplyResultList)
+                {
                     Console.WriteLine("  {0}  {1}", item.UpdateComponent.ReleaseId, item.Code);
+                }
+
                 Console.WriteLine("  reboot required: {0}", apply.IsRebootRequired);
                 break;
             case CanceledOperationResult _:

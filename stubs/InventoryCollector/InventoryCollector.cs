@@ -34,9 +34,13 @@ public static class InventoryCollector
     {
         var device = new XElement("Device", new XAttribute("display", name ?? ""), new XAttribute("version", version ?? ""));
         if (componentId != null)
+        {
             device.Add(new XAttribute("componentID", componentId));
+        }
         if (deviceId != null)
+        {
             device.Add(new XAttribute("deviceID", deviceId));
+        }
         return device;
     }
 

@@ -45,9 +45,13 @@ namespace System.Management
             set
             {
                 if (propertyName == "__Class")
+                {
                     ClassName = (string)value;
+                }
                 else
+                {
                     Properties[propertyName].Value = value;
+                }
             }
         }
 
@@ -107,11 +111,16 @@ namespace System.Management
             {
                 var token = _Owner.Values[Name];
                 if (token == null || token.Type == JTokenType.Null)
+                {
                     return null;
+                }
 
                 var type = (string)_Owner.Definitions[Name]?["Type"];
                 if (token is JArray array)
+                {
                     return array.Select(item => Convert(item, type)).ToArray();
+                }
+
                 return Convert(token, type);
             }
             set

@@ -127,7 +127,9 @@ namespace System.Management
         private void Load()
         {
             if (string.IsNullOrEmpty(ClassName))
+            {
                 return;
+            }
 
             Definitions = Repository.Use(false, root =>
             {

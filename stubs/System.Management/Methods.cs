@@ -44,7 +44,10 @@ namespace System.Management
             {
                 var result = CheckProtectorChange(stored);
                 if (result == 0 && ((int?)stored["KeyProtectorCount"] ?? 0) == 0)
+                {
                     result = KEY_PROTECTOR_NOT_SET;
+                }
+
                 if (result == 0)
                 {
                     stored["ProtectionStatus"] = 1;
@@ -76,7 +79,9 @@ namespace System.Management
         public static ManagementBaseObject Invoke(JObject root, ManagementObject target, string methodName, ManagementBaseObject inParameters)
         {
             if (!_Methods.TryGetValue(target.ClassName + "." + methodName, out var method))
+            {
                 throw new ManagementException("Not supported: " + target.ClassName + "." + methodName);
+            }
 
             var classObject = Repository.Class(root, target.NamespacePath, target.ClassName, true);
             var stored = target is ManagementClass ? classObject : Repository.FindInstance(classObject, target.Values)
@@ -85,7 +90,10 @@ namespace System.Management
             var outParameters = new ManagementBaseObject();
             method(root, stored, inParameters, outParameters);
             if (!(target is ManagementClass))
+            {
                 target.Values = (JObject)stored.DeepClone();
+            }
+
             return outParameters;
         }
 
@@ -97,7 +105,10 @@ namespace System.Management
         private static uint CheckProtectorChange(JObject volume)
         {
             if (IsLocked(volume))
+            {
                 return LOCKED_VOLUME;
+            }
+
             return ((uint?)volume["ConversionStatus"] ?? 0) == 0 ? NOT_ENCRYPTED : 0u;
         }
 

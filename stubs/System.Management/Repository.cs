@@ -18,7 +18,9 @@ namespace System.Management
             {
                 var path = Environment.GetEnvironmentVariable(PATH_VARIABLE);
                 if (string.IsNullOrEmpty(path))
+                {
                     throw new ManagementException(PATH_VARIABLE + " does not name the WMI repository file");
+                }
 
                 if (!File.Exists(path))
                 {
@@ -72,9 +74,14 @@ namespace System.Management
             var name = NormalizeNamespace(path);
             var found = root.Properties().FirstOrDefault(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
             if (found != null)
+            {
                 return (JObject)found.Value;
+            }
+
             if (!create)
+            {
                 throw new ManagementException("Invalid namespace " + path);
+            }
 
             var created = new JObject();
             root[name] = created;
@@ -86,9 +93,14 @@ namespace System.Management
             var space = Namespace(root, nameSpace);
             var found = space.Properties().FirstOrDefault(p => string.Equals(p.Name, className, StringComparison.OrdinalIgnoreCase));
             if (found != null)
+            {
                 return (JObject)found.Value;
+            }
+
             if (!create)
+            {
                 throw new ManagementException("Not found: " + nameSpace + ":" + className);
+            }
 
             var created = new JObject { ["Properties"] = new JObject(), ["Instances"] = new JArray() };
             space[className] = created;
@@ -99,7 +111,10 @@ namespace System.Management
         {
             path = path.Replace('/', '\\');
             if (path.StartsWith(@"\\"))
+            {
                 path = path.Substring(path.IndexOf('\\', 2) + 1);
+            }
+
             return path.Trim('\\').ToLowerInvariant();
         }
 

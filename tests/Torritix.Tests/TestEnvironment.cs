@@ -56,7 +56,9 @@ namespace Torritix.Tests
         public static void EditMachine(String nameSpace, Action<JObject> edit)
         {
             if (!File.Exists(WmiRepository))
+            {
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "machine.json"), WmiRepository);
+            }
 
             var root = JObject.Parse(File.ReadAllText(WmiRepository));
             edit((JObject)root[nameSpace]);

@@ -54,7 +54,9 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         {
             var parts = content.Split(new[] { ';' }, 2);
             if (parts.Length == 2 && parts[0] == ServiceStateMonitor.SSMNotificationTypes.SendSelfUpdateAvailablNotification.ToString())
+            {
                 SelfUpdateNotificationEventProxy?.Invoke(null, JsonConvert.DeserializeObject<SelfUpdateNotificationInfo>(parts[1]));
+            }
         }
 
         public static Task<CurrentProgressInfo> CheckServiceStateAsync()
@@ -129,7 +131,9 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
         {
             EnsureStarted();
             if (appinfo == null || string.IsNullOrWhiteSpace(client?.ComponentId))
+            {
                 return Task.FromResult(false);
+            }
 
             var key = ServiceCfg.UpdateRegistry.GetRegistryFullPath() + @"\" + (appinfo.Identifier ?? appinfo.Name);
             Registry.SetValue(key + @"\" + ServiceCfg.UpdateRegistry.COMPONENT_ID, client.ComponentId, Microsoft.Win32.RegistryValueKind.String);
@@ -149,7 +153,9 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
             foreach (var key in Registry.EnumerateKeys(ServiceCfg.UpdateRegistry.GetRegistryFullPath()))
             {
                 if (Registry.GetValue(key + @"\" + ServiceCfg.UpdateRegistry.COMPONENT_ID, null) as string != componentId)
+                {
                     continue;
+                }
 
                 foreach (var value in new[] { ServiceCfg.UpdateRegistry.COMPONENT_ID, ServiceCfg.UpdateRegistry.UPDATE_ACTION, ServiceCfg.UpdateRegistry.UPDATE_CALLBACK })
                 {
@@ -174,7 +180,9 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
                     : null;
             }
             if (error == null)
+            {
                 return true;
+            }
 
             RaiseError(clientRequestID, error);
             return false;
@@ -241,7 +249,9 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin.Proxy
 
                 var catalogAfter = ApplicabilityCachesManager.GetCacheInstance(CacheCatalogType.Pdk).GetData()?.CatalogChecksum;
                 if (watchCatalog && catalogBefore != null && catalogAfter != null && catalogBefore != catalogAfter)
+                {
                     CatalogChangedEventProxy?.Invoke(null, EventArgs.Empty);
+                }
 
                 RaiseProgressChangedEventProxy?.Invoke(null, new OperationProgressChangedEventArgs
                 {

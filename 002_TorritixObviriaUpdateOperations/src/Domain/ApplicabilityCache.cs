@@ -70,7 +70,13 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         public bool IsEmpty
         {
-            get { lock (_Lock) return _Data == null; }
+            get
+            {
+                lock (_Lock)
+                {
+                    return _Data == null;
+                }
+            }
         }
 
         public bool IsEmptyExpiredOrDirty(ApplicabilityCacheConfig config, CatalogInfo catalogInfo, string numberOfDays)
@@ -90,7 +96,10 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         public ApplicabilityCacheData GetData()
         {
-            lock (_Lock) return _Data;
+            lock (_Lock)
+            {
+                return _Data;
+            }
         }
 
         public void SetData(ApplicabilityCacheConfig config, ApplicabilityCacheData data)
@@ -105,7 +114,10 @@ namespace Torritix.Obviria.Update.Operations.Domain
 
         public void ClearCache()
         {
-            lock (_Lock) _Data = null;
+            lock (_Lock)
+            {
+                _Data = null;
+            }
         }
     }
 

@@ -71,9 +71,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public ApplyResultCode ToLegacyCode()
         {
             if (Code == ExtensibleApplyResultCode.Success)
+            {
                 return ApplyResultCode.Success;
+            }
+
             if (IsPackageInstalled)
+            {
                 return ApplyResultCode.SuccessRebootRequired;
+            }
 
             switch (Code)
             {

@@ -51,7 +51,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 var local = Download(results, ToUri(location), proxy, cancellationToken);
                 var manifest = local == null ? null : Load(results, local, null, ClientCatalogType.Pdk);
                 if (manifest == null)
+                {
                     continue;
+                }
 
                 if (manifest.SystemIds.Contains(systemId, StringComparer.OrdinalIgnoreCase))
                 {
@@ -64,18 +66,24 @@ namespace Torritix.Obviria.Update.Operations.Domain
             }
 
             if (!string.IsNullOrEmpty(catalogLocation) || !isDefaultSourceLocation)
+            {
                 return null;
+            }
 
             var index = GetIndexCatalog(results, applicationName, proxy, cancellationToken);
             var catalog = index == null ? null : GetCatalogInformationFromIndexCatalog(results, index, applicationName, cancellationToken, systemId);
             if (catalog?.BaseLocationUri == null)
+            {
                 return null;
+            }
 
             var source = new Uri(catalog.BaseLocationUri, catalog.Path);
             var systemCatalog = Download(results, source, proxy, cancellationToken);
             var systemManifest = systemCatalog == null ? null : Load(results, systemCatalog, catalog.BaseLocation, ClientCatalogType.Pdk);
             if (systemManifest == null)
+            {
                 return null;
+            }
 
             systemManifest.BaseLocationAccessProtocols = systemManifest.BaseLocationAccessProtocols ?? catalog.BaseLocationProtocols;
             manifestUsedByIC = catalog;
@@ -149,9 +157,14 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public static Uri MakeBaseLocationUri(string baseLocation, string protocols)
         {
             if (string.IsNullOrWhiteSpace(baseLocation))
+            {
                 return null;
+            }
+
             if (baseLocation.Contains("://"))
+            {
                 return new Uri(baseLocation.TrimEnd('/') + "/");
+            }
 
             var protocol = (protocols ?? Uri.UriSchemeHttps).Split(',').Select(item => item.Trim()).FirstOrDefault(item => item.Length > 0) ?? Uri.UriSchemeHttps;
             return new Uri(protocol.ToLowerInvariant() + "://" + baseLocation.Trim('/', '\\') + "/");
@@ -196,7 +209,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
         {
             var local = Path.Combine(CatalogDirectory, Path.GetFileName(source.LocalPath));
             if (RemoteFile.Download(null, source, local, proxy, cancellationToken, false, null, true))
+            {
                 return local;
+            }
 
             _Logger.Error(string.Format("Catalog '{0}' could not be downloaded", source));
             results.SetScanAuxiliaryFlags(ExtendedApplicableUpdatesData.AuxiliaryScanCodes.ScanFailedCatalogDownload);
@@ -209,7 +224,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
             {
                 var manifest = CatalogInfo.LoadCatalogFile(BaseLocation: baseLocation, path: local, type: type);
                 if (manifest != null)
+                {
                     return manifest;
+                }
             }
             catch (XmlException ex)
             {

@@ -70,7 +70,10 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public static string GetLatestInventoryXmlFile(string applicationId, CancellationToken cancellationToken, Action<float> progress, ProxyInfo proxy, PdkCatalog catalog)
         {
             if (!File.Exists(InventoryCollector.ExecutablePathName) && catalog != null)
+            {
                 FallbackToOlderICWorkflow(applicationId, proxy, cancellationToken, catalog);
+            }
+
             if (!File.Exists(InventoryCollector.ExecutablePathName))
             {
                 _Logger.Error("The inventory collector is not available");
@@ -194,7 +197,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
             var temp = Path.Combine(FilePathUtility.TempPath, SanitizeRelativePaths(ServiceCfg.ICRootDir));
             var manifestPath = Path.Combine(temp, "manifest.xml");
             if (!RemoteFile.Download(applicationId, new Uri(catalog.BaseLocationUri, catalog.ICManifestSourceURL), manifestPath, proxy, cancellationToken))
+            {
                 return new ICOperationInfo { ReturnCode = ReturnCode.DownloadFailed, Message = "The manifest could not be downloaded" };
+            }
 
             var manifestUri = new Uri(catalog.BaseLocationUri, catalog.ICManifestSourceURL);
             long size = 0;
@@ -204,13 +209,20 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 var target = Path.Combine(InventoryCollector.Directory, relative);
                 var sha256 = (string)file.Attribute("sha256");
                 if (File.Exists(target) && VerificationProvider.VerifyHash(target, sha256, "SHA256"))
+                {
                     continue;
+                }
 
                 var download = Path.Combine(temp, relative);
                 if (!RemoteFile.Download(applicationId, new Uri(manifestUri, (string)file.Attribute("path")), download, proxy, cancellationToken))
+                {
                     return new ICOperationInfo { ReturnCode = ReturnCode.DownloadFailed, DownloadSize = size, Message = relative + " could not be downloaded" };
+                }
+
                 if (!VerificationProvider.VerifyHash(download, sha256, "SHA256"))
+                {
                     return new ICOperationInfo { ReturnCode = ReturnCode.VerificationFailed, DownloadSize = size, Message = relative + " has a wrong hash" };
+                }
 
                 size += new FileInfo(download).Length;
                 System.IO.Directory.CreateDirectory(Path.GetDirectoryName(target));

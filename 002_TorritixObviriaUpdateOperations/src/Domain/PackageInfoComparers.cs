@@ -11,7 +11,10 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public bool Equals(TorritixUpdatePackageInfo x, TorritixUpdatePackageInfo y)
         {
             if (ReferenceEquals(x, y))
+            {
                 return true;
+            }
+
             return x != null && y != null
                 && string.Equals(x.ReleaseId, y.ReleaseId, StringComparison.OrdinalIgnoreCase)
                 && string.Equals(x.VendorVersion, y.VendorVersion, StringComparison.OrdinalIgnoreCase);
@@ -28,7 +31,10 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public bool Equals(TorritixUpdatePackageInfo x, TorritixUpdatePackageInfo y)
         {
             if (ReferenceEquals(x, y))
+            {
                 return true;
+            }
+
             return x != null && y != null && string.Equals(x.ReleaseId, y.ReleaseId, StringComparison.OrdinalIgnoreCase);
         }
 

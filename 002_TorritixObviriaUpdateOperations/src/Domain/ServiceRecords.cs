@@ -64,7 +64,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
         {
             var data = Get();
             if (data == null)
+            {
                 return;
+            }
 
             var releaseIds = new HashSet<string>(packages.Select(package => package.ReleaseId));
             data.PendingInstallUpdates.RemoveAll(pending => releaseIds.Contains(pending.ReleaseId));

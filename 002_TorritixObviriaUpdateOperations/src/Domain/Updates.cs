@@ -105,12 +105,17 @@ namespace Torritix.Obviria.Update.Operations.Domain
         public static BiosPasswordStatus GetBiosPasswordSetStatusFromComponentType(ComponentType componentType)
         {
             if (componentType != ComponentType.Bios)
+            {
                 return BiosPasswordStatus.None;
+            }
 
             var admin = LocalSystem.GetBiosPasswordStatusFromWmi("Admin");
             var system = LocalSystem.GetBiosPasswordStatusFromWmi("System");
             if (admin == BiosPasswordStatus.Set || system == BiosPasswordStatus.Set)
+            {
                 return BiosPasswordStatus.Set;
+            }
+
             return admin == BiosPasswordStatus.Unset || system == BiosPasswordStatus.Unset ? BiosPasswordStatus.Unset : BiosPasswordStatus.None;
         }
     }

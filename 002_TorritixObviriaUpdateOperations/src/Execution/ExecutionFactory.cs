@@ -68,7 +68,9 @@ namespace Torritix.Obviria.Execution
                     {
                         ExecutionStarted?.Invoke(this, new ExecutionEventArgs(process));
                         if (!_WaitForExit)
+                        {
                             return;
+                        }
 
                         if (process.WaitForExit(_Timeout))
                         {

@@ -37,7 +37,9 @@ namespace Torritix.Obviria.Update.Operations
         public static object GetValidExtendedParameter(string name, Dictionary<string, object> extendedParameters)
         {
             if (!CheckExtendedParamsExists(extendedParameters) || !_KnownParameters.TryGetValue(name, out var expectedType))
+            {
                 return null;
+            }
 
             var value = extendedParameters.FirstOrDefault(item => string.Equals(item.Key, name, StringComparison.OrdinalIgnoreCase)).Value;
             return expectedType.IsInstanceOfType(value) ? value : null;

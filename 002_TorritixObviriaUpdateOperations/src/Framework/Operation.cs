@@ -68,7 +68,10 @@ namespace Torritix.Obviria.Update.Operations
             finally
             {
                 if (monitor.CurrentServiceState == ServiceStateMonitor.ServiceStates.Operational_Busy)
+                {
                     monitor.CurrentServiceState = ServiceStateMonitor.ServiceStates.Operational_Ready;
+                }
+
                 monitor.BusyCategory = ServiceStateMonitor.OperationCategory.None;
             }
         }

@@ -68,7 +68,9 @@ namespace Torritix.Obviria.Update.Operations
             var snapshot = isOutermost ? (ProgressState)MemberwiseClone() : null;
             Monitor.Exit(_Lock);
             if (isOutermost)
+            {
                 Changed?.Invoke(this, snapshot);
+            }
         }
 
         private sealed class Releaser : IDisposable

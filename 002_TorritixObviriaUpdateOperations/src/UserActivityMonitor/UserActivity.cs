@@ -19,7 +19,9 @@ namespace Torritix.Obviria.UserActivityMonitor
         public bool IsUserActivityInProgress(ref ExtensibleApplyResultCode code, bool force)
         {
             if (!IsBusy(force))
+            {
                 return false;
+            }
 
             code = ExtensibleApplyResultCode.UserActivityInProgress;
             return true;
@@ -28,7 +30,9 @@ namespace Torritix.Obviria.UserActivityMonitor
         public bool IsUserActivityInProgress(ref DownloadResultCode code, bool force)
         {
             if (!IsBusy(force))
+            {
                 return false;
+            }
 
             code = DownloadResultCode.UserActivityInProgress;
             return true;

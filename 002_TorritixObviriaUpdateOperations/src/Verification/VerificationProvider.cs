@@ -95,16 +95,22 @@ namespace Torritix.Obviria.Verification
         {
             signedLength = 0;
             if (image.Length < 0x40 || image[0] != 'M' || image[1] != 'Z')
+            {
                 return null;
+            }
 
             int header = BitConverter.ToInt32(image, 0x3C);
             int certificateEntry = CertificateEntryOffset(image, header);
             if (certificateEntry + 8 > image.Length)
+            {
                 return null;
+            }
 
             int tableOffset = BitConverter.ToInt32(image, certificateEntry), tableLength = BitConverter.ToInt32(image, certificateEntry + 4);
             if (tableOffset <= 0 || tableLength <= 8 || tableOffset + tableLength > image.Length)
+            {
                 return null;
+            }
 
             var signature = new SignedCms();
             signature.Decode(image.Skip(tableOffset + 8).Take(tableLength - 8).ToArray());

@@ -45,7 +45,13 @@ namespace Torritix.Obviria.Configuration.Provider
 
         public bool HasUnsavedChanges
         {
-            get { lock (_Lock) return _WritableView?.Count > 0; }
+            get
+            {
+                lock (_Lock)
+                {
+                    return _WritableView?.Count > 0;
+                }
+            }
         }
 
         public void OnConfigure(Type topContainerType, Type providerType = null)
@@ -68,7 +74,10 @@ namespace Torritix.Obviria.Configuration.Provider
 
         public void AddFullKey(String fullKey, bool isReadOnly)
         {
-            lock (_Lock) _KeyToReadOnlyMap[fullKey] = isReadOnly;
+            lock (_Lock)
+            {
+                _KeyToReadOnlyMap[fullKey] = isReadOnly;
+            }
         }
 
         public ConfigValue<T> Get<T>(String fullKey, Func<T> getDefaultValue)
@@ -79,7 +88,9 @@ namespace Torritix.Obviria.Configuration.Provider
                 if (_WritableView == null || !_WritableView.TryGetValue(fullKey, out storedValue))
                 {
                     if (_Cache == null || !_Cache.TryGetValue(fullKey, out storedValue))
+                    {
                         storedValue = ReadValue(fullKey);
+                    }
                 }
             }
 
@@ -93,13 +104,19 @@ namespace Torritix.Obviria.Configuration.Provider
             lock (_Lock)
             {
                 if (!overrideReadOnly && _KeyToReadOnlyMap.TryGetValue(fullKey, out var isReadOnly) && isReadOnly)
+                {
                     throw new InvalidOperationException(String.Format("'{0}' is read-only", fullKey));
+                }
 
                 var storedValue = value == null || value.IsDefault ? null : ToStoredValue(value.Value);
                 if (_WritableView != null)
+                {
                     _WritableView[fullKey] = storedValue;
+                }
                 else
+                {
                     Store(fullKey, storedValue);
+                }
             }
         }
 
@@ -108,7 +125,9 @@ namespace Torritix.Obviria.Configuration.Provider
             lock (_Lock)
             {
                 if (_WritableView != null)
+                {
                     return false;
+                }
 
                 _WritableView = new Dictionary<String, object>();
                 return true;
@@ -129,7 +148,10 @@ namespace Torritix.Obviria.Configuration.Provider
 
         public void DeleteWritableView()
         {
-            lock (_Lock) _WritableView = null;
+            lock (_Lock)
+            {
+                _WritableView = null;
+            }
         }
 
         /// <summary>
@@ -140,7 +162,9 @@ namespace Torritix.Obviria.Configuration.Provider
             lock (_Lock)
             {
                 if (_Cache != null && whenNotExists)
+                {
                     return false;
+                }
 
                 _Cache = _KeyToReadOnlyMap.Keys.ToDictionary(key => key, ReadValue);
                 _CacheOwner = owner;
@@ -156,7 +180,9 @@ namespace Torritix.Obviria.Configuration.Provider
             lock (_Lock)
             {
                 if (_Cache == null || _CacheOwner != requester)
+                {
                     return false;
+                }
 
                 _Cache = null;
                 _CacheOwner = null;
@@ -185,7 +211,10 @@ namespace Torritix.Obviria.Configuration.Provider
         public void PerformWithSnapshot(Action action)
         {
             Dictionary<String, object> snapshot;
-            lock (_Lock) snapshot = _KeyToReadOnlyMap.Keys.ToDictionary(key => key, ReadValue);
+            lock (_Lock)
+            {
+                snapshot = _KeyToReadOnlyMap.Keys.ToDictionary(key => key, ReadValue);
+            }
 
             try
             {
@@ -230,12 +259,18 @@ namespace Torritix.Obviria.Configuration.Provider
         private void Store(String fullKey, object storedValue)
         {
             if (storedValue == null)
+            {
                 DeleteValue(fullKey);
+            }
             else
+            {
                 WriteValue(fullKey, storedValue);
+            }
 
             if (_Cache != null)
+            {
                 _Cache[fullKey] = storedValue;
+            }
         }
     }
 }

@@ -61,13 +61,19 @@ namespace Torritix.Obviria.Configuration.Provider
         protected override object FromStoredValue(object storedValue, Type valueType)
         {
             if (storedValue is String text && valueType != typeof(String))
+            {
                 return ValueText.FromText(text, valueType);
+            }
 
             if (valueType == typeof(bool))
+            {
                 return Convert.ToInt32(storedValue, CultureInfo.InvariantCulture) != 0;
+            }
 
             if (valueType.IsEnum)
+            {
                 return Enum.ToObject(valueType, storedValue);
+            }
 
             return valueType.IsInstanceOfType(storedValue) ? storedValue : Convert.ChangeType(storedValue, valueType, CultureInfo.InvariantCulture);
         }

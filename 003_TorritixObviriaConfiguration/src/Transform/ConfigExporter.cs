@@ -34,7 +34,9 @@ namespace Torritix.Obviria.Configuration.Transform
             _Writer.WriteStartElement(SCOPE_ELEMENT);
             _Writer.WriteAttributeString(NAME_ATTRIBUTE, name);
             if (version != null)
+            {
                 _Writer.WriteAttributeString(VERSION_ATTRIBUTE, version);
+            }
         }
 
         public void WriteValue(String name, String value, bool isDefault)
@@ -42,9 +44,14 @@ namespace Torritix.Obviria.Configuration.Transform
             _Writer.WriteStartElement(VALUE_ELEMENT);
             _Writer.WriteAttributeString(NAME_ATTRIBUTE, name);
             if (isDefault)
+            {
                 _Writer.WriteAttributeString(DEFAULT_ATTRIBUTE, "true");
+            }
             else
+            {
                 _Writer.WriteString(value ?? String.Empty);
+            }
+
             _Writer.WriteEndElement();
         }
 

@@ -75,7 +75,10 @@ namespace Torritix.Tests.Operations
         {
             var parameters = new Dictionary<string, object>(_Parameters);
             foreach (var item in extra ?? new Dictionary<string, object>())
+            {
                 parameters[item.Key] = item.Value;
+            }
+
             var result = (ExtendedUpdatesApplyResult)new ApplyUpdateOperation(Client, packages.ToList(), plugins ?? new PluginManager(PluginGroup.Global),
                 extendedParameters: parameters, extendedResults: true).Run(token);
             return result.UpdateComponentApplyResultList.ToDictionary(item => item.UpdateComponent.ReleaseId, item => item.Code);
@@ -141,7 +144,7 @@ namespace Torritix.Tests.Operations
 
             var source = new CancellationTokenSource();
             var operation = new ApplyUpdateOperation(Client, Scanned("CHP01", "AUD02"), new PluginManager(PluginGroup.Global), extendedParameters: _Parameters, extendedResults: true);
-            operation.ProgressChanged += (sender, progress) => { if (progress.Stage == ProgressStage.Apply) source.Cancel(); };
+            operation.ProgressChanged += (sender, progress) => { if (progress.Stage == ProgressStage.Apply) { source.Cancel(); } };
             var result = operation.Run(source.Token);
             Assert.True(result is CanceledOperationResult
                 || ((ExtendedUpdatesApplyResult)result).UpdateComponentApplyResultList.All(item => item.Code == ExtensibleApplyResultCode.Canceled));
@@ -175,7 +178,10 @@ namespace Torritix.Tests.Operations
             TestEnvironment.InstallStandInPlugin(File.ReadAllText(Path.Combine(TestEnvironment.Catalog, "plugin", "StandInPlugin.json")));
             var installed = Path.Combine(TestEnvironment.Catalog, "machine", "component.bin");
             if (File.Exists(installed))
+            {
                 File.Delete(installed);
+            }
+
             var plugins = new PluginManager(PluginGroup.Global);
             plugins.LoadAsync(CancellationToken.None).Wait();
 

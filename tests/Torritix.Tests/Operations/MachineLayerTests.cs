@@ -102,9 +102,13 @@ namespace Torritix.Tests.Operations
             TestEnvironment.EditMachine(CIMV2, space =>
             {
                 if (batteryStatus == null)
+                {
                     space.Instance("Win32_Battery").Remove();
+                }
                 else
+                {
                     space.Instance("Win32_Battery")["BatteryStatus"] = batteryStatus;
+                }
             });
 
             Assert.Equal(expected, LocalSystem.IsPowerAdapterConnected());

@@ -24,10 +24,16 @@ namespace Torritix.Tests.Operations
             TestEnvironment.Use();
             File.WriteAllText(_Payload, "component version 2");
             if (File.Exists(_InstalledFile))
+            {
                 File.Delete(_InstalledFile);
+            }
+
             string sha256;
             using (var sha = SHA256.Create())
+            {
                 sha256 = string.Concat(sha.ComputeHash(File.ReadAllBytes(_Payload)).Select(b => b.ToString("x2")));
+            }
+
             TestEnvironment.InstallStandInPlugin(new JObject
             {
                 ["releaseId"] = "PLG01", ["name"] = "Stand-in component", ["version"] = "2.0", ["installTo"] = _InstalledFile, ["rebootRequired"] = true,

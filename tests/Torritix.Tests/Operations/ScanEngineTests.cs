@@ -132,7 +132,9 @@ namespace Torritix.Tests.Operations
             var results = ExtendedApplicableUpdatesData.CreateEmptyExtendedApplicableUpdatesData();
             var catalog = CatalogDomain.GetSystemCatalogInfo(results, "test", null, CancellationToken.None, "", true, InventoryDomain.GetSystemId(), out var indexEntry);
             if (Directory.Exists(InventoryCollector.Directory))
+            {
                 Directory.Delete(InventoryCollector.Directory, true);
+            }
 
             var inventory = InventoryDomain.GetLatestInventoryXmlFile("test", CancellationToken.None, null, null, indexEntry);
 

@@ -98,7 +98,10 @@ namespace Torritix.Tests.Operations
                         var context = _Listener.GetContext();
                         context.Response.StatusCode = context.Request.Url.AbsolutePath == "/pkg.exe" ? 200 : 404;
                         if (context.Response.StatusCode == 200)
+                        {
                             context.Response.OutputStream.Write(content, 0, content.Length);
+                        }
+
                         context.Response.Close();
                     }
                 });

@@ -41,7 +41,10 @@ namespace Torritix.Tests.Plugin
             var deadline = DateTime.Now.AddSeconds(60);
             OperationProgressChangedEventArgs done;
             while ((done = _Events.LastOrDefault(e => e.ClientRequestID == requestId && e.IsComplete)) == null && DateTime.Now < deadline)
+            {
                 await Task.Delay(50);
+            }
+
             return done;
         }
 
@@ -116,12 +119,17 @@ namespace Torritix.Tests.Plugin
             _Plugin.RaiseProgressChangedEvent += (sender, e) =>
             {
                 if (e.ClientRequestID == "apply-2" && e.Progress.Stage == ProgressStage.Apply)
+                {
                     _Plugin.CancelCurrentOperationAsync("cancel", Client).Wait();
+                }
             };
 
             var applying = _Plugin.ApplyUpdatesAsync("apply-2", Client, packages, null, _Catalog);
             while (!_Events.Any(e => e.ClientRequestID == "apply-2"))
+            {
                 await Task.Delay(10);
+            }
+
             await _Plugin.GetApplicableUpdatesDataAsync("busy", Client, null, _Catalog);
             var done = await Completed(() => applying, "apply-2");
 

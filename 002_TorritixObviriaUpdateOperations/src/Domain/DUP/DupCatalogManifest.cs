@@ -41,7 +41,9 @@ namespace Torritix.Obviria.Update.Operations.Domain.DUP
         {
             var root = XDocument.Load(path).Root;
             if (root?.Name != "Manifest")
+            {
                 return null;
+            }
 
             return new DupCatalogManifest
             {

@@ -32,15 +32,22 @@ namespace Torritix.Obviria.Update.Operations.Domain.Models
         {
             var root = XDocument.Load(path).Root;
             if (root?.Name != "SVMInventory")
+            {
                 throw new ApplicationException("Inventory missing or incorrect root node");
+            }
 
             var system = root.Element("System") ?? throw new ApplicationException("Missing System Node");
             var operatingSystem = root.Element("OperatingSystem") ?? throw new ApplicationException("Missing OperatingSystem node");
             var devices = root.Elements("Device").ToList();
             if (devices.Count == 0)
+            {
                 throw new ApplicationException("Missing Device nodes");
+            }
+
             if (operatingSystem.Attribute("osArch") == null)
+            {
                 throw new ApplicationException("Inventory missing or corrupt OS data");
+            }
 
             return new Inventory
             {

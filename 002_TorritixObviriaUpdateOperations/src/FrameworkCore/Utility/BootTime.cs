@@ -18,7 +18,9 @@ namespace Torritix.Obviria.FrameworkCore.Utility
                 {
                     var lastBootUpTime = operatingSystem.GetInstances().FirstOrDefault()?["LastBootUpTime"] as string;
                     if (!string.IsNullOrEmpty(lastBootUpTime))
+                    {
                         return DateTime.ParseExact(lastBootUpTime.Substring(0, 14), "yyyyMMddHHmmss", CultureInfo.InvariantCulture, DateTimeStyles.AssumeUniversal | DateTimeStyles.AdjustToUniversal);
+                    }
                 }
             }
 
@@ -43,7 +45,9 @@ namespace Torritix.Obviria.FrameworkCore.Utility
         public static System.Collections.Generic.List<DateTime> CreateNotificationIntervals(short interval, short count)
         {
             if (interval <= 0 || count <= 0)
+            {
                 return null;
+            }
 
             var now = DateTime.Now;
             return Enumerable.Range(1, count).Select(index => now.AddHours(index * interval)).ToList();

@@ -36,12 +36,16 @@ namespace Torritix.Obviria.FrameworkCore.Utility
         public static void DeleteEmptySubDirectories(string path)
         {
             if (!Directory.Exists(path))
+            {
                 return;
+            }
 
             foreach (var directory in Directory.GetDirectories(path, "*", SearchOption.AllDirectories).OrderByDescending(item => item.Length))
             {
                 if (!Directory.EnumerateFileSystemEntries(directory).Any())
+                {
                     Directory.Delete(directory);
+                }
             }
         }
     }

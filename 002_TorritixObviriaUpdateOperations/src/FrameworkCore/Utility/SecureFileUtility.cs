@@ -65,9 +65,13 @@ namespace Torritix.Obviria.FrameworkCore.Utility
         private static void Secure(string path, uint mode, ref int secured, ref int failed)
         {
             if (chmod(path, mode) == 0)
+            {
                 secured++;
+            }
             else
+            {
                 failed++;
+            }
         }
     }
 }

@@ -26,7 +26,9 @@ namespace Torritix.Obviria.ServiceShell.Core
         public static ServiceFactory Get(string groupName)
         {
             if (_Factories.TryGetValue(groupName, out var factory))
+            {
                 return factory;
+            }
 
             throw new ArgumentException(string.Format("No service factory for '{0}'", groupName));
         }
@@ -47,7 +49,9 @@ namespace Torritix.Obviria.ServiceShell.Core
         public IDisposable Create<T>(out T provider) where T : class
         {
             if (!_Creators.TryGetValue(typeof(T), out var creator))
+            {
                 throw new ArgumentException(string.Format("No provider for '{0}'", typeof(T).Name));
+            }
 
             var created = creator();
             provider = (T)created;

@@ -20,13 +20,21 @@ namespace Torritix.Obviria.ServiceShell.Proxy
         {
             var address = proxyInfo?.Address?.ToString();
             if (string.IsNullOrEmpty(address))
+            {
                 address = Settings.General.CustomProxySettings.ProxyAddress;
+            }
+
             if (string.IsNullOrEmpty(address))
+            {
                 return null;
+            }
 
             var proxy = new WebProxy(address);
             if (!string.IsNullOrEmpty(proxyInfo?.UserName))
+            {
                 proxy.Credentials = new NetworkCredential(proxyInfo.UserName, proxyInfo.Password);
+            }
+
             _Logger.Debug(string.Format("Proxy for {0}: {1}", target, proxy.Address));
             return proxy;
         }
@@ -37,7 +45,9 @@ namespace Torritix.Obviria.ServiceShell.Proxy
         public static async Task<bool> TestWebProxyAsync(WebProxy proxy, string url)
         {
             if (proxy == null)
+            {
                 return true;
+            }
 
             try
             {

@@ -73,7 +73,9 @@ namespace Torritix.Obviria.Update.Plugin
         public bool IsValid(PluginContext context)
         {
             if (string.IsNullOrEmpty(FileName) || RequestUri == null || !RequestUri.IsAbsoluteUri || Hash?.Data == null)
+            {
                 return false;
+            }
 
             var folder = Path.GetFullPath(context.DownloadFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
             return Path.GetFullPath(Path.Combine(context.DownloadFolder, FileName)).StartsWith(folder, StringComparison.Ordinal)

@@ -86,7 +86,9 @@ namespace Torritix.Obviria.UpdateTelemetry.Platinum
         private void Send(string eventName, object fields)
         {
             if (!_IsConsent)
+            {
                 return;
+            }
 
             try
             {

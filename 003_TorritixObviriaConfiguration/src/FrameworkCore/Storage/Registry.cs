@@ -76,7 +76,9 @@ namespace Torritix.Obviria.FrameworkCore.Storage
         private static RegistryKey GetHive(String name)
         {
             if (_Hives.TryGetValue(name, out var hive))
+            {
                 return hive;
+            }
 
             throw new ArgumentException(String.Format("Unknown registry hive '{0}'", name));
         }
@@ -85,7 +87,9 @@ namespace Torritix.Obviria.FrameworkCore.Storage
         {
             var parts = Split(fullPath);
             if (parts.Length < 2)
+            {
                 throw new ArgumentException(String.Format("'{0}' is not a registry value path", fullPath));
+            }
 
             hive = GetHive(parts[0]);
             keyPath = String.Join("\\", parts.Skip(1).Take(parts.Length - 2));

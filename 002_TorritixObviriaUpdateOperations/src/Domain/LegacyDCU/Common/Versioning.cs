@@ -25,7 +25,9 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common
             {
                 var result = ComparePart(index < leftParts.Length ? leftParts[index] : "0", index < rightParts.Length ? rightParts[index] : "0");
                 if (result != 0)
+                {
                     return (CompareResult)Math.Sign(result);
+                }
             }
             return CompareResult.Equal;
         }
@@ -35,7 +37,9 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.Common
             Match leftMatch = _Part.Match(left.Trim()), rightMatch = _Part.Match(right.Trim());
             var result = string.Compare(leftMatch.Groups["prefix"].Value, rightMatch.Groups["prefix"].Value, StringComparison.OrdinalIgnoreCase);
             if (result != 0)
+            {
                 return result;
+            }
 
             result = ParseNumber(leftMatch.Groups["number"].Value).CompareTo(ParseNumber(rightMatch.Groups["number"].Value));
             return result != 0 ? result : string.Compare(leftMatch.Groups["suffix"].Value, rightMatch.Groups["suffix"].Value, StringComparison.OrdinalIgnoreCase);

@@ -34,7 +34,9 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
             {
                 component.InventoryVersion = inventory.FindVersion(component.TargetComponentId);
                 if (component.InventoryVersion == null)
+                {
                     continue;
+                }
 
                 if (Versioning.VersionCompare(component.VendorVersion, component.InventoryVersion) != CompareResult.Greater)
                 {

@@ -42,7 +42,9 @@ namespace Torritix.Obviria.Update.Operations.Domain.LegacyDCU.UpdatesAnalyzer
                     continue;
                 }
                 if (request == null)
+                {
                     continue;
+                }
 
                 foreach (var item in request.GroupList.SelectMany(group => group.RequestItemList))
                 {
