@@ -83,11 +83,14 @@ namespace Torritix.Obviria.Update.Operations {
                 .ToList();
 
             //Do not install any packages that have a dependency that is not installed or previously installed.
-            packages.RemoveAll(currentPackage => {
+            // A removed package can be the dependency of one kept before it, so removal repeats until a pass removes
+            // nothing, each pass checking against the packages that the one before left.
+            var remainingPackages = packages.ToList();
+            while (packages.RemoveAll(currentPackage => {
                 if (currentPackage.Dependencies != null) {
                     foreach (var dependency in currentPackage.Dependencies.Requires) {
                         //Check if dependency is installed or was previously installed
-                        var found = packages.Any(package =>
+                        var found = remainingPackages.Any(package =>
                             package.Identifier.Equals(dependency));
                         if (!found) {
                             applyResults.Add(new ExtensibleUpdateComponentApplyResult(
@@ -102,7 +105,9 @@ namespace Torritix.Obviria.Update.Operations {
                 }
 
                 return false;
-            });
+            }) > 0) {
+                remainingPackages = packages.ToList();
+            }
 
             //Split Torritix Core Updates
             var selfUpdatePackages = packages.MoveAll(package => package.SharedModules?.Contains(TORRITIX_CORE_MODULE_ID) ?? false);

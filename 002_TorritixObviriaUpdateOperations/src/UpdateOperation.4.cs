@@ -61,9 +61,9 @@ namespace Torritix.Obviria.Update.Operations
                         GetDependencyUpdatesForCurrentRun(update, updatePackages, ref prrentDependencyChainPackage, ref counter);
                         if(prrentDependencyChainPackage != null && prrentDependencyChainPackage.Count > 0)
                         {
-                            // Rebuilding the dictionary merges this root's chain into the result.
-                            // ToDictionary requires that no package appear in both.
-                            updates = updates.Concat(prrentDependencyChainPackage).ToDictionary(updatePkg => updatePkg.Key, updateInstallOrder => updateInstallOrder.Value);
+                            // Rebuilding the dictionary merges this root's chain into the result. A
+                            // package already reached from an earlier root keeps the order it got there.
+                            updates = updates.Concat(prrentDependencyChainPackage.Where(updatePkg => !updates.ContainsKey(updatePkg.Key))).ToDictionary(updatePkg => updatePkg.Key, updateInstallOrder => updateInstallOrder.Value);
                         }
                     }
                 }

@@ -122,7 +122,7 @@ namespace Torritix.Obviria.Update.Operations
                     {
                         List<TorritixUpdatePackageInfo> pluginUpdates = GetPluginUpdates(globalPluginManager, localPluginManager, cancellationToken, out pluginRequestInfo);
                         _Logger.Info(pluginUpdates != null ? $"Found {pluginUpdates.Count} plugin updates." : "No plugin updates found.");
-                        torritixUpdatePackageInfoList.AddRange(pluginUpdates);
+                        torritixUpdatePackageInfoList.AddRange(pluginUpdates ?? new List<TorritixUpdatePackageInfo>());
                     }
                     else
                     {
@@ -229,7 +229,7 @@ namespace Torritix.Obviria.Update.Operations
                 // cached update list or in the not-installed BKC list.
                 if (retryFailed)
                 {
-                    List<TorritixUpdatePackageInfo> failedList = config.Results.GetFailedTorritixUpdatePackageInfoList().Select(failedItemString => { return JsonConvert.DeserializeObject<TorritixUpdatePackageInfo>(failedItemString); })?.ToList();
+                    List<TorritixUpdatePackageInfo> failedList = config.Results.GetFailedTorritixUpdatePackageInfoList()?.Select(failedItemString => { return JsonConvert.DeserializeObject<TorritixUpdatePackageInfo>(failedItemString); }).ToList();
                     List<TorritixUpdatePackageInfo> updatesApplicableForRetry = IgnoreList.GetUpdatesApplicableForRetry(
                         failedList,
                         false
@@ -278,7 +278,14 @@ namespace Torritix.Obviria.Update.Operations
                 // The load is started with CancellationToken.None, so it is not cancelled when the
                 // wait below gives up. Only the wait is bounded by PLUGIN_INITIALIZATION_TIMEOUT.
                 var synctask = currentSyncPluginManager.LoadAsync(CancellationToken.None);
-                synctask.Wait(PLUGIN_INITIALIZATION_TIMEOUT);
+                try
+                {
+                    synctask.Wait(PLUGIN_INITIALIZATION_TIMEOUT);
+                }
+                catch (AggregateException)
+                {
+                    // A load that failed is logged below with its exception and skipped like one that timed out.
+                }
                 // If the load has not run to completion when the wait ends, null is returned, and
                 // the caller then skips plugin updates for this scan.
                 if (synctask.Status != TaskStatus.RanToCompletion)

@@ -487,8 +487,7 @@ namespace Torritix.Obviria.Update.Operations
 
         /// <summary>
         /// Messages are matched exactly and case-sensitively, so any change in wording drops to the
-        /// default case. Both the "Missing OperatingSystem" and the "corrupt OS data" messages map
-        /// to scanStateMissingOperatingSystem2.
+        /// default case.
         /// </summary>
         private static void SetExtendedAuxiliaryErrorCode(ExtendedApplicableUpdatesData results, string exceptionMessage)
         {
@@ -515,7 +514,7 @@ namespace Torritix.Obviria.Update.Operations
                     break;
 
                 case "Missing OperatingSystem node":
-                    results.SetExtendedAuxiliaryErrorCode(ExtendedApplicableUpdatesData.ExtendedAuxiliaryScanCodes.scanStateMissingOperatingSystem2);
+                    results.SetExtendedAuxiliaryErrorCode(ExtendedApplicableUpdatesData.ExtendedAuxiliaryScanCodes.scanStateMissingOperatingSystem);
                     break;
 
                 case "Inventory missing or corrupt OS data":
@@ -558,7 +557,7 @@ namespace Torritix.Obviria.Update.Operations
                         var appName = Path.GetFileName(application);
                         _Logger.Info($"Checking self update notification for {appName}");
                         var componentID = Registry.GetValue(Path.Combine(application, UpdateRegistryCfg.COMPONENT_ID), default(object)) as string;
-                        var updateAction = (UpdateAction)(Registry.GetValue(Path.Combine(application, UpdateRegistryCfg.UPDATE_ACTION), default(object)));
+                        var updateAction = (UpdateAction)(Registry.GetValue(Path.Combine(application, UpdateRegistryCfg.UPDATE_ACTION), UpdateAction.Notify));
                         var appCallback = Registry.GetValue(Path.Combine(application, UpdateRegistryCfg.UPDATE_CALLBACK), default(object)) as string;
                         // string.Equals is ordinal and case-sensitive, and a null registered
                         // componentID never matches.

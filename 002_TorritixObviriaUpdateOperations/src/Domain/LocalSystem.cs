@@ -34,16 +34,21 @@ namespace Torritix.Obviria.Update.Operations.Domain
                 bool hasRestoreFrequencyValue = Registry.GetValue(_SystemRestoreFrequencyValuePath, null) != null;
                 int oldRestoreFrequency = SaveCurrentRestoreFrequency(hasRestoreFrequencyValue);
 
-                // Begin the restore point
-                if (!SystemRestore.CreateRestorePoint(restorePointName, SystemRestore.SystemRestoreEventType.BeginSystemChange, SystemRestore.SystemRestorePointType.Device_Driver_Install))
-                    return false;
+                try
+                {
+                    // Begin the restore point
+                    if (!SystemRestore.CreateRestorePoint(restorePointName, SystemRestore.SystemRestoreEventType.BeginSystemChange, SystemRestore.SystemRestorePointType.Device_Driver_Install))
+                        return false;
 
-                // End the restore point
-                if (!SystemRestore.CreateRestorePoint(restorePointName, SystemRestore.SystemRestoreEventType.EndSystemChange, SystemRestore.SystemRestorePointType.Device_Driver_Install))
-                    return false;
-
-                // Reset Current RestorePoint Creation Frequency
-                RestoreCurrentRestoreFrequency(hasRestoreFrequencyValue, oldRestoreFrequency);
+                    // End the restore point
+                    if (!SystemRestore.CreateRestorePoint(restorePointName, SystemRestore.SystemRestoreEventType.EndSystemChange, SystemRestore.SystemRestorePointType.Device_Driver_Install))
+                        return false;
+                }
+                finally
+                {
+                    // Reset Current RestorePoint Creation Frequency, also when a restore point could not be made
+                    RestoreCurrentRestoreFrequency(hasRestoreFrequencyValue, oldRestoreFrequency);
+                }
 
                 return true;
             }

@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Management;
 using System.Threading;
+using System.Xml.Linq;
 using Torritix.Obviria.Update.Operations;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Plugin;
@@ -28,9 +29,9 @@ namespace Torritix.Tests.Operations
             ApplicabilityCachesManager.GetCacheInstance(CacheCatalogType.Pdk).ClearCache();
         }
 
-        private ExtendedApplicableUpdatesData Scan()
+        private ExtendedApplicableUpdatesData Scan(Uri catalog = null)
         {
-            return (ExtendedApplicableUpdatesData)new ScanOperation(Client, new PluginManager(PluginGroup.Global), extendedParameters: _Parameters).Run(CancellationToken.None);
+            return (ExtendedApplicableUpdatesData)new ScanOperation(Client, new PluginManager(PluginGroup.Global), catalogUri: catalog, extendedParameters: _Parameters).Run(CancellationToken.None);
         }
 
         private static string DriverVersion(string deviceId) =>
@@ -71,7 +72,7 @@ namespace Torritix.Tests.Operations
         }
 
         private Dictionary<string, ExtensibleApplyResultCode> Apply(IEnumerable<TorritixUpdatePackageInfo> packages, CancellationToken token = default,
-            Dictionary<string, object> extra = null, PluginManager plugins = null)
+            Dictionary<string, object> extra = null, PluginManager plugins = null, Uri catalog = null)
         {
             var parameters = new Dictionary<string, object>(_Parameters);
             foreach (var item in extra ?? new Dictionary<string, object>())
@@ -80,11 +81,13 @@ namespace Torritix.Tests.Operations
             }
 
             var result = (ExtendedUpdatesApplyResult)new ApplyUpdateOperation(Client, packages.ToList(), plugins ?? new PluginManager(PluginGroup.Global),
-                extendedParameters: parameters, extendedResults: true).Run(token);
+                catalogUri: catalog, extendedParameters: parameters, extendedResults: true).Run(token);
             return result.UpdateComponentApplyResultList.ToDictionary(item => item.UpdateComponent.ReleaseId, item => item.Code);
         }
 
-        private List<TorritixUpdatePackageInfo> Scanned(params string[] releaseIds) => Scan().PdkUpdates.Where(package => releaseIds.Contains(package.ReleaseId)).ToList();
+        private List<TorritixUpdatePackageInfo> Scanned(params string[] releaseIds) => Scanned(null, releaseIds);
+
+        private List<TorritixUpdatePackageInfo> Scanned(Uri catalog, params string[] releaseIds) => Scan(catalog).PdkUpdates.Where(package => releaseIds.Contains(package.ReleaseId)).ToList();
 
         [Fact]
         public void RejectedSwitchesAreRetriedAndDependenciesDecideWhatInstalls()
@@ -95,6 +98,19 @@ namespace Torritix.Tests.Operations
             var notListed = Newtonsoft.Json.JsonConvert.DeserializeObject<TorritixUpdatePackageInfo>(Newtonsoft.Json.JsonConvert.SerializeObject(Scanned("WLAN1").Single()));
             notListed.ReleaseId = "NOPE1";
             Assert.Equal(ExtensibleApplyResultCode.NotNeeded, Apply(new[] { notListed })["NOPE1"]);
+
+            // RDR03 requires DOCK1, which misses CHIPSET; FW001 requires two chain roots, WLAN1 and AUD02.
+            var dependencies = XDocument.Load(Path.Combine(TestEnvironment.Catalog, "catalog", "0A1B.xml"));
+            foreach (var (releaseId, required) in new[] { ("RDR03", "DOCK1"), ("FW001", "WLAN1"), ("FW001", "AUD02") })
+            {
+                dependencies.Root.Elements().Single(item => (string)item.Attribute("releaseID") == releaseId).Add(new XElement("Requires", new XAttribute("identifier", required)));
+            }
+            var catalog = new Uri(Path.Combine(TestEnvironment.Root, "dependencies.xml"));
+            dependencies.Save(catalog.LocalPath);
+            Assert.Equal(ExtensibleApplyResultCode.MissingDependency, Apply(Scanned(catalog, "RDR03", "DOCK1"), catalog: catalog)["RDR03"]);
+            var twoRoots = Apply(Scanned(catalog, "WLAN1", "AUD02", "FW001"), catalog: catalog);
+            Assert.Equal(ExtensibleApplyResultCode.Success, twoRoots["FW001"]);
+            Assert.Equal(ExtensibleApplyResultCode.Success, twoRoots["WLAN1"]);
 
             var codes = Apply(Scanned("RDR03", "CHP01", "DOCK1"));
             Assert.Equal(ExtensibleApplyResultCode.Success, codes["RDR03"]);
