@@ -251,12 +251,14 @@ namespace Torritix.Obviria.Configuration
         {
             if (_TypeToConfigHandlerInfoMap.TryGetValue(containerType, out var handlerInfo))
             {
-                handlerInfo.DefaultConfigProvider?.PerformWithSnapshot(action);
-
-                foreach (var extConfigProvider in handlerInfo.ExtendedConfigProviders ?? new Dictionary<Type, ConfigProvider>())
+                // The action runs once, inside the snapshots of the extended providers and, around them, the default one.
+                foreach (var extConfigProvider in (handlerInfo.ExtendedConfigProviders ?? new Dictionary<Type, ConfigProvider>()).Values.Where(provider => provider != null))
                 {
-                    extConfigProvider.Value?.PerformWithSnapshot(action);
+                    var innerAction = action;
+                    action = () => extConfigProvider.PerformWithSnapshot(innerAction);
                 }
+
+                handlerInfo.DefaultConfigProvider?.PerformWithSnapshot(action);
             }
         }
     }

@@ -205,6 +205,15 @@ namespace Torritix.Tests.Configuration
             });
             Assert.Equal(2, (int)OtherCfg.Level);
 
+            var runs = 0;
+            ConfigManager.PerformWithSnapshot(typeof(TestCfg), () =>
+            {
+                runs++;
+                TestCfg.Secret = "changed";
+            });
+            Assert.Equal(1, runs);
+            Assert.Equal("none", (string)TestCfg.Secret);
+
             ConfigManager.RemoveConfiguredProvder(typeof(OtherCfg));
 
             Assert.Throws<InvalidOperationException>(() => ConfigManager.GetHandler(typeof(OtherCfg)));
