@@ -237,6 +237,7 @@ namespace Torritix.DCF.UA.Bradbury.API.Plugin
         /// </summary>
         public void OnStopPlugin()
         {
+            BradburyOperations.RaiseProgressChangedEventProxy -= BradburyOperations_RaiseProgressChangedEvent;
             BradburyOperations.CatalogChangedEventProxy -= BradburyOperations_CatalogChangedEventHandler;
             BradburyOperations.SelfUpdateNotificationEventProxy -= BradburyOperation_SelfUpdateNotificationInfoEventHandler;
         }
