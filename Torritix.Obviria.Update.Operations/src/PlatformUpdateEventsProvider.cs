@@ -194,7 +194,7 @@ namespace Torritix.Obviria.Update.Operations
                 };
                 // The Key qualifier makes this value the instance's identity, so each distinct
                 // list string is a separate instance.
-                platformWMiClass.Properties["NCUpdateList"].Qualifiers.Add("Key", (object)true);
+                platformWMiClass.Properties["NCUpdateList"].Qualifiers.Add("Key", true);
 
                 // Save class
                 platformWMiClass.Put();
@@ -220,7 +220,7 @@ namespace Torritix.Obviria.Update.Operations
                     }
                 };
                 // The rate string is the key, so a different rate value is a different instance.
-                platformWMiClass.Properties["UpToDateRate"].Qualifiers.Add("Key", (object)true);
+                platformWMiClass.Properties["UpToDateRate"].Qualifiers.Add("Key", true);
 
                 // Save class
                 platformWMiClass.Put();
@@ -247,7 +247,7 @@ namespace Torritix.Obviria.Update.Operations
                         { "SWBReleaseID", CimType.String, false }
                     }
                 };
-                platformWMiClass.Properties["SWBReleaseID"].Qualifiers.Add("Key", (object)true);
+                platformWMiClass.Properties["SWBReleaseID"].Qualifiers.Add("Key", true);
                 // This property is added outside the initializer and without a Key qualifier. Only
                 // SWBReleaseID identifies an UpdateEvents instance.
                 platformWMiClass.Properties.Add("ExecutionReturnCode", CimType.SInt32, false);

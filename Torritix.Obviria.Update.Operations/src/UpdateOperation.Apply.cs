@@ -2,16 +2,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Torritix.Obviria.FrameworkCore;
-using Torritix.Obviria.Protection;
 using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.Update.Plugin;
 using System;
-using System.Management;
-using System.Security.Cryptography.X509Certificates;
-using Torritix.Obviria.InstantRestore;
-using Torritix.Obviria.Transfer;
 
 namespace Torritix.Obviria.Update.Operations {
     internal abstract partial class UpdateOperation : Operation {

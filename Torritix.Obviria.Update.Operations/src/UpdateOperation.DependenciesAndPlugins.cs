@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Torritix.Obviria.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.UpdateTelemetry.Platinum;
@@ -356,7 +355,7 @@ namespace Torritix.Obviria.Update.Operations
             _Logger.Info("customCatalogUsed: " + customCatalogUsed);
             _Logger.Info("nMinusOneIndexCatalogUsed : " + nMinusOneIndexCatalogUsed);
 
-            using (var platinumEventing = new PlatinumEventing(ApplicationName, ApplicationVersion, Settings.General.TelemetryHoldingDirectory, ProxySelector.GetAutoSelectedWebProxy(new Uri("https://tm-sdk.platinumai.net"), (ProxyInfo)null), telemetryConsent, 60))
+            using (var platinumEventing = new PlatinumEventing(ApplicationName, ApplicationVersion, Settings.General.TelemetryHoldingDirectory, ProxySelector.GetAutoSelectedWebProxy(new Uri("https://tm-sdk.platinumai.net"), null), telemetryConsent, 60))
             {
                 var deviceId = InventoryDomain.GetSystemId();
                 var selfUpdateDataList = SelfUpdateDataOperations.Get();

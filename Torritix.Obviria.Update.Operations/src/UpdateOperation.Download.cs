@@ -1,5 +1,4 @@
 using Torritix.Obviria.FrameworkCore.Utility;
-using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.ServiceShell.Logger;
 using Torritix.Obviria.ServiceShell.Logger.Constants;
 using Torritix.Obviria.ServiceShell.Proxy;
@@ -11,7 +10,6 @@ using System.Linq;
 using System.Threading;
 namespace Torritix.Obviria.Update.Operations
 {
-    using Torritix.Obviria.UpdateTelemetry;
     using Torritix.Obviria.UpdateTelemetry.Platinum;
     using Torritix.Obviria.Verification;
     using Domain;

@@ -16,7 +16,6 @@ namespace Torritix.Obviria.Update.Operations
     using System.Collections.Generic;
     using System.IO;
     using Domain;
-    using Domain.LegacyDCU.UpdatesAnalyzer;
     using Domain.Models;
     using Torritix.Obviria.Transfer;
     using Settings = UserSettings.Configuration.Settings;

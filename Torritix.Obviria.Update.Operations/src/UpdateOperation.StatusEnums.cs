@@ -1,13 +1,3 @@
-using Torritix.Obviria.Logger;
-using Torritix.Obviria.Scheduler;
-using Torritix.Obviria.ServiceShell.Core;
-using Torritix.Obviria.Transfer;
-using Torritix.Obviria.UserSettings;
-using Torritix.Obviria.Update.Plugin;
-using Torritix.Obviria.Verification;
-using Torritix.Obviria.WindowsManagement;
-using System.Net.NetworkInformation;
-
 namespace Torritix.Obviria.Update.Operations
 {
     internal abstract partial class UpdateOperation : Operation

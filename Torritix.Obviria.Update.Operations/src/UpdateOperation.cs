@@ -2,8 +2,6 @@ using System;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Threading;
-using Torritix.Obviria.Logger;
-using Torritix.Obviria.ServiceShell.Configuration;
 using Torritix.Obviria.Update.Operations.Domain;
 using Torritix.Obviria.ServiceShell.Logger;
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace Torritix.Obviria.Update.Operations.Domain
 {
     /// <summary>

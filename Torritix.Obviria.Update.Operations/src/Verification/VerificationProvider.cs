@@ -134,7 +134,7 @@ namespace Torritix.Obviria.Verification
             int header = BitConverter.ToInt32(image, 0x3C);
             int checksum = header + 24 + 64, certificateEntry = CertificateEntryOffset(image, header);
             var sha256Oid = new byte[] { 0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01 };
-            using (HashAlgorithm hasher = ContainsSequence(signedContent, sha256Oid) ? (HashAlgorithm)SHA256.Create() : SHA1.Create())
+            using (HashAlgorithm hasher = ContainsSequence(signedContent, sha256Oid) ? SHA256.Create() : SHA1.Create())
             {
                 hasher.TransformBlock(image, 0, checksum, null, 0);
                 hasher.TransformBlock(image, checksum + 4, certificateEntry - checksum - 4, null, 0);

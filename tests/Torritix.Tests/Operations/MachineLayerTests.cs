@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Management;
 using Torritix.Obviria.FrameworkCore.Storage;
-using Torritix.Obviria.FrameworkCore.WMI;
 using Torritix.Obviria.Update.Operations;
 using Torritix.Obviria.Update.Operations.Domain;
 using Xunit;

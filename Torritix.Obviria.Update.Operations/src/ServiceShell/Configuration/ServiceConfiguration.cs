@@ -1,5 +1,3 @@
-using System;
-
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.Configuration.Provider;
 using Torritix.Obviria.UserSettings.Configuration;

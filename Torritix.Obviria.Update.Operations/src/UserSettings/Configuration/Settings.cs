@@ -1,5 +1,3 @@
-using System;
-
 using Torritix.Obviria.Configuration;
 using Torritix.Obviria.FrameworkCore.Utility;
 

@@ -1,5 +1,3 @@
-using System;
-
 namespace Torritix.Obviria.ServiceShell.Logger.Constants
 {
     /// <summary>
