@@ -66,8 +66,7 @@ namespace Torritix.Obviria.Configuration
         {
             if (_TypeToConfigHandlerInfoMap.TryGetValue(containerType, out var handlerInfo))
             {
-                bool wasGood = false;
-                wasGood = handlerInfo.DefaultConfigProvider?.CreateWritableView() == true;
+                bool wasGood = handlerInfo.DefaultConfigProvider?.CreateWritableView() == true;
 
                 foreach (var extConfigProvider in handlerInfo.ExtendedConfigProviders ?? new Dictionary<Type, ConfigProvider>())
                 {
@@ -97,8 +96,7 @@ namespace Torritix.Obviria.Configuration
         {
             if (_TypeToConfigHandlerInfoMap.TryGetValue(containerType, out var handlerInfo))
             {
-                bool wasGood = false;
-                wasGood = handlerInfo.DefaultConfigProvider?.CreateCache(whenNotExists, owner) == true;
+                bool wasGood = handlerInfo.DefaultConfigProvider?.CreateCache(whenNotExists, owner) == true;
 
                 foreach (var extConfigProvider in handlerInfo.ExtendedConfigProviders ?? new Dictionary<Type, ConfigProvider>())
                 {
@@ -115,8 +113,7 @@ namespace Torritix.Obviria.Configuration
         {
             if (_TypeToConfigHandlerInfoMap.TryGetValue(containerType, out var handlerInfo))
             {
-                bool wasGood = false;
-                wasGood = handlerInfo.DefaultConfigProvider?.DeleteCache(requester) == true;
+                bool wasGood = handlerInfo.DefaultConfigProvider?.DeleteCache(requester) == true;
 
                 foreach (var extConfigProvider in handlerInfo.ExtendedConfigProviders ?? new Dictionary<Type, ConfigProvider>())
                 {
@@ -184,8 +181,7 @@ namespace Torritix.Obviria.Configuration
         {
             if (_TypeToConfigHandlerInfoMap.TryGetValue(containerType, out var handlerInfo))
             {
-                bool wasGood = false;
-                wasGood = handlerInfo.DefaultConfigProvider?.ResetWritableKeys() == true;
+                bool wasGood = handlerInfo.DefaultConfigProvider?.ResetWritableKeys() == true;
 
                 foreach (var extConfigProvider in handlerInfo.ExtendedConfigProviders ?? new Dictionary<Type, ConfigProvider>())
                 {
@@ -227,7 +223,7 @@ namespace Torritix.Obviria.Configuration
                 return wasGood;
             }
             
-            FindHandler(containerType).Import(configImporter, out var version);
+            FindHandler(containerType).Import(configImporter, out _);
             return true;
         }
 

@@ -26,8 +26,8 @@ namespace Torritix.Obviria.Update.Operations
     /// 1. Sets up the plugins <br/>
     /// 2. Validates the updates being processed<br/>
     /// 3. Downloads updates (DUP & Plugin)<br/>
-    /// 5. Initiates the Apply (DUP & Plugin)<br/>
-    /// 7. Handles the plugin (custom provisioning packages) results received in the Apply operation<br/>.
+    /// 4. Initiates the Apply (DUP & Plugin)<br/>
+    /// 5. Handles the plugin (custom provisioning packages) results received in the Apply operation<br/>.
     /// </summary>
     internal class ApplyUpdateOperation : UpdateOperation
     {
@@ -312,16 +312,16 @@ namespace Torritix.Obviria.Update.Operations
 
                 var totalDUPs = 0;
                 var successfulDUPs = 0;
-                foreach (var plugin in applyResult.UpdateComponentApplyResultList.Where(result => !result.UpdateComponent.PluginId.HasValue))
+                foreach (var dup in applyResult.UpdateComponentApplyResultList.Where(result => !result.UpdateComponent.PluginId.HasValue))
                 {
                     totalDUPs++;
-                    if (new ApplyResultCodeUnit(plugin.Code).IsPackageInstalled)
+                    if (new ApplyResultCodeUnit(dup.Code).IsPackageInstalled)
                     {
                         successfulDUPs++;
                     }
-                    else if (new ApplyResultCodeUnit(plugin.Code).IsInterruptedByUserActivity)
+                    else if (new ApplyResultCodeUnit(dup.Code).IsInterruptedByUserActivity)
                     {
-                        interruptedComponents.Add(plugin.UpdateComponent);
+                        interruptedComponents.Add(dup.UpdateComponent);
                     }
                 }
 
@@ -461,7 +461,7 @@ namespace Torritix.Obviria.Update.Operations
                 {
                     bool isRebootRequired = false;
                     bool anyNonMandatory = false;
-                    bool isPrescribedReboot = (bool)ServiceCfg.UpdateScheduler.IsMandatoryUpdatesRebootPending;
+                    bool isPrescribedReboot = ServiceCfg.UpdateScheduler.IsMandatoryUpdatesRebootPending;
                     bool unattended = (bool?)ExtendedParameters.GetValidExtendedParameter("IS_SCHEDULED_ACTION", _ExtendedParameters) == true;
 
                     if (Constants.Client.IsSupportAssistClient(ApplicationName) && mandatoryUpdateSetIds.Count > 0)

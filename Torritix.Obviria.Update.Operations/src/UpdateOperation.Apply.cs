@@ -18,7 +18,7 @@ namespace Torritix.Obviria.Update.Operations {
             var applyResults = new List<ExtensibleUpdateComponentApplyResult>();
 
             //Reported updates that would not be downloaded
-            var downloadFailedComponents = downloadResult.Where(results => results.Code != DownloadResultCode.Success).Select(result => result).ToList();
+            var downloadFailedComponents = downloadResult.Where(results => results.Code != DownloadResultCode.Success).ToList();
             if (downloadFailedComponents?.Count > 0) {
                 var downloadFailedMessage = string.Format("[{0}] package(s) could not be downloaded.",
                     downloadFailedComponents.Count);
@@ -110,9 +110,9 @@ namespace Torritix.Obviria.Update.Operations {
             // run.
             _TotalPackage = packages.Count;
 
-            var format = string.Format("Found [{0}] installable package(s)", _TotalPackage);
-            _Logger.Info(format);
-            _Logger.ActivityNormal(ApplicationName, format);
+            var installablePackagesFoundMessage = string.Format("Found [{0}] installable package(s)", _TotalPackage);
+            _Logger.Info(installablePackagesFoundMessage);
+            _Logger.ActivityNormal(ApplicationName, installablePackagesFoundMessage);
 
             if (selfUpdatePackages.Count > 0) {
                 var selfUpdatePackagesFoundMessage = string.Format("Found [{0}] self-update package(s)", selfUpdatePackages.Count);
@@ -209,7 +209,7 @@ namespace Torritix.Obviria.Update.Operations {
                 }
             }
             else {
-                var selfUpdatePackagesFoundMessage = string.Format("Found [0] self-update packages");
+                var selfUpdatePackagesFoundMessage = "Found [0] self-update packages";
                 _Logger.Info(selfUpdatePackagesFoundMessage);
                 _Logger.ActivityNormal(ApplicationName, selfUpdatePackagesFoundMessage);
             }

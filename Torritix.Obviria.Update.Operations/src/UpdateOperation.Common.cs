@@ -59,7 +59,7 @@ namespace Torritix.Obviria.Update.Operations
         protected static readonly ServiceStateMonitor _Monitor = StateMonitorFactory.GetInstance();
         private int _CurrentPackage = 1; // Track which update package we are performing operations on (e.g. for notifications to client)
         private List<int> BIOSReturnCodeIgnoreList = new List<int> { 1, 4, 5 };
-        private List<String> ALLOWED_DOMAINS = new List<String> { "downloads.vendor.example", "dl.vendor.example", "updater.vendor.example" };
+        private List<String> ALLOWED_DOMAINS = new List<String> { DOWNLOADS_URL, DL_DOWNLOAD_URL, TORRITIX_UPDATER_DOWNLOAD_URL };
         #endregion
 
         #region Constructors
@@ -215,7 +215,7 @@ namespace Torritix.Obviria.Update.Operations
                     _Monitor.CurrentServiceState = ServiceStateMonitor.ServiceStates.RequiredRebootPending;
                     using (var scheduler = Scheduler.Scheduler.CreateScheduler(ServiceCfg.UpdateScheduler.ServiceSchedulerStorageFullPath))
                     {
-                        scheduler.RegisterOneTimeEvent(scheduledEventAppID, 6, DateTime.Now + TimeSpan.FromSeconds(30));
+                        scheduler.RegisterOneTimeEvent(scheduledEventAppID, 6, DateTime.Now + TimeSpan.FromSeconds(IMMEDIATE_REBOOT_INTERVAL));
                     }
                 }
                 else if (consent)
@@ -340,7 +340,7 @@ namespace Torritix.Obviria.Update.Operations
                 // to see if this system is in that catalog.
                 // Use a new ExtendedApplicableUpdatesData instance with the default source location flag set to false, only for this catalog.gz existence query
                 var extendedApplicableUpdatesData = ExtendedApplicableUpdatesData.CreateEmptyExtendedApplicableUpdatesData();
-                if (CatalogDomain.GetSystemCatalogInfo(extendedApplicableUpdatesData, applicationName, ProxyInfo, cancellationToken, string.Empty, InventoryDomain.IsDefaultSourceLocation, systemId, out var pkwareStream) == null)
+                if (CatalogDomain.GetSystemCatalogInfo(extendedApplicableUpdatesData, applicationName, ProxyInfo, cancellationToken, string.Empty, InventoryDomain.IsDefaultSourceLocation, systemId, out _) == null)
                 {
                     //Looks like we can't access the catalog
                     List<SupportedCatalogInformation> failedList = extendedApplicableUpdatesData.GetFailedCatalogList();

@@ -373,20 +373,20 @@ namespace Torritix.Obviria.Update.Operations
                         if (selfUpdateData != null)
                         {
                             platinumEventing.SendUpdateCompletedEvent(TELEMETRY_INFORMATION_UNAVAILABLE, update.ComponentType.Name, update.ReleaseId,
-                            TELEMETRY_INFORMATION_UNAVAILABLE, "0", customCatalogUsed, deviceId, nMinusOneIndexCatalogUsed,
+                            TELEMETRY_INFORMATION_UNAVAILABLE, TELEMETRY_EVENT_INSTALLSUCCESSCODE, customCatalogUsed, deviceId, nMinusOneIndexCatalogUsed,
                                 selfUpdateData.ExecutionArguments, TELEMETRY_INFORMATION_UNAVAILABLE);
                         }
                     }
                     else
                     {
                         platinumEventing.SendUpdateCompletedEvent(TELEMETRY_INFORMATION_UNAVAILABLE, update.ComponentType.Name, update.ReleaseId,
-                            TELEMETRY_INFORMATION_UNAVAILABLE, "0", customCatalogUsed, deviceId, nMinusOneIndexCatalogUsed,
+                            TELEMETRY_INFORMATION_UNAVAILABLE, TELEMETRY_EVENT_INSTALLSUCCESSCODE, customCatalogUsed, deviceId, nMinusOneIndexCatalogUsed,
                             TELEMETRY_INFORMATION_UNAVAILABLE, TELEMETRY_INFORMATION_UNAVAILABLE);
                     }
 
                     // ComponentType.Name must match an EventComponentType member name, or
                     // Enum.Parse throws and later updates are not recorded.
-                    PlatformUpdateEventsProvider.Update_UpdateEventsWmiClass(update.ReleaseId, (Int32)Enum.Parse(typeof(EventComponentType), update.ComponentType.Name), Convert.ToInt32(EventType.UpdateCompletion), Convert.ToInt32("0"));
+                    PlatformUpdateEventsProvider.Update_UpdateEventsWmiClass(update.ReleaseId, (Int32)Enum.Parse(typeof(EventComponentType), update.ComponentType.Name), Convert.ToInt32(EventType.UpdateCompletion), Convert.ToInt32(TELEMETRY_EVENT_INSTALLSUCCESSCODE));
                 }
             }
             // Runs after the eventing object is disposed, so the data is cleared only when every

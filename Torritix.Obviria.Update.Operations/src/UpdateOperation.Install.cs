@@ -225,9 +225,9 @@ namespace Torritix.Obviria.Update.Operations
                 {
                     string arguments = String.Empty;
                     var sysid = InventoryDomain.GetSystemId();
-                    var CustomCatalogUsed = isCustomCatalogUsed == true ? "Yes" : "No";
-                    var nMinusOneIndexCatalogUsed = isNMinusOneIndexCatalogUsed == true ? "Yes" : "No";
-                    eventing.SendUpdateStartedEvent(TELEMETRY_INFORMATION_UNAVAILABLE, package.ComponentType.Name, package.ReleaseId, TELEMETRY_INFORMATION_UNAVAILABLE, CustomCatalogUsed, sysid, nMinusOneIndexCatalogUsed);
+                    var customCatalogUsed = isCustomCatalogUsed ? "Yes" : "No";
+                    var nMinusOneIndexCatalogUsed = isNMinusOneIndexCatalogUsed ? "Yes" : "No";
+                    eventing.SendUpdateStartedEvent(TELEMETRY_INFORMATION_UNAVAILABLE, package.ComponentType.Name, package.ReleaseId, TELEMETRY_INFORMATION_UNAVAILABLE, customCatalogUsed, sysid, nMinusOneIndexCatalogUsed);
 
                     _Logger.Info("Installing '" + package.Name + "' [" + (String.IsNullOrWhiteSpace(SecureFilePath) ? package.File : SecureFilePath) + "]");
                     _Logger.ActivityNormal(ApplicationName, "Installing '" + package.Name + "' [" + package.ReleaseId + "]", methodName: "Install");
@@ -243,7 +243,7 @@ namespace Torritix.Obviria.Update.Operations
                         if (!applyResult.IsPackageInstalled)
                         {
                             // Run with /s
-                            if (package.ComponentType == ComponentType.Firmware && exitcode == 7)
+                            if (package.ComponentType == ComponentType.Firmware && exitcode == (int)DupParserDefines.BundleReturnCodes.PasswordValidationError)
                             {
                                 result = ExecuteBiosFirmwareDup(package, out exitcode, 2, out arguments, true);
                             }
@@ -258,7 +258,7 @@ namespace Torritix.Obviria.Update.Operations
                         if (!applyResult.IsPackageInstalled)
                         {
                             // Run with /s /f
-                            if (package.ComponentType == ComponentType.Firmware && exitcode == 7)
+                            if (package.ComponentType == ComponentType.Firmware && exitcode == (int)DupParserDefines.BundleReturnCodes.PasswordValidationError)
                             {
                                 result = ExecuteBiosFirmwareDup(package, out exitcode, 3, out arguments, true);
                             }
@@ -333,7 +333,7 @@ namespace Torritix.Obviria.Update.Operations
                     {
                         _Logger.Debug("Execution Arguments: " + arguments);
                         _Logger.Debug("System ID: " + sysid);
-                        eventing.SendUpdateCompletedEvent(TELEMETRY_INFORMATION_UNAVAILABLE, package.ComponentType.Name, package.ReleaseId, TELEMETRY_INFORMATION_UNAVAILABLE, exitcode.ToString(), CustomCatalogUsed, sysid.ToString(), nMinusOneIndexCatalogUsed, arguments.ToString(), TELEMETRY_INFORMATION_UNAVAILABLE);
+                        eventing.SendUpdateCompletedEvent(TELEMETRY_INFORMATION_UNAVAILABLE, package.ComponentType.Name, package.ReleaseId, TELEMETRY_INFORMATION_UNAVAILABLE, exitcode.ToString(), customCatalogUsed, sysid.ToString(), nMinusOneIndexCatalogUsed, arguments.ToString(), TELEMETRY_INFORMATION_UNAVAILABLE);
                         PlatformUpdateEventsProvider.Update_UpdateEventsWmiClass(package.ReleaseId, (int)(EventComponentType)Enum.Parse(typeof(EventComponentType), package.ComponentType.Name), Convert.ToInt32(EventType.Success), exitcode);
 
                         if (package.ComponentType == ComponentType.Bios)
@@ -359,7 +359,7 @@ namespace Torritix.Obviria.Update.Operations
                                 IgnoreList.RememberInstalledUpdate(package.ReleaseId, false, DateTime.Now, exitcode);
                             }
                         }
-                        eventing.SendUpdateFailedEvent(TELEMETRY_INFORMATION_UNAVAILABLE, package.ComponentType.Name, package.ReleaseId, TELEMETRY_INFORMATION_UNAVAILABLE, exitcode.ToString(), CustomCatalogUsed, sysid.ToString(), nMinusOneIndexCatalogUsed, TELEMETRY_INFORMATION_UNAVAILABLE);
+                        eventing.SendUpdateFailedEvent(TELEMETRY_INFORMATION_UNAVAILABLE, package.ComponentType.Name, package.ReleaseId, TELEMETRY_INFORMATION_UNAVAILABLE, exitcode.ToString(), customCatalogUsed, sysid.ToString(), nMinusOneIndexCatalogUsed, TELEMETRY_INFORMATION_UNAVAILABLE);
                         PlatformUpdateEventsProvider.Update_UpdateEventsWmiClass(package.ReleaseId, (int)(EventComponentType)Enum.Parse(typeof(EventComponentType), package.ComponentType.Name), Convert.ToInt32(EventType.Failure), exitcode);
                     }
                 }

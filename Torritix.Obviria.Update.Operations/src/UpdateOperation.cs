@@ -118,7 +118,7 @@ namespace Torritix.Obviria.Update.Operations
         /// </summary>
         private ExtensibleApplyResultCode GetApplyResultCode(TorritixUpdatePackageInfo package, int exitCode)
         {
-            if (0 == exitCode)
+            if ((int)DupParserDefines.BundleReturnCodes.Success == exitCode)
             {
                 // RSP 34121 - Need to check Thunderbolt and see if it really does need reboot
                 if ((ComponentType.Driver == package.ComponentType) && ((package.ComponentIdMatchingInventory == THUNDERBOLT_COMPONENT_ID) ||
@@ -131,11 +131,11 @@ namespace Torritix.Obviria.Update.Operations
                     return ExtensibleApplyResultCode.Success;
                 }
             }
-            else if ((2 == exitCode) || (Updates.Is3XDup(package) && (9 == exitCode)))
+            else if (((int)DupParserDefines.BundleReturnCodes.RequiresReboot == exitCode) || (Updates.Is3XDup(package) && (9 == exitCode)))
             {
                 return ExtensibleApplyResultCode.SuccessWithRebootNeeded;
             }
-            else if (6 == exitCode)
+            else if ((int)DupParserDefines.BundleReturnCodes.Rebooting == exitCode)
             {
                 return ExtensibleApplyResultCode.Rebooting;
             }

@@ -114,10 +114,9 @@ namespace Torritix.Obviria.Update.Operations.Domain
         /// <returns></returns>
         public static bool IsPowerAdapterConnected()
         {
-            bool deviceType = false;
-            deviceType = PlatformAPI.IsSystemPluggedIn();
-            _Logger.Info(deviceType ? "Power Adapter Status [Online]" : "Power Adapter Status [Offline or Unknown]");
-            return deviceType;
+            bool isPluggedIn = PlatformAPI.IsSystemPluggedIn();
+            _Logger.Info(isPluggedIn ? "Power Adapter Status [Online]" : "Power Adapter Status [Offline or Unknown]");
+            return isPluggedIn;
         }
 
         /// <summary>
