@@ -133,8 +133,7 @@ namespace Torritix.Obviria.Update.Operations
                 }
                 else
                 {
-                    var temPluginList = globalPluginManager.PluginHoodList;
-                    applicablePluginList = temPluginList;
+                    applicablePluginList = globalPluginManager.PluginHoodList;
                 }
 
                 foreach (PluginHood pluginHood in applicablePluginList)

@@ -424,23 +424,23 @@ namespace Torritix.Obviria.Update.Operations
         protected LegacyDcuConfig GetPdkConfig(ExtendedApplicableUpdatesData results, ProxyInfo proxy, string inventoryFile, Uri baseLocationUri, CatalogInfo selectedCatalog)
         {
             var releaseId = string.Empty;
-            var x64PdkConfigParameters = new LegacyDcuConfigParameters(results, inventoryFile, baseLocationUri, null, releaseId, false, selectedCatalog);
-            return ApplicabilityConfig.GetPdkUpdateConfig(ApplicationIdentifier, proxy, x64PdkConfigParameters);
+            var pdkConfigParameters = new LegacyDcuConfigParameters(results, inventoryFile, baseLocationUri, null, releaseId, false, selectedCatalog);
+            return ApplicabilityConfig.GetPdkUpdateConfig(ApplicationIdentifier, proxy, pdkConfigParameters);
         }
 
         protected LegacyDcuConfig GetPdkIgnoreCustomListsConfig(ExtendedApplicableUpdatesData results, ProxyInfo proxy, string inventoryFile, Uri baseLocationUri, CatalogInfo selectedCatalog)
         {
             var releaseId = string.Empty;
-            var x64PdkConfigParameters = new LegacyDcuConfigParameters(results, inventoryFile, baseLocationUri, null, releaseId, true, selectedCatalog);
-            return ApplicabilityConfig.GetPdkUpdateConfig(ApplicationIdentifier, proxy, x64PdkConfigParameters);
+            var pdkConfigParameters = new LegacyDcuConfigParameters(results, inventoryFile, baseLocationUri, null, releaseId, true, selectedCatalog);
+            return ApplicabilityConfig.GetPdkUpdateConfig(ApplicationIdentifier, proxy, pdkConfigParameters);
         }
 
         protected LegacyDcuConfig GetIsvConfig(ProxyInfo proxy, string inventoryFile, Uri baseLocationUri, CatalogInfo isvCatalog)
         {
             Uri isvBaseLocation = null;
             var releaseId = string.Empty;
-            var x64IsvConfigParameters = new LegacyDcuConfigParameters(null, inventoryFile, baseLocationUri, isvBaseLocation, releaseId, false, isvCatalog);
-            return ApplicabilityConfig.GetIsvUpdateConfig(ApplicationIdentifier, proxy, x64IsvConfigParameters);
+            var isvConfigParameters = new LegacyDcuConfigParameters(null, inventoryFile, baseLocationUri, isvBaseLocation, releaseId, false, isvCatalog);
+            return ApplicabilityConfig.GetIsvUpdateConfig(ApplicationIdentifier, proxy, isvConfigParameters);
         }
 
         
